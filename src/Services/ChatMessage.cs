@@ -1,0 +1,4 @@
+namespace LargeFileViewer.Services;
+
+/// <summary>チャットメッセージ（role: "user" | "assistant"）。</summary>
+public readonly record struct ChatMessage(string Role, string Content);
