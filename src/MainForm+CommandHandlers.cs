@@ -7,7 +7,6 @@ using LargeFileViewer.Controls;
 using LargeFileViewer.Core;
 using LargeFileViewer.Diagnostics;
 using LargeFileViewer.Models;
-using LargeFileViewer.Search;
 using LargeFileViewer.Utils;
 
 namespace LargeFileViewer;
@@ -124,7 +123,7 @@ public partial class MainForm : Form
         var fileName = Path.GetFileName(_document.FilePath);
         // Pixel sizes below are given at 96 DPI and scaled by this factor; at 144 DPI, 560 becomes
         // 840.
-        float sdpiR = DeviceDpi / 96f;
+        float sdpiR = this.DeviceDpi / 96f;
         int descMaxW = (int)Math.Round(560f * sdpiR);
 
         using var dlg = new Form

@@ -609,7 +609,7 @@ namespace LargeFileViewer
         {
             int selected = -1;
             // Sizes are scaled from a 96 DPI base. At 144 DPI the 420x320 client becomes 630x480.
-            float dpiScale = DeviceDpi / 96f;
+            float dpiScale = this.DeviceDpi / 96f;
             using var form = new Form
             {
                 Text = Lang.T("Msg.ZipPickTitle"),

@@ -1,15 +1,10 @@
 using System.Runtime.Versioning;
-using LargeFileViewer.Assistant;
 using LargeFileViewer.Core;
 using LargeFileViewer.Diagnostics;
 using LargeFileViewer.Dialogs;
 using LargeFileViewer.Models;
 using LargeFileViewer.Utils;
-using LargeFileViewer.Viewers;
-using LargeFileViewer.Views;
 using Renci.SshNet;
-using SearchMode = LargeFileViewer.Core.SearchMode;
-using SortColumn = LargeFileViewer.Core.SortColumn;
 
 namespace LargeFileViewer;
 

@@ -258,7 +258,7 @@ public partial class MainForm : Form
 
     private void ConfigureNavigatorSplitterLayout()
     {
-        int Scale(int px) => (int)Math.Round(px * (DeviceDpi / 96f));
+        int Scale(int px) => (int)Math.Round(px * (this.DeviceDpi / 96f));
 
         if (_rootSplitContainer == null)
             return;
@@ -292,7 +292,7 @@ public partial class MainForm : Form
 
     private void ConfigureHexStructureSplitterLayout(bool forceReset = false)
     {
-        int Scale(int px) => (int)Math.Round(px * (DeviceDpi / 96f));
+        int Scale(int px) => (int)Math.Round(px * (this.DeviceDpi / 96f));
 
         if (_hexSplitContainer == null)
             return;
@@ -419,23 +419,22 @@ public partial class MainForm : Form
         _symbolNavigatorView.SetContext(_document, _document.FilePath, _textView.Folding);
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    protected void OnDpiChanged(EventArgs e)
     {
-        base.OnDpiChanged(e);
         ScaleToolbarForDpi();
         InitToolbarIcons();
     }
 
     private int GetToolbarIconSize()
     {
-        float scale = DeviceDpi / 96f;
+        float scale = this.DeviceDpi / 96f;
         // The icon size never drops below 20 px; at 144 DPI it is 30 px.
         return Math.Max(20, (int)Math.Round(20 * scale));
     }
 
     private void ScaleToolbarForDpi()
     {
-        float scale = DeviceDpi / 96f;
+        float scale = this.DeviceDpi / 96f;
         _searchTextBox.Width = (int)Math.Round(200 * scale);
         // The combo box widths are fixed pixel values and do not follow the DPI scale, unlike the
         // search box.

@@ -4,20 +4,15 @@ using System.Drawing.Drawing2D;
 using System.Text;
 using System.Text.RegularExpressions;
 using LargeFileViewer.Controls;
-using LargeFileViewer.Mcp;
 using LargeFileViewer.Core;
-using LargeFileViewer.Core.EditingBehaviors;
 using LargeFileViewer.Core.Folding;
 using LargeFileViewer.Diagnostics;
-using LargeFileViewer.FileExplorer;
 using LargeFileViewer.Models;
 using LargeFileViewer.Services;
 using LargeFileViewer.Utils;
-using LargeFileViewer.ViewModels;
 
 namespace LargeFileViewer;
 
-using static Accel;
 
 public partial class MainForm : Form
 {

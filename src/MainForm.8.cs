@@ -513,7 +513,7 @@ public partial class MainForm
         // bounds-checked because nothing may be selected.
         var wins = _allWindows.Where(w => !w.IsDisposed && w.Visible).ToList();
         // The client size is scaled from 96 DPI; for example, at 144 DPI 500×300 becomes 750×450.
-        var dpiScale = DeviceDpi / 96f;
+        var dpiScale = this.DeviceDpi / 96f;
 
         using var dlg = new Form
         {

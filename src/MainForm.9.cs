@@ -115,7 +115,7 @@ public partial class MainForm : Form
     private void ExportSettings()
     {
         // 560 logical pixels scaled by DPI, e.g. 560 at 96 DPI and 840 at 144 DPI.
-        var contentWidth = (int)Math.Round(560 * (DeviceDpi / 96f));
+        var contentWidth = (int)Math.Round(560 * (this.DeviceDpi / 96f));
         using var dialog = new Form
         {
             Text = Lang.T("Export.DialogTitle"),
@@ -169,7 +169,7 @@ public partial class MainForm : Form
         };
         // Extra width for the checkbox glyph and its gap, e.g. 28 px at 96 DPI and 35 px at 120
         // DPI.
-        var checkboxExtra = (int)Math.Round(28 * (DeviceDpi / 96f));
+        var checkboxExtra = (int)Math.Round(28 * (this.DeviceDpi / 96f));
         var preferredCheckboxWidth = Math.Max(TextRenderer.MeasureText(chkSettings.Text, chkSettings.Font).Width,
             Math.Max(TextRenderer.MeasureText(chkBookmarks.Text, chkBookmarks.Font).Width,
                 TextRenderer.MeasureText(chkHighlights.Text, chkHighlights.Font).Width))
@@ -183,7 +183,7 @@ public partial class MainForm : Form
         // than 360 logical pixels, e.g. 450 px at 120 DPI.
         var dialogWidth = Math.Max(
             preferredCheckboxWidth + dialog.Padding.Horizontal + 24,
-            (int)Math.Round(360 * (DeviceDpi / 96f)));
+            (int)Math.Round(360 * (this.DeviceDpi / 96f)));
         dialog.MinimumSize = new Size(dialogWidth, 0);
 
         var btnOk = new Button { Text = Lang.T("Export.Button"), DialogResult = DialogResult.OK };
@@ -297,7 +297,7 @@ public partial class MainForm : Form
     /// </summary>
     private bool ImportSettings()
     {
-        var contentWidth = (int)Math.Round(560 * (DeviceDpi / 96f));
+        var contentWidth = (int)Math.Round(560 * (this.DeviceDpi / 96f));
         using var dlg = new OpenFileDialog
         {
             Title = Lang.T("FileDialog.ImportTitle"),
@@ -356,7 +356,7 @@ public partial class MainForm : Form
             Margin = new Padding(0, 2, 0, 8),
             MaximumSize = new Size(contentWidth, 0)
         };
-        var checkboxExtra = (int)Math.Round(28 * (DeviceDpi / 96f));
+        var checkboxExtra = (int)Math.Round(28 * (this.DeviceDpi / 96f));
         var preferredCheckboxWidth = Math.Max(TextRenderer.MeasureText(chkSettings.Text, chkSettings.Font).Width,
             Math.Max(TextRenderer.MeasureText(chkBookmarks.Text, chkBookmarks.Font).Width,
                 TextRenderer.MeasureText(chkHighlights.Text, chkHighlights.Font).Width))
@@ -366,7 +366,7 @@ public partial class MainForm : Form
 
         var dialogWidth = Math.Max(
             preferredCheckboxWidth + dialog.Padding.Horizontal + 24,
-            (int)Math.Round(360 * (DeviceDpi / 96f)));
+            (int)Math.Round(360 * (this.DeviceDpi / 96f)));
         dialog.MinimumSize = new Size(dialogWidth, 0);
 
         var btnOk = new Button { Text = Lang.T("Import.Button"), DialogResult = DialogResult.OK };

@@ -63,7 +63,7 @@ public sealed class FilterView : UserControl
     public FilterView()
     {
         // Converts 96-DPI design pixels to the control's DPI. Example: 200 at 144 DPI gives 300.
-        int DpiScale(int px) => (int)Math.Round(px * (DeviceDpi / 96f));
+        int DpiScale(int px) => (int)Math.Round(px * (this.DeviceDpi / 96f));
 
         DoubleBuffered = true;
         Font = new Font("Consolas", 10.0f);

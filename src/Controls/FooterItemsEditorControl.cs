@@ -173,7 +173,7 @@ public sealed class FooterItemsEditorControl : UserControl
     /// <summary>
     /// Scales 96-DPI pixel values to the control's DPI; at 144 DPI, Dpi(8) is 12.
     /// </summary>
-    private int Dpi(int value) => (int)Math.Round(value * (DeviceDpi / 96f));
+    private int Dpi(int value) => (int)Math.Round(value * (this.DeviceDpi / 96f));
 
     private int PreviewTopPadding() => Dpi(4);
 

@@ -137,23 +137,23 @@ public sealed class HexDataInspector : UserControl
             return;
         }
 
-        int margin = Math.Max(4, LogicalToDeviceUnits(8));
-        int rowHeight = Math.Max(14, LogicalToDeviceUnits(18));
-        int smallGap = Math.Max(2, LogicalToDeviceUnits(3));
-        int offsetHeight = Math.Max(20, LogicalToDeviceUnits(22));
-        int first = smallGap + offsetHeight + Math.Max(1, LogicalToDeviceUnits(2));
+        int margin = Math.Max(4, this.LogicalToDeviceUnits(8));
+        int rowHeight = Math.Max(14, this.LogicalToDeviceUnits(18));
+        int smallGap = Math.Max(2, this.LogicalToDeviceUnits(3));
+        int offsetHeight = Math.Max(20, this.LogicalToDeviceUnits(22));
+        int first = smallGap + offsetHeight + Math.Max(1, this.LogicalToDeviceUnits(2));
         int available = Math.Max(1, ClientSize.Width - margin - margin);
-        int availableHeight = Math.Max(1, ClientSize.Height - first - Math.Max(2, LogicalToDeviceUnits(3)));
+        int availableHeight = Math.Max(1, ClientSize.Height - first - Math.Max(2, this.LogicalToDeviceUnits(3)));
         // Four rows share the height left under the offset line, at no less than 14 pixels each,
         // so with the fixed 110 height they may overflow the control.
         int rowHeightActual = Math.Max(14, availableHeight / 4);
         // The offset label gets a quarter of the width but at least 190 logical units, yet it
         // always leaves 120 units for the LE/BE buttons to its right.
-        int leftWidth = Math.Min(Math.Max(LogicalToDeviceUnits(190), available / 4), Math.Max(1, available - LogicalToDeviceUnits(120)));
+        int leftWidth = Math.Min(Math.Max(this.LogicalToDeviceUnits(190), available / 4), Math.Max(1, available - this.LogicalToDeviceUnits(120)));
         _offsetLabel.SetBounds(margin, smallGap, leftWidth, offsetHeight);
-        int radioLeft = margin + leftWidth + LogicalToDeviceUnits(12);
+        int radioLeft = margin + leftWidth + this.LogicalToDeviceUnits(12);
         _leButton.Location = new Point(radioLeft, smallGap + Math.Max(0, (offsetHeight - _leButton.Height) / 2));
-        _beButton.Location = new Point(_leButton.Right + LogicalToDeviceUnits(8), _leButton.Top);
+        _beButton.Location = new Point(_leButton.Right + this.LogicalToDeviceUnits(8), _leButton.Top);
         _row1Label.SetBounds(margin, first, available, rowHeightActual);
         _row2Label.SetBounds(margin, first + rowHeightActual, available, rowHeightActual);
         _row3Label.SetBounds(margin, first + rowHeightActual * 2, available, rowHeightActual);

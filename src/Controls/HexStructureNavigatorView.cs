@@ -93,7 +93,7 @@ public sealed class HexStructureNavigatorView : UserControl
         _columnHeaderSpacer = new Panel
         {
             Dock = DockStyle.Top,
-            Height = Math.Max(2, LogicalToDeviceUnits(3))
+            Height = Math.Max(2, this.LogicalToDeviceUnits(3))
         };
 
         _detailBox = new TextBox { Dock = DockStyle.Bottom, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Height = 66 };

@@ -2016,18 +2016,17 @@ public sealed class HexView : UserControl
         };
     }
 
-    protected override void OnDpiChangedAfterParent(EventArgs e)
+    protected void OnDpiChangedAfterParent(EventArgs e)
     {
-        base.OnDpiChangedAfterParent(e);
-        _dpiScale = DeviceDpi / 96f;
+        _dpiScale = this.DeviceDpi / 96f;
         UpdateFontMetrics();
         Invalidate();
     }
 
     private void UpdateFontMetrics()
     {
-        // DeviceDpi is read here too, so Sc() is correct before any DPI-change event arrives.
-        _dpiScale = DeviceDpi / 96f;
+        // this.DeviceDpi is read here too, so Sc() is correct before any DPI-change event arrives.
+        _dpiScale = this.DeviceDpi / 96f;
         using var g = CreateGraphics();
         var size = TextRenderer.MeasureText(g, "W", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
         _lineHeight     = size.Height + 2;

@@ -1,7 +1,6 @@
 using LargeFileEditor.Core;
 using LargeFileViewer.Core;
 using LargeFileViewer.Diagnostics;
-using LargeFileViewer.Features;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -291,12 +290,11 @@ namespace LargeFileViewer.Controls
         #endregion
 
         #region ------ DPI ------
-        protected override void OnDpiChangedAfterParent(EventArgs e)
+        protected void OnDpiChangedAfterParent(EventArgs e)
         {
-            base.OnDpiChangedAfterParent(e);
             // DPI changes alter the glyph metrics, so every width and layout cache below has to be
             // rebuilt after remeasuring.
-            _dpiScale = DeviceDpi / 96f;
+            _dpiScale = this.DeviceDpi / 96f;
             UpdateFontMetrics();
             _wrapEngine.LineHeight = _lineHeight;
             _wrapEngine.SpaceWidth = _spaceWidth;
@@ -311,7 +309,7 @@ namespace LargeFileViewer.Controls
 
         private void UpdateFontMetrics()
         {
-            _dpiScale = DeviceDpi / 96f;
+            _dpiScale = this.DeviceDpi / 96f;
             using (var g = CreateGraphics())
             {
                 Size textSize = TextRenderer.MeasureText(g, "W", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);

@@ -110,7 +110,7 @@ public sealed class LogLevelRulesEditorControl : UserControl
     /// </summary>
     private int Dpi(int value)
     {
-        return (int)Math.Round(value * (DeviceDpi / 96.0F));
+        return (int)Math.Round(value * (this.DeviceDpi / 96.0F));
     }
 
     private Control BuildToolbar()

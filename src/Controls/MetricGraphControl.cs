@@ -100,7 +100,7 @@ public sealed class MetricGraphControl : Control
     {
         // 144 DPI is a 150% scale factor. From there on, or below about 210 logical pixels of
         // height, the four panels go into a 2x2 grid.
-        return DeviceDpi >= 144 || Height < Scale(210);
+        return this.DeviceDpi >= 144 || Height < Scale(210);
     }
 
     private void DrawMetricGrid(Graphics g, int padding, int gap, MetricSeries[] rows)
@@ -265,7 +265,7 @@ public sealed class MetricGraphControl : Control
     private int Scale(int value)
     {
         // Converts logical pixels at 96 DPI to device pixels. At 144 DPI, Scale(6) = 9.
-        return (int)Math.Round(value * DeviceDpi / 96.0);
+        return (int)Math.Round(value * this.DeviceDpi / 96.0);
     }
 
     private sealed record MetricSeries(

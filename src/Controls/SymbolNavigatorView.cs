@@ -1191,7 +1191,7 @@ public sealed class SymbolNavigatorView : UserControl
     {
         // Converts 96-DPI logical pixels to device pixels. At 144 DPI the factor is 1.5, so 22
         // becomes 33.
-        return (int)Math.Round(px * (DeviceDpi / 96f));
+        return (int)Math.Round(px * (this.DeviceDpi / 96f));
     }
 
     protected override void Dispose(bool disposing)

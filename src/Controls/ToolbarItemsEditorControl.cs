@@ -211,7 +211,7 @@ namespace LargeFileViewer.Controls
         /// <summary>
         /// Scales a 96-DPI design value to the control's DPI. Example: 16 at 144 DPI becomes 24.
         /// </summary>
-        private int Dpi(int value) => (int)Math.Round(value * (DeviceDpi / 96f));
+        private int Dpi(int value) => (int)Math.Round(value * (this.DeviceDpi / 96f));
 
         private int PreviewTopPadding() => Dpi(4);
 

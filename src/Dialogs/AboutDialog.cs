@@ -17,13 +17,13 @@ public sealed class AboutDialog : WinForms.Form
         MaximizeBox           = false;
 
         BuildUI();
-        // Minimum size is set in Load, after autoscaling has run, so DeviceDpi and the scaled
+        // Minimum size is set in Load, after autoscaling has run, so this.DeviceDpi and the scaled
         // Width and Height are final.
         Load += (_, _) =>
         {
             // 96 DPI is 100% scaling; at 144 DPI the factor is 1.5, giving a 780 by 660 floor and
             // a 720 by 600 minimum.
-            float dpiScale = DeviceDpi / 96f;
+            float dpiScale = this.DeviceDpi / 96f;
             int baseMinWidth  = (int)(520 * dpiScale);
             int baseMinHeight = (int)(440 * dpiScale);
             if (Width < baseMinWidth)  Width  = baseMinWidth;

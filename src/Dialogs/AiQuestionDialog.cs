@@ -52,7 +52,7 @@ public sealed class AiQuestionDialog : Form
         {
             // Size is set in 96-DPI units and scaled at load. At 144 DPI the scale is 1.5, giving
             // 810×840 with a minimum of 570×600.
-            var scale = DeviceDpi / 96f;
+            var scale = this.DeviceDpi / 96f;
             Width = (int)(540 * scale);
             Height = (int)(560 * scale);
             MinimumSize = new Size((int)(380 * scale), (int)(400 * scale));
@@ -106,7 +106,7 @@ public sealed class AiQuestionDialog : Form
     /// <summary>
     /// Rounds to the nearest pixel. At 120 DPI, Dpi(80) gives 100.
     /// </summary>
-    private int Dpi(int value) => (int)Math.Round(value * (DeviceDpi / 96f));
+    private int Dpi(int value) => (int)Math.Round(value * (this.DeviceDpi / 96f));
 
     private void ConfigureButton(Button button, int minWidth = 75)
     {

@@ -37,7 +37,7 @@ public sealed class BookmarkListDialog : Form
 
         // Only enlarges the window up to the DPI-scaled default, so a larger size already set is
         // kept.
-        Load += (_, _) => { float s = DeviceDpi / 96f; int bW = (int)(640 * s), bH = (int)(400 * s); if (Width < bW) Width = bW; if (Height < bH) Height = bH; MinimumSize = new Size((int)(480 * s), (int)(280 * s)); };
+        Load += (_, _) => { float s = this.DeviceDpi / 96f; int bW = (int)(640 * s), bH = (int)(400 * s); if (Width < bW) Width = bW; if (Height < bH) Height = bH; MinimumSize = new Size((int)(480 * s), (int)(280 * s)); };
 
         _list = new ListView
         {

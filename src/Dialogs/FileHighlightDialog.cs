@@ -242,6 +242,6 @@ public sealed class FileHighlightDialog : Form
     /// <summary>
     /// Scales a size given at 96 DPI to the current DPI. For example, at 144 DPI, 28 becomes 42.
     /// </summary>
-    private int Dpi(int px) => (int)Math.Round(px * (DeviceDpi / 96f));
+    private int Dpi(int px) => (int)Math.Round(px * (this.DeviceDpi / 96f));
 
 }

@@ -48,7 +48,7 @@ public sealed class LongLineDialog : Form
         {
             // Sizes are based on 96 DPI. At 144 DPI the scale is 1.5, giving a minimum starting
             // size of 1200x720 and a floor of 900x540.
-            float scale = DeviceDpi / 96f;
+            float scale = this.DeviceDpi / 96f;
             int minW = (int)(800f * scale);
             int minH = (int)(480f * scale);
             if (Width < minW) Width = minW;

@@ -43,7 +43,7 @@ public sealed class MacroManagerDialog : Form
         {
             // Sizes are given at 96 DPI; at 144 DPI the scale is 1.5, so the minimum width 700
             // becomes 1050.
-            float dpiScale = DeviceDpi / 96f;
+            float dpiScale = this.DeviceDpi / 96f;
             int baseWidth = (int)(700 * dpiScale);
             int baseHeight = (int)(480 * dpiScale);
             if (Width < baseWidth) Width = baseWidth;

@@ -768,7 +768,7 @@ public sealed class SettingsDialog : Form
         return btn;
     }
 
-    private int DpiScale(int px) => (int)Math.Round(px * (DeviceDpi / 96F));
+    private int DpiScale(int px) => (int)Math.Round(px * (this.DeviceDpi / 96F));
 
     private static CheckBox MakeTlpCheck(string text, bool value, Action<bool> onChange)
     {

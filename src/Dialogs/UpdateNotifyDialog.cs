@@ -32,7 +32,7 @@ internal sealed class UpdateNotifyDialog : Form
 
         // Sizes are scaled by hand from 96 DPI. At 144 DPI the scale is 1.5, giving a 690x480
         // client area and 18-pixel padding.
-        float scale = DeviceDpi / 96f;
+        float scale = this.DeviceDpi / 96f;
         int clientWidth = (int)(460f * scale);
         int clientHeight = (int)(320f * scale);
         ClientSize = new Size(clientWidth, clientHeight);

@@ -1,0 +1,5 @@
+namespace LargeFileViewer.Core.HexStructure;
+
+public class HexStructureTemplate
+{
+}

@@ -1,0 +1,5 @@
+namespace LargeFileViewer.Core;
+
+public class SearchEngine
+{
+}

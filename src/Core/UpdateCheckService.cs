@@ -1,0 +1,8 @@
+namespace LargeFileViewer.Core;
+
+public static class UpdateCheckService
+{
+    public sealed class UpdateInfo
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace LargeFileEditor.Core;
+
+public class WrapEngine
+{
+}

@@ -1,0 +1,13 @@
+namespace LargeFileViewer.Models;
+
+public enum FooterItemType
+{
+    LineInfo,
+    ColInfo,
+    CharInfo,
+    Offset,
+    Selection,
+    FileSize,
+    Encoding,
+    LineEnding,
+}

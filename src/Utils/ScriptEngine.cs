@@ -1,0 +1,5 @@
+namespace LargeFileViewer.Utils;
+
+public class ScriptEngine
+{
+}
