@@ -4,6 +4,8 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
+# The program keeps its data under LocalApplicationData; the tests get a folder of their own.
+export XDG_DATA_HOME="$(mktemp -d)"
 dotnet build tests/LargeFileViewer.Tests/LargeFileViewer.Tests.csproj -c Release -nologo -v q
 packages="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"

@@ -109,9 +109,9 @@ internal sealed class DebugCommandLineOptions
         if (string.IsNullOrWhiteSpace(value))
             return;
 
-        foreach (string raw in value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string raw in value.Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
-            if (Enum.TryParse(raw, ignoreCase: true, out GalvomexLogCategory category))
+            if (Enum.TryParse(raw.Trim(), ignoreCase: true, out GalvomexLogCategory category))
                 options.Categories.Add(category);
         }
     }

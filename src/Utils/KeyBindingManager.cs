@@ -78,7 +78,7 @@ public static class KeyBindingManager
     /// <summary>
     /// Works on a copy, so SetKey and Load never change Defaults.
     /// </summary>
-    private static Dictionary<string, Keys> _current = new(Defaults);
+    private static Dictionary<string, Keys> _current = Defaults.ToDictionary(kv => kv.Key, kv => kv.Value);
     /// <summary>
     /// Must stay declared after _current, because static fields initialise in order and _current
     /// would still be null here. Rebuild this whenever _current changes, or GetAction returns stale
@@ -163,7 +163,7 @@ public static class KeyBindingManager
     /// </summary>
     public static void Load(Dictionary<string, int> stored)
     {
-        _current = new Dictionary<string, Keys>(Defaults);
+        _current = Defaults.ToDictionary(kv => kv.Key, kv => kv.Value);
         foreach (var kv in stored)
             if (_current.ContainsKey(kv.Key))
                 _current[kv.Key] = (Keys)kv.Value;

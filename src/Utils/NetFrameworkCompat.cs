@@ -88,6 +88,8 @@ public static class NetFrameworkCompat
     extension(string s)
     {
         public bool Contains(char value) => s.IndexOf(value) >= 0;
+        public bool StartsWith(char value) => s.Length > 0 && s[0] == value;
+        public bool EndsWith(char value) => s.Length > 0 && s[s.Length - 1] == value;
         public string[] Split(char separator, StringSplitOptions options) => s.Split(new[] { separator }, options);
 
         public static string Join(char separator, IEnumerable<string> values) => string.Join(separator.ToString(), values);
