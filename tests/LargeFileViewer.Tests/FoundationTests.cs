@@ -14,12 +14,11 @@ public class FoundationTests
         Assert.True(o.LogOptions.Enabled);
         Assert.Equal(GalvomexLogLevel.Trace, o.LogOptions.Level);
         Assert.Equal("x.log", o.LogOptions.LogPath);
-        Assert.Equal(new[] { GalvomexLogCategory.Search, GalvomexLogCategory.Hex }, o.LogOptions.Categories.OrderBy(c => c));
+        Assert.True(o.LogOptions.Categories.SetEquals([GalvomexLogCategory.Search, GalvomexLogCategory.Hex]));
         Assert.Equal(new[] { "file.txt", "--line", "5" }, o.RemainingArgs);
 
-        var off = DebugCommandLineOptions.Parse(["/debug:off", "/debug-category:Hex"]);
-        Assert.False(off.LogOptions.Enabled);
-        Assert.Equal(GalvomexLogLevel.Off, off.LogOptions.Level);
+        // Categories alone do not turn logging on.
+        Assert.False(DebugCommandLineOptions.Parse(["/debug-category:Hex"]).LogOptions.Enabled);
     }
 
     [Fact]
@@ -49,13 +48,13 @@ public class FoundationTests
         var settings = AppSettings.Load();
         settings.ViBindingStyle = ViBindingStyle.Less;
         settings.CompressedFileAction = CompressedFileAction.OpenAsBinary;
-        settings.ApiKey = "sk-test-123";
+        settings.AiProviders["OpenAI"].ApiKey = "sk-test-123";
         settings.Save();
 
         var loaded = AppSettings.Load();
         Assert.Equal(ViBindingStyle.Less, loaded.ViBindingStyle);
         Assert.Equal(CompressedFileAction.OpenAsBinary, loaded.CompressedFileAction);
-        Assert.Equal("sk-test-123", loaded.ApiKey);
+        Assert.Equal("sk-test-123", loaded.AiProviders["OpenAI"].ApiKey);
         Assert.DoesNotContain("sk-test-123", File.ReadAllText(AppPaths.SettingsFile));
     }
 
