@@ -314,6 +314,16 @@ namespace LargeFileViewer.Services
             return startTicks;
         }
 
+        /// <summary>
+        /// Text results are logged as a digest like the input; other results (the rule list) by
+        /// their count.
+        /// </summary>
+        private void LogAiCompleted<T>(string operation, long startTicks, T result)
+            => LogAiEnd($"{operation} completed", startTicks,
+                result is string text
+                    ? LogField.TextDigest("result", text)
+                    : LogField.Safe("resultCount", (result as System.Collections.ICollection)?.Count));
+
         private void LogAiEnd(string message, long startTicks, params LogField[] fields)
         {
             GalvomexLog.Info(GalvomexLogCategory.AI, message,
