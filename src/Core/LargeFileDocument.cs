@@ -1434,7 +1434,7 @@ public sealed class LargeFileDocument : IDisposable
             var text    = ReadOneLine(_stream, _encoding, _maxLineBytes, fileLen);
             var nextPos = _stream.Position;
 
-            if (wrapEngine == null || wrapEngine.Mode == WrapEngine.Normal)
+            if (wrapEngine == null || wrapEngine.Mode == WrapMode.NoWrap)
             {
                 result.Add(new LargeFileEditor.Core.VisibleLine
                 {
@@ -2344,7 +2344,7 @@ public sealed class LargeFileDocument : IDisposable
         }
     }
 
-    public IEnumerable<(long offset, string text)> EnumerateRawLinesFromOffset(long startOffset)
+    public IEnumerable<(long Offset, string Text)> EnumerateRawLinesFromOffset(long startOffset)
     {
         ThrowIfDisposed();
 

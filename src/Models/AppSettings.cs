@@ -59,7 +59,7 @@ namespace LargeFileViewer.Models
         public bool WatchFileChanges { get; set; } = false;
 
         // === 表示モード ===
-        public string WrapMode { get; set; } = "none";  // none / wrap / columnWrap
+        public string WrapMode { get; set; } = "NoWrap";  // NoWrap / WrapToWindow / WrapToColumn
         public int WrapColumn { get; set; } = 80;
 
         // === テーマ ===
@@ -182,8 +182,8 @@ namespace LargeFileViewer.Models
         // === セッション保存 ===
         public bool SaveSessionEnabled { get; set; } = true;
 
-        /// <summary>折りたたみ表示モード（Expanded=展開済み / Folded=デフォルト折りたたみ）</summary>
-        public string FoldingMode { get; set; } = "Expanded";
+        /// <summary>Folding mode: Off / Auto / Json / Xml.</summary>
+        public string FoldingMode { get; set; } = "Auto";
 
         /// <summary>マルチファイル Grep のパターンプリセット</summary>
         public List<GrepPreset> GrepPresets { get; set; } = new();

@@ -648,7 +648,7 @@ public sealed class XmlFoldingParser : IFoldingParser
             return;
         }
 
-        structureTokens.Add(new StructureToken(lineNum, lineOffset, column, isOpen: true, symbol: name.ToLowerInvariant()));
+        structureTokens.Add(new StructureToken(lineNum, lineOffset, column, IsOpen: true, Symbol: name.ToLowerInvariant()));
 
         st.Stack.Push((lineNum, lineOffset, column, name, st.Stack.Count));
     }
@@ -694,7 +694,7 @@ public sealed class XmlFoldingParser : IFoldingParser
             string tagName = frame.Name;
             int depth = frame.Depth;
 
-            structureTokens.Add(new StructureToken(lineNum, lineOffset, column, isOpen: false, symbol: tagName.ToLowerInvariant()));
+            structureTokens.Add(new StructureToken(lineNum, lineOffset, column, IsOpen: false, Symbol: tagName.ToLowerInvariant()));
 
             // Create fold range
             if (lineNum > startL)
