@@ -262,7 +262,7 @@ public partial class MainForm : Form
             }
         }
 
-        _macroRecorder.RecordFindNext(keyword, useRegex);
+        _macroRecorder.RecordFindNext(keyword, useRegex, caseSensitive: false, querySyntax: true);
 
         long startLine;
         long startOffset;

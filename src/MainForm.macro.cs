@@ -25,7 +25,7 @@ public partial class MainForm
             {
                 // An empty recording is never written to disk, so the script menu never gains a
                 // macro with no steps.
-                ShowStatusMessage(Lang.T("Macro.Record.NoActions"), isError: true);
+                ShowStatusMessage(Lang.T("Macro.Record.NoActions"), temporary: true);
                 MessageBox.Show(this, Lang.T("Macro.Record.NoActions"),
                     Lang.T("Macro.Record.Stop"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -45,7 +45,7 @@ public partial class MainForm
 
             try
             {
-                string script = _macroRecorder.BuildScript(name);
+                string script = _macroRecorder.BuildScript(name, "");
                 string folder = GetMacroFolder();
                 Directory.CreateDirectory(folder);
 
@@ -56,7 +56,7 @@ public partial class MainForm
                 // rather than be replaced, and the catch below reports it.
                 WriteNewMacroAtomic(filePath, script);
 
-                ShowStatusMessage(Lang.T("Macro.Record.SaveSuccess", name), isError: true);
+                ShowStatusMessage(Lang.T("Macro.Record.SaveSuccess", name), temporary: true);
                 // Rebuilt only after a successful write, so the menu lists the new file.
                 RebuildScriptMenu();
             }
@@ -71,7 +71,7 @@ public partial class MainForm
             // Status starts at 0; UpdateMacroRecordMenuItem refreshes the count while recording
             // goes on.
             _macroRecorder.Start();
-            ShowStatusMessage(Lang.T("Macro.Record.Recording", 0), isError: false);
+            ShowStatusMessage(Lang.T("Macro.Record.Recording", 0), temporary: false);
         }
     }
 
@@ -88,7 +88,7 @@ public partial class MainForm
 
         if (_macroRecorder.IsRecordingStarted)
         {
-            ShowStatusMessage(Lang.T("Macro.Record.Recording", _macroRecorder.RecordedCount), isError: false);
+            ShowStatusMessage(Lang.T("Macro.Record.Recording", _macroRecorder.RecordedCount), temporary: false);
         }
     }
 

@@ -143,7 +143,7 @@ public sealed class ViewerApi
     private T UI<T>(Func<T> f)
     {
         if (_uiOwner.InvokeRequired)
-            return _uiOwner.Invoke(f);
+            return (T)_uiOwner.Invoke(f);
         return f();
     }
 
@@ -357,7 +357,7 @@ public sealed class ViewerApi
             // Invoke runs the save delegate on the UI thread and returns the Task it produced.
             // Blocking on it here makes the script wait until the save finishes, and a failed save
             // returns false.
-            var task = _uiOwner.Invoke(_saveHexEditAction);
+            var task = (Task)_uiOwner.Invoke(_saveHexEditAction);
             task.GetAwaiter().GetResult();
             return true;
         }
