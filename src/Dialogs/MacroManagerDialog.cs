@@ -357,7 +357,7 @@ public sealed class MacroManagerDialog : Form
 
         var item = _macros[idx];
         string newName = Prompt.ShowDialog(
-            Lang.T("Macro.Manager.RenamePrompt"), Lang.T("Macro.Manager.Rename"), this, item.Name, false);
+            Lang.T("Macro.Manager.RenamePrompt"), Lang.T("Macro.Manager.Rename"), this, item.Name);
         if (string.IsNullOrWhiteSpace(newName) || newName == item.Name)
             return;
 
