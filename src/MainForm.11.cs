@@ -432,7 +432,7 @@ namespace LargeFileViewer
                     int bytesRead = fs.Read(headBuf, 0, headBuf.Length);
                     // If detection fails, or returns a non-UTF8 encoding so the cast throws, the
                     // catch keeps the UTF-8 default.
-                    encoding = (UTF8Encoding)EncodingHelper.DetectEncoding(headBuf[..bytesRead]).Encoding;
+                    encoding = (UTF8Encoding)EncodingHelper.DetectEncoding(headBuf[..bytesRead]).encoding;
                 }
                 catch { }
                 _document = new LargeFileDocument(filePath, encoding, 2000, 200, 4 * 1024 * 1024);

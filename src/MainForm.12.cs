@@ -13,6 +13,7 @@ using LargeFileViewer.Models;
 using LargeFileViewer.Services;
 using LargeFileViewer.Utils;
 using LargeFileViewer.Diagnostics;
+using WrapMode = LargeFileViewer.Core.WrapMode;
 
 namespace LargeFileViewer
 {

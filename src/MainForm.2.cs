@@ -218,7 +218,7 @@ namespace LargeFileViewer
             _textView.BookmarksChanged += (_, _) => UpdateMenuState();
             // Only bookmarks the user adds directly are recorded into a macro, together with their
             // offset and comment.
-            _textView.BookmarkAddedByUser += (_, e) => _macroRecorder.RecordAddBookmark(e.offset, e.comment);
+            _textView.BookmarkAddedByUser += (_, e) => _macroRecorder.RecordAddBookmark(e.LineNumber, e.Comment);
 
             // The order here matters. Settings are applied first, then the menus are built, and
             // key bindings are attached to those menus once they exist. Icons are set up before
@@ -274,7 +274,7 @@ namespace LargeFileViewer
             // space from them when it is shown.
             _hexSplitContainer.Panel2.Controls.Add(_hexDataInspector);
             _filterView = new FilterView { Dock = DockStyle.Fill, Visible = true };
-            _filterView.FilterRunRequested += (_, e) => _macroRecorder.RecordFilter(e.pattern, e.isRegex, e.caseSensitive, e.scope, e.addNewTab);
+            _filterView.FilterRunRequested += (_, e) => _macroRecorder.RecordFilter(e.Pattern, e.IsRegex, e.CaseSensitive, e.ExcludePattern, e.ExcludeIsRegex);
             _symbolNavigatorView = new SymbolNavigatorView { Dock = DockStyle.Fill, Visible = true };
             // The filter panel sits below the main views and the symbol navigator sits to the
             // right. Both start collapsed.

@@ -138,6 +138,7 @@ public partial class MainForm : Form
             _document.StartExactLineCount();
             StartFolding(filePath);
             RefreshNavigatorContext();
+            ApplyFileWatcher(_settings.WatchFileChanges);
 
             if (_settings.SaveSessionEnabled)
             {

@@ -90,7 +90,7 @@ public partial class MainForm : Form
         _filterWorker.DoWork += (_, e) =>
         {
             if (_filterView is null) return;
-            var results = _filterView.BuildResults(pattern, isRegex);
+            var results = _filterView.BuildResults(pattern, isRegex, ignoreCase: true);
             e.Result = results;
         };
 
@@ -398,8 +398,9 @@ public partial class MainForm : Form
         try
         {
             var tmp = Path.Combine(Path.GetTempPath(), "GalvomexImport_" + Guid.NewGuid().ToString("N")[..8]);
-            // Extraction overwrites files already in the staging folder.
-            System.IO.Compression.ZipFile.ExtractToDirectory(dlg.FileName, tmp, true);
+            // The staging folder is new, so extraction has nothing to overwrite (net48 has no
+            // overwrite overload).
+            System.IO.Compression.ZipFile.ExtractToDirectory(dlg.FileName, tmp);
 
             if (chkSettings.Checked)
             {

@@ -200,7 +200,7 @@ namespace LargeFileViewer
                 catch (ArgumentException ex) { throw new ArgumentException(Lang.T("Search.RegexError", ex.Message), ex); }
             }
 
-            var query = SearchQuery.Parse(keyword, searchEntireFile: false, isRegex: useRegex);
+            var query = SearchQuery.Parse(keyword, matchCase: false, isRegex: useRegex);
 
             // 高速パス: 単純contains は UTF-8/ASCII ByteScan を使用（C-M6/C-H5）
             bool simpleByteScan = query.IsSimple && !useRegex &&
