@@ -6,8 +6,9 @@ namespace LargeFileViewer;
 public partial class MainForm : Form
 {
     /// <summary>
-    /// Releases the open document and its file handle so the hex-edit save can rewrite the file.
-    /// The views are detached first so nothing paints or searches from the disposed document.
+    /// Releases the document's file handle so the hex-edit save can rewrite the file. _document
+    /// keeps the disposed instance, so its path and encoding stay readable until OpenDocumentOnly
+    /// replaces it; the views are detached first so nothing reads from it meanwhile.
     /// </summary>
     private void CloseDocumentHandles()
     {
@@ -16,11 +17,10 @@ public partial class MainForm : Form
         _foldingManager?.Stop();
         _textView.Document = null;
         _document?.Dispose();
-        _document = null;
     }
 
     /// <summary>
-    /// Reopens the document for a path closed by CloseDocumentHandles and rebinds the text, hex
+    /// Opens a new document for a path released by CloseDocumentHandles and rebinds the text, hex
     /// and filter views to it. Unlike OpenFile it touches no highlights, session or recent files.
     /// startAnalysis also starts the exact line count and folding, which only the text view needs.
     /// </summary>
@@ -47,10 +47,7 @@ public partial class MainForm : Form
             doc.StartExactLineCount();
             StartFolding(filePath);
         }
-        UpdateTitleForEditMode();
-        ApplyFileWatcher(_settings.WatchFileChanges);
         RefreshNavigatorContext();
         UpdateAllStatus();
-        UpdateMenuState();
     }
 }
