@@ -52,7 +52,7 @@ namespace LargeFileViewer
             _printSinglePageMode = true;
 
             var context = new PrintPreviewForm.RenderContext(
-                resetPreview: () =>
+                init: () =>
                 {
                     _printCurrentLine = startLine;
                     _printCurrentOffset = startOffset;
@@ -60,7 +60,7 @@ namespace LargeFileViewer
                     _printPageOffsetCache = new Dictionary<int, (long line, long offset)>();
                     _printUsingCache = false;
                 },
-                renderPage: () =>
+                renderNextPage: () =>
                 {
                     // Bail out immediately if preview was abandoned
                     if (_previewRenderAbort) return null;
@@ -76,7 +76,7 @@ namespace LargeFileViewer
                     return pageInfos[0].Image;
                 },
                 hasMorePages: () => _printHasMorePages,
-                onPageSetup: () =>
+                print: () =>
                 {
                     // Raise the abort flag before anything else so the renderPage callback returns
                     // null while the flags below are changed.
@@ -95,7 +95,7 @@ namespace LargeFileViewer
                     _printPreviewMode = true;
                     _printSinglePageMode = true;
                 },
-                onCancel: () =>
+                cleanup: () =>
                 {
                     _printPreviewMode = false;
                     _printSinglePageMode = false;
@@ -103,11 +103,11 @@ namespace LargeFileViewer
                     // preview is cancelled.
                     pd.Dispose();
                 },
-                defaultPageSize: defaultSize);
+                pageSizeInches: defaultSize);
 
             // The total page count passed in is an estimate. hasMorePages reports whether printing
             // actually continues.
-            var form = new PrintPreviewForm(context, totalPages: EstimatePrintPageCount());
+            var form = new PrintPreviewForm(context, estimatedPageCount: EstimatePrintPageCount());
             form.Show(this);
         }
 

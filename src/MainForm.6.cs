@@ -26,9 +26,7 @@ public partial class MainForm : Form
         // not applied to the current UI here.
         string oldLanguage = _settings.Language;
         using var dlg = new SettingsDialog(_settings,
-            onHexColControlChanged: null,
-            onAddressDisplayChanged: null,
-            onThemeChanged: theme =>
+            onThemePreview: theme =>
             {
                 // This callback previews a theme live while the dialog is open; every view that
                 // has a theme must be listed here and again in the cancel branch, or a view keeps
@@ -597,7 +595,7 @@ public partial class MainForm : Form
                     onDemandRegionScan: true, forceCenter: true, precomputedLine: null);
                 Activate();
             },
-            onAllMatches: lines =>
+            onSendToFilter: lines =>
             {
                 if (_filterView == null) return;
                 _filterView.SetDocument(_document);
@@ -608,10 +606,10 @@ public partial class MainForm : Form
                 _hitCountLabel.Text = $"{lines.Count:N0} hits";
                 Activate();
             },
-            selectionStartLine: selectionStartLine,
-            selectionEndLine: selectionEndLine,
-            searchHistory: _settings.SearchHistory,
-            addSearchHistory: AddSearchHistory
+            selStart: selectionStartLine,
+            selEnd: selectionEndLine,
+            history: _settings.SearchHistory,
+            onAddHistory: AddSearchHistory
         );
         dlg.Show(this);
     }

@@ -77,8 +77,8 @@ public sealed class GoToOffsetDialog : Form
 
         var btnCancel = new Button { Text = Lang.T("Common.Cancel"),      DialogResult = DialogResult.Cancel };
         var btnOk     = new Button { Text = Lang.T("Dialog.GoToOffset.Button"), DialogResult = DialogResult.OK };
-        DialogLayoutHelper.ConfigureButton(this, btnCancel, baseWidth: 75);
-        DialogLayoutHelper.ConfigureButton(this, btnOk, baseWidth: 75);
+        DialogLayoutHelper.ConfigureButton(this, btnCancel, minWidth: 75);
+        DialogLayoutHelper.ConfigureButton(this, btnOk, minWidth: 75);
 
         btnOk.Click += (_, _) =>
         {

@@ -133,7 +133,7 @@ public sealed class LongLineDialog : Form
             Anchor = AnchorStyles.Top | AnchorStyles.Right,
             DialogResult = DialogResult.Cancel
         };
-        DialogLayoutHelper.ConfigureButton(this, _btnClose, baseWidth: 75);
+        DialogLayoutHelper.ConfigureButton(this, _btnClose, minWidth: 75);
 
         _btnClose.Click += (_, _) => Close();
 

@@ -95,8 +95,8 @@ public sealed class RangeSearchDialog : Form
 
         var btnCancel = new Button { Text = Lang.T("Common.Cancel"), DialogResult = DialogResult.Cancel };
         var btnOk     = new Button { Text = Lang.T("Common.Search"),        DialogResult = DialogResult.OK };
-        DialogLayoutHelper.ConfigureButton(this, btnCancel, baseWidth: 75);
-        DialogLayoutHelper.ConfigureButton(this, btnOk, baseWidth: 75);
+        DialogLayoutHelper.ConfigureButton(this, btnCancel, minWidth: 75);
+        DialogLayoutHelper.ConfigureButton(this, btnOk, minWidth: 75);
 
         // No validation is done here. The dialog closes with OK even when both boxes are blank.
         btnOk.Click += (_, _) =>
