@@ -162,7 +162,22 @@ public sealed class ProcessMetricsSampler : IDisposable
             catch
             {
                 counters = default;
-                return false;
+                // Without kernel32 (Mono on Linux) the totals of this process come from
+                // /proc/self/io; rchar and wchar count all reads and writes, as the Windows
+                // counters do.
+                try
+                {
+                    foreach (var line in File.ReadAllLines("/proc/self/io"))
+                    {
+                        if (line.StartsWith("rchar:", StringComparison.Ordinal)) counters.ReadTransferCount = ulong.Parse(line.Substring(6).Trim());
+                        else if (line.StartsWith("wchar:", StringComparison.Ordinal)) counters.WriteTransferCount = ulong.Parse(line.Substring(6).Trim());
+                    }
+                    return true;
+                }
+                catch
+                {
+                    return false;
+                }
             }
         }
     }
