@@ -185,17 +185,17 @@ public static class NetFrameworkCompat
         }
     }
 
-    // Mono's Windows Forms has no per-control DPI: the screen's DPI stands for it.
+    // Mono's Windows Forms has no per-control DPI: the screen's DPI stands for it. It is read without
+    // the control's handle, which reading it must not create.
+    private static readonly Lazy<int> ScreenDpi = new(() =>
+    {
+        using var g = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)Math.Round(g.DpiX);
+    });
+
     extension(Control control)
     {
-        public int DeviceDpi
-        {
-            get
-            {
-                using var g = control.CreateGraphics();
-                return (int)Math.Round(g.DpiX);
-            }
-        }
+        public int DeviceDpi => ScreenDpi.Value;
 
         public int LogicalToDeviceUnits(int value) => (int)Math.Round(value * control.DeviceDpi / 96.0);
     }
