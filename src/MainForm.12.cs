@@ -183,8 +183,8 @@ namespace LargeFileViewer
                 }
 
                 long? found = isHex
-                    ? _hexSearchEngine.FindHex(_document.FilePath, _hexSearchOffset + 1, pattern, forward: true)
-                    : _hexSearchEngine.FindText(_document.FilePath, _hexSearchOffset + 1, pattern, _document.Encoding, forward: true);
+                    ? _hexSearchEngine.FindHex(_document.FilePath, _hexSearchOffset + 1, pattern, wrapAround: true)
+                    : _hexSearchEngine.FindText(_document.FilePath, _hexSearchOffset + 1, pattern, _document.Encoding, wrapAround: true);
 
                 // The match length is in bytes. For text this depends on the encoding: "é" is 1
                 // byte in Latin-1 but 2 bytes in UTF-8.

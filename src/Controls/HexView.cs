@@ -1275,7 +1275,7 @@ public sealed class HexView : UserControl
         int top = TopPadding;
         // The header turns amber in edit mode so the mode is seen at once.
         var headerBg = IsEditMode ? Color.FromArgb(255, 210, 80) : (Color)_theme.HexOffsetColor;
-        var headerFg = IsEditMode ? Color.FromArgb(80, 40, 0) : _theme.HexBackground;
+        Color headerFg = IsEditMode ? Color.FromArgb(80, 40, 0) : _theme.HexBackground;
 
         using (var bg = new SolidBrush(headerBg))
             g.FillRectangle(bg, new Rectangle(0, top, ClientRectangle.Width - _vScrollBar.Width, _lineHeight));

@@ -944,7 +944,7 @@ namespace LargeFileViewer.Services
             byte[] saveAddBuf = _addBuf[.._addUsed];
             // A second stream with FileShare.ReadWrite, so reading for save works beside the live
             // stream and leaves its position alone.
-            await using var saveStream = new FileStream(
+            using var saveStream = new FileStream(
                 _filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite,
                 65536, FileOptions.SequentialScan);
             // Writes directly to destPath with no temporary file and no external-change or
@@ -1140,10 +1140,10 @@ namespace LargeFileViewer.Services
 
                 List<Piece> savePieces = new List<Piece>(_pieces);
                 byte[] saveAddBuf = _addBuf[.._addUsed];
-                await using var saveStream = new FileStream(
+                using var saveStream = new FileStream(
                     _filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite,
                     SearchBufSize, FileOptions.SequentialScan);
-                await using var dst = new FileStream(
+                using var dst = new FileStream(
                     tempPath, FileMode.Create, FileAccess.Write, FileShare.None, SearchBufSize);
 
                 while (srcOff < total)
@@ -1172,7 +1172,7 @@ namespace LargeFileViewer.Services
             {
                 // The read handle is closed before the original is replaced so the move is not
                 // blocked by this session.
-                await _originalStream.DisposeAsync().ConfigureAwait(false);
+                _originalStream.Dispose();
                 streamClosed = true;
 
                 CheckExternalModification();
