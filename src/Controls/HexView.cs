@@ -138,6 +138,9 @@ public sealed class HexView : UserControl
     /// <summary>現在の選択開始オフセット（hex view のアクティブな選択 anchor を返す）</summary>
     public long? SelectedOffset => _selAnchor ?? _selectedOffset;
 
+    /// <summary>Selected bytes as an inclusive range, lower offset first; null without a selection.</summary>
+    public (long Start, long End)? SelectionRange => HasSelection ? NormalizedSelection : null;
+
     /// <summary>現在の選択バイト数</summary>
     public long SelectedLength => HasSelection ? NormalizedSelection.End - NormalizedSelection.Start + 1 : 0;
 
@@ -513,10 +516,19 @@ public sealed class HexView : UserControl
 
     /// <summary>任意長置換: 編集セッション経由で1件置換。</summary>
     public long? ReplaceNext(byte[] from, byte[]? fromMasks, byte[] to, long startFrom, bool forward = true)
-        => _editSession?.ReplaceNext(from, fromMasks, to, startFrom, forward);
+        => AfterReplace(_editSession?.ReplaceNext(from, fromMasks, to, startFrom, forward));
 
     public int ReplaceAll(byte[] from, byte[]? fromMasks, byte[] to)
-        => _editSession?.ReplaceAll(from, fromMasks, to) ?? 0;
+        => AfterReplace(_editSession?.ReplaceAll(from, fromMasks, to)) ?? 0;
+
+    // A replacement of another length changes the row count.
+    private T AfterReplace<T>(T result)
+    {
+        RefreshTotalRows();
+        UpdateScrollBar();
+        Invalidate();
+        return result;
+    }
 
     /// <summary>編集モード中の単発Undo</summary>
     public bool CanUndo => _editSession?.CanUndo ?? false;
