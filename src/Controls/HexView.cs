@@ -507,7 +507,7 @@ public sealed class HexView : UserControl
         return _editSession.SaveAsAsync(destPath, ct);
     }
 
-    public IReadOnlyList<(long Start, long End, bool IsInsert)> GetChangedRanges()
+    public IReadOnlyList<(long Offset, long Length, bool IsDeleted)> GetChangedRanges()
         => _editSession?.GetChangedRanges() ?? [];
 
     /// <summary>指定範囲の各バイトが編集済みかどうかをフラグ配列に書き込む。</summary>
