@@ -138,6 +138,9 @@ public sealed class HexView : UserControl
     /// <summary>現在の選択開始オフセット（hex view のアクティブな選択 anchor を返す）</summary>
     public long? SelectedOffset => _selAnchor ?? _selectedOffset;
 
+    /// <summary>Selected bytes as an inclusive range, lower offset first; null without a selection.</summary>
+    public (long Start, long End)? SelectionRange => HasSelection ? NormalizedSelection : null;
+
     /// <summary>現在の選択バイト数</summary>
     public long SelectedLength => HasSelection ? NormalizedSelection.End - NormalizedSelection.Start + 1 : 0;
 
@@ -504,7 +507,7 @@ public sealed class HexView : UserControl
         return _editSession.SaveAsAsync(destPath, ct);
     }
 
-    public IReadOnlyList<(long Start, long End, bool IsInsert)> GetChangedRanges()
+    public IReadOnlyList<(long Offset, long Length, bool IsDeleted)> GetChangedRanges()
         => _editSession?.GetChangedRanges() ?? [];
 
     /// <summary>指定範囲の各バイトが編集済みかどうかをフラグ配列に書き込む。</summary>
@@ -513,10 +516,19 @@ public sealed class HexView : UserControl
 
     /// <summary>任意長置換: 編集セッション経由で1件置換。</summary>
     public long? ReplaceNext(byte[] from, byte[]? fromMasks, byte[] to, long startFrom, bool forward = true)
-        => _editSession?.ReplaceNext(from, fromMasks, to, startFrom, forward);
+        => AfterReplace(_editSession?.ReplaceNext(from, fromMasks, to, startFrom, forward));
 
     public int ReplaceAll(byte[] from, byte[]? fromMasks, byte[] to)
-        => _editSession?.ReplaceAll(from, fromMasks, to) ?? 0;
+        => AfterReplace(_editSession?.ReplaceAll(from, fromMasks, to)) ?? 0;
+
+    // A replacement of another length changes the row count.
+    private T AfterReplace<T>(T result)
+    {
+        RefreshTotalRows();
+        UpdateScrollBar();
+        Invalidate();
+        return result;
+    }
 
     /// <summary>編集モード中の単発Undo</summary>
     public bool CanUndo => _editSession?.CanUndo ?? false;
@@ -1275,7 +1287,7 @@ public sealed class HexView : UserControl
         int top = TopPadding;
         // The header turns amber in edit mode so the mode is seen at once.
         var headerBg = IsEditMode ? Color.FromArgb(255, 210, 80) : (Color)_theme.HexOffsetColor;
-        var headerFg = IsEditMode ? Color.FromArgb(80, 40, 0) : _theme.HexBackground;
+        Color headerFg = IsEditMode ? Color.FromArgb(80, 40, 0) : _theme.HexBackground;
 
         using (var bg = new SolidBrush(headerBg))
             g.FillRectangle(bg, new Rectangle(0, top, ClientRectangle.Width - _vScrollBar.Width, _lineHeight));
