@@ -31,7 +31,7 @@ public partial class MainForm
         CleanupRemoteTempFile();
         _remoteTempFilePath = dlg.DownloadedFilePath;
         string displayName = dlg.RemoteDisplayName ?? Path.GetFileName(dlg.DownloadedFilePath);
-        OpenFile(dlg.DownloadedFilePath, displayName, forceHexView: false);
+        OpenFile(dlg.DownloadedFilePath, displayName, addToRecent: false);
     }
 
     private void CleanupRemoteTempFile()

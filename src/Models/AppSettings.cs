@@ -268,6 +268,8 @@ namespace LargeFileViewer.Models
         public string LastNotifiedVersionStore { get; set; } = "";
         public string SkippedVersionSite { get; set; } = "";
         public string SkippedVersionStore { get; set; } = "";
+        /// <summary>JSON version manifest read by UpdateCheckService (version, notes, notesUrl, downloadUrl).</summary>
+        public string UpdateManifestUrl { get; set; } = "https://www.support.example/soft/update.json";
 
         // === AI プロバイダー設定 ===
         public bool AiEnabled { get; set; } = false;
