@@ -19,6 +19,9 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(body)
 
+    def log_message(self, *args):
+        pass
+
 
 if __name__ == "__main__":
     HTTPServer(("127.0.0.1", int(sys.argv[1])), Handler).serve_forever()
