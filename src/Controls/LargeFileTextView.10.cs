@@ -702,7 +702,7 @@ namespace LargeFileViewer.Controls
         /// <summary>選択範囲のテキストを行番号なしで返す</summary>
         public string GetSelectedText()
         {
-            return GetSelectedText(withLineNumber: false);
+            return GetSelectedText(withLineNumbers: false);
         }
 
         /// <summary>現在行（カーソル位置行）のテキストを返す</summary>

@@ -393,7 +393,7 @@ public partial class LargeFileTextView : UserControl
                 _lastVisibleLines = _document.ReadVisibleLines(
                     _firstVisibleOffset,
                     visibleCount,
-                    _wrapEngine.Mode == WrapMode.None ? null : _wrapEngine,
+                    _wrapEngine.Mode == WrapMode.NoWrap ? null : _wrapEngine,
                     _firstVisibleSubLine,
                     _approxFirstVisibleLine,
                     true);
@@ -415,7 +415,7 @@ public partial class LargeFileTextView : UserControl
                     var chunk = _document.ReadVisibleLines(
                         offset,
                         request,
-                        _wrapEngine.Mode == WrapMode.None ? null : _wrapEngine,
+                        _wrapEngine.Mode == WrapMode.NoWrap ? null : _wrapEngine,
                         subLine,
                         approxLine,
                         true);

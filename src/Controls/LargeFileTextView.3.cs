@@ -435,11 +435,28 @@ namespace LargeFileViewer.Controls
             }
         }
 
-        public void ScrollToFileOffset(long offset, bool setCaretToLine = false, long? knownLineNumber = null, bool offsetIsLineStart = false, bool clampToBottom = true, long? bottomPageHint = null, bool updateScrollBar = true)
+        // Callers name some options differently: knownLine, lineNumberHint, lineNumber and (with
+        // usePrecomputedLine) precomputedLine all give the target's line number;
+        // exactVerticalPosition and sourceAlreadyReconciled mark the offset as a line start;
+        // verticalOffsetRequired and ensureCaretVisible move the caret to the target.
+        // recoveryStartOffset is the bottom page the view falls back to when clamped.
+        public void ScrollToFileOffset(long offset, bool setCaretToLine = false, long? knownLineNumber = null, bool offsetIsLineStart = false, bool clampToBottom = true, long? recoveryStartOffset = null, bool updateScrollBar = true,
+            bool immediate = false, bool smoothScroll = false, bool sourceAlreadyReconciled = false, bool verticalOffsetRequired = false,
+            long? knownLine = null, bool exactVerticalPosition = false, bool placeBottom = false, bool recordHistory = false,
+            bool highlight = false, bool forceAlign = false, long? lineNumberHint = null, bool ensureCaretVisible = false,
+            bool usePrecomputedLine = false, long? lineNumber = null, long? precomputedLine = null, bool onDemandRegionScan = false, bool forceCenter = false)
         {
             bool traceScroll = GalvomexLog.IsEnabled(GalvomexLogCategory.Scroll, GalvomexLogLevel.Debug);
             long started = traceScroll ? System.Diagnostics.Stopwatch.GetTimestamp() : 0;
             offset = Math.Max(0, offset);
+            long? bottomPageHint = recoveryStartOffset;
+            knownLineNumber ??= knownLine ?? lineNumberHint ?? (usePrecomputedLine ? precomputedLine : null) ?? lineNumber;
+            offsetIsLineStart |= exactVerticalPosition || sourceAlreadyReconciled;
+            setCaretToLine |= verticalOffsetRequired || ensureCaretVisible || highlight;
+            // A forced alignment puts the target on the top row even on the last page.
+            if (forceAlign) clampToBottom = false;
+            // The place left is recorded, and after the move the target, so Back returns here.
+            if (recordHistory) PushNavHistory();
             long requestedOffset = offset;
             long caretLineStart = offset;
 
@@ -451,16 +468,28 @@ namespace LargeFileViewer.Controls
             }
 
             caretLineStart = NormalizeOffsetForCollapsedFold(caretLineStart);
+            // An unknown line number is counted from the file start when the caller asks for it.
+            if (onDemandRegionScan && knownLineNumber is null && _document is not null)
+                knownLineNumber = _document.TryEstimateLineNumber(caretLineStart) ?? _document.CountLinesTo(caretLineStart);
 
             long bottomPage = clampToBottom
                 ? (bottomPageHint ?? GetBottomVisiblePageOffset())
                 : long.MaxValue;
-            long actualOffset = clampToBottom && caretLineStart > bottomPage ? bottomPage : caretLineStart;
+            // A centred target gets half a page of lines above it.
+            long topOffset = forceCenter && _document is not null && caretLineStart > 0
+                ? _document.GetNLinesBack(caretLineStart, Math.Max(1, VisibleLineCount) / 2)
+                : caretLineStart;
+            long actualOffset = clampToBottom && topOffset > bottomPage ? bottomPage : topOffset;
+            // A smooth scroll leaves the view where it is when the target line is already on screen.
+            bool stay = smoothScroll && !_viewportDirty && _lastVisibleLines.Any(v => v.StartOffset == caretLineStart);
+            if (stay) actualOffset = _firstVisibleOffset;
 
             _firstVisibleOffset = actualOffset;
             // The bottom sub-line is kept only when the clamp used the bottom page computed here;
-            // a caller's hint page starts from its first sub-line.
-            _firstVisibleSubLine = clampToBottom && caretLineStart > bottomPage && bottomPageHint is null ? _bottomPageSubLine : 0;
+            // a caller's hint page starts from its first sub-line. placeBottom keeps the one the
+            // caller's bottom page computed.
+            if (!stay)
+                _firstVisibleSubLine = placeBottom || (clampToBottom && topOffset > bottomPage && bottomPageHint is null) ? _bottomPageSubLine : 0;
             if (knownLineNumber.HasValue)
             {
                 if (caretLineStart == actualOffset)
@@ -496,6 +525,10 @@ namespace LargeFileViewer.Controls
                 if (caretLineStart == actualOffset)
                 {
                     newLine = _approxFirstVisibleLine;
+                }
+                else if (knownLineNumber.HasValue)
+                {
+                    newLine = knownLineNumber.Value;
                 }
                 else if (_document.LineCountExact && _document.FileSize > 0)
                 {
@@ -541,13 +574,23 @@ namespace LargeFileViewer.Controls
                 _selectionEndLine = newLine;
                 _selectionStartCol = charCol;
                 _selectionEndCol = charCol;
+                // A highlighted jump selects the whole target line.
+                if (highlight)
+                {
+                    _selectionStartCol = 0;
+                    _selectionEndCol = _document.ReadLineTextAt(caretLineStart).Length;
+                }
                 _caretVisible = true;
             }
 
             MarkViewportDirty();
             if (updateScrollBar)
                 UpdateScrollBars();
+            if (ensureCaretVisible) EnsureCaretVisible();
+            if (recordHistory) PushNavHistory();
             Invalidate();
+            // An immediate scroll paints now instead of on the next idle message.
+            if (immediate && IsHandleCreated) Update();
             if (traceScroll)
             {
                 GalvomexLog.Debug(GalvomexLogCategory.Scroll, "ScrollToFileOffset applied",

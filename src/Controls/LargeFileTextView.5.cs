@@ -124,7 +124,7 @@ public partial class LargeFileTextView : Sys.UserControl
         // Ctrl+C is not rebindable here and always copies.
         if (e.Control && e.KeyCode == Sys.Keys.C)
         {
-            CopyLine();
+            CopyLine(false);
             e.Handled = true;
             return;
         }

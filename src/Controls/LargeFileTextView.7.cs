@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using WrapMode = LargeFileViewer.Core.WrapMode;
 using System.Drawing.Text;
 using System.Linq;
 using System.Text;

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using WrapMode = LargeFileViewer.Core.WrapMode;
 using System.Globalization;
 using System.IO;
 using System.Linq;

@@ -344,7 +344,7 @@ namespace LargeFileViewer.Controls
             bool approximate = false;
             try
             {
-                offset = _document.GetLineStartOffsetFast(lineNumber, maxExactSampleLines: 50000, out approximate);
+                offset = _document.GetLineStartOffsetFast(lineNumber, maxScanLines: 50000, out approximate);
             }
             catch
             {
@@ -402,7 +402,7 @@ namespace LargeFileViewer.Controls
                 {
                     try
                     {
-                        doc.EnsureIndexedAroundLine(target, maxLines: 5000);
+                        doc.EnsureIndexedAroundLine(target, linesToScan: 5000);
                         long exactOffset = doc.GetLineStartOffsetFast(target, 10000, out bool approx2);
                         // Marshals back to the UI thread, because view fields may only change
                         // there.
@@ -631,7 +631,7 @@ namespace LargeFileViewer.Controls
                                     _isHandlingScroll = true;
                                     try
                                     {
-                                        ApplyVerticalScrollPosition(_thumbTrackPendingValue, fastTrack: true, trace: "WndProc-thumbtrack");
+                                        ApplyVerticalScrollPosition(_thumbTrackPendingValue, isThumbTrack: true, debugCause: "WndProc-thumbtrack");
                                     }
                                     finally
                                     {
@@ -651,7 +651,7 @@ namespace LargeFileViewer.Controls
                                 _isHandlingScroll = true;
                                 try
                                 {
-                                    ApplyVerticalScrollPosition(_thumbTrackPendingValue, fastTrack: false, trace: "WndProc-thumbpos");
+                                    ApplyVerticalScrollPosition(_thumbTrackPendingValue, isThumbTrack: false, debugCause: "WndProc-thumbpos");
                                 }
                                 finally
                                 {

@@ -577,7 +577,7 @@ public partial class LargeFileTextView
             // are rebuilt by joining all visible rows of that line and splitting them again. The
             // caret is drawn only on the piece holding the column: for pieces of 10 and 10
             // characters, column 15 lands on piece 1 at x of 5 characters.
-            if (_wrapEngine.Mode != WrapMode.None && _selectionStartLine is long iLine)
+            if (_wrapEngine.Mode != Core.WrapMode.NoWrap && _selectionStartLine is long iLine)
             {
                 var allLogicalLines = _lastVisibleLines.Where(l => l.LineNumber.GetValueOrDefault(-1) == _selectionStartLine.Value).Select(l => l.Text);
                 string[] pieces = _wrapEngine.Split(string.Concat(allLogicalLines));

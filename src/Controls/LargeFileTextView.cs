@@ -223,7 +223,7 @@ public partial class LargeFileTextView : UserControl
     // reflects where the PageDown cap will land.
     private int            _bottomPageSubLine;
     private int            _bpCacheSubLine   = int.MinValue; // cache key
-    private WrapMode       _bpCacheWrapMode  = WrapMode.None;
+    private WrapMode       _bpCacheWrapMode  = WrapMode.NoWrap;
 
     /// <summary>
     /// Ordinal hashing gives a value that depends only on the exact characters, so a changed line

@@ -338,8 +338,7 @@ public sealed class LogLevelRulesEditorControl : UserControl
             Lang.T("Settings.LogLevel.ColPattern"),
             Lang.T("Settings.Tab.LogLevel"),
             null,
-            "",
-            true);
+            "");
         // A cancelled dialog or a blank answer adds nothing.
         if (string.IsNullOrWhiteSpace(pattern))
             return;

@@ -54,7 +54,7 @@ namespace LargeFileViewer.Models
         /// The default wraps the path in quotes so a path containing spaces stays a single
         /// argument.
         /// </summary>
-        public string ExternalEditorArgs { get; set; } = "\"{0}\"";  // {0} がファイルパスにプレースホルダー
+        public string ExternalEditorArgs { get; set; } = "\"{file}\"";  // placeholders: {file}, {line}, {col}
         // 外部エディタで保存してから戻ってきたらファイルを自動再読み込みするか
         public bool WatchFileChanges { get; set; } = false;
 
