@@ -301,7 +301,7 @@ namespace LargeFileViewer
             // A negative offset means there is no location to jump to.
             if (args.offset < 0) return;
             _textView.ScrollToFileOffset(args.offset, recordHistory: true,
-                highlightLength: args.endOffset >= 0 ? (long?)args.endOffset : null);
+                lineNumberHint: args.endOffset >= 0 ? (long?)args.endOffset : null);
             _textView.Focus();
         }
 
@@ -338,7 +338,7 @@ namespace LargeFileViewer
             // view.
             if (args.offset < 0) return;
             _textView.ScrollToFileOffset(args.offset, recordHistory: true,
-                highlightLength: args.endOffset >= 0 ? (long?)args.endOffset : null);
+                lineNumberHint: args.endOffset >= 0 ? (long?)args.endOffset : null);
             _textView.Focus();
         }
 
