@@ -14,6 +14,8 @@ public partial class MainForm : Form
 
     public void UpdateMenuState()
     {
+        // The constructor applies the settings before it builds the menus.
+        if (_closeMI is null) return;
         bool hasDoc = _document is not null;
         bool isHex = _hexView.Visible;
         // Hex editing counts only while the hex view is visible. Commands that would replace or

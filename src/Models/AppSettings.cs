@@ -296,8 +296,8 @@ namespace LargeFileViewer.Models
         // ウィンドウ位置・サイズ（次回起動時に復元）
         public int WindowX { get; set; } = -1;
         public int WindowY { get; set; } = -1;
-        public int WindowWidth { get; set; } = -1;
-        public int WindowHeight { get; set; } = -1;
+        public int WindowWidth { get; set; } = 1024;
+        public int WindowHeight { get; set; } = 768;
 
         /// <summary>
         /// Load and Save both go through this one path.
