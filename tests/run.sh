@@ -6,6 +6,8 @@ cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 # The program keeps its data under LocalApplicationData; the tests get a folder of their own.
 export XDG_DATA_HOME="$(mktemp -d)"
+# Mono's file dialog starts in ~/Desktop and stops on a message box when it is missing.
+mkdir -p "$HOME/Desktop"
 dotnet build tests/LargeFileViewer.Tests/LargeFileViewer.Tests.csproj -c Release -nologo -v q
 packages="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')"
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"

@@ -208,13 +208,15 @@ public class TextViewTests
     [Fact]
     public void SymbolNavigator_ListsJsonStructure()
     {
-        string path = WriteFile("{\n  \"server\": {\n    \"port\": 80\n  },\n  \"users\": [1, 2]\n}\n", ".json");
+        string path = WriteFile("{\n  \"server\": {\n    \"port\": 80\n  },\n  \"users\": [\n    1\n  ]\n}\n", ".json");
         var doc = new LargeFileDocument(path, new UTF8Encoding(false));
         var folding = new Core.Folding.FoldingManager();
-        folding.Start(doc, new Core.Folding.JsonFoldingParser());
         using var nav = new SymbolNavigatorView();
         nav.CreateControl();
+        // As MainForm joins them: each parsed chunk refreshes the structure list.
+        folding.ParseChunkCompleted += (_, _) => nav.BeginInvoke(new Action(nav.NotifyStructureSourceChanged));
         nav.SetContext(doc, path, folding);
+        folding.Start(doc, new Core.Folding.JsonFoldingParser());
         var tree = nav.Controls.OfType<Control>().SelectMany(c => new[] { c }.Concat(c.Controls.OfType<Control>())).OfType<TreeView>().First();
         IEnumerable<TreeNode> All(TreeNodeCollection n) => n.Cast<TreeNode>().SelectMany(x => new[] { x }.Concat(All(x.Nodes)));
         var until = DateTime.UtcNow.AddSeconds(5);
