@@ -14,7 +14,7 @@ runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 out=tests/LargeFileViewer.Tests/bin/Release/net48
 result="$(mktemp -d)/result.xml"
 set +e
-xvfb-run -a -s "-screen 0 1280x900x24" mono "$runner" "$out/LargeFileViewer.Tests.dll" -noshadow -parallel none -xml "$result" "$@"
+xvfb-run -a -s "-screen 0 1280x900x24" mono "$runner" "$out/LargeFileViewer.Tests.dll" -noshadow -parallel none -verbose -xml "$result" "$@"
 set -e
 if [ ! -s "$result" ]; then echo "0 passed, 1 failed"; exit 1; fi
 total=$(grep -o '<assembly [^>]*' "$result" | grep -o ' total="[0-9]*"' | grep -o '[0-9]*')
