@@ -44,7 +44,9 @@ public abstract class LoopbackServer : IDisposable
 
     public static T Pump<T>(Task<T> task)
     {
-        while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
+        var sw = Stopwatch.StartNew();
+        while (!task.IsCompleted && sw.Elapsed.TotalSeconds < 60) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.True(task.IsCompleted, "timed out");
         return task.Result;
     }
 }
