@@ -127,7 +127,8 @@ public sealed class PrintSettingsDialog : Form
             Dock = DockStyle.Fill,
             AutoSize = true,
             FlowDirection = FlowDirection.LeftToRight,
-            WrapContents = false
+            // Mono's table layout doesn't widen columns for spanned controls; wrapping keeps all three visible.
+            WrapContents = true
         };
         _rdClip = new RadioButton
         {
