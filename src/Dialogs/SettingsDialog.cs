@@ -2058,7 +2058,8 @@ private void OnResetAllClick(object? sender, EventArgs e)
                 _settings.ShowTab = defaults.ShowTab;
                 _settings.ShowSpace = defaults.ShowSpace;
                 _settings.TabWidth = defaults.TabWidth;
-                _settings.ThemeName = defaults.ThemeName;
+                _settings.LastThemeName = defaults.LastThemeName;
+                _settings.LastThemeJsonPath = defaults.LastThemeJsonPath;
                 _settings.WrapMode = defaults.WrapMode;
                 _settings.WrapColumn = defaults.WrapColumn;
                 break;

@@ -150,10 +150,10 @@ public class DialogTests : IDisposable
     [Fact]
     public void ResetSettingsDialog_ResetsOnlyChosenCategory()
     {
-        var settings = new AppSettings { ShowRuler = false, TailPauseOnScroll = false };
+        var settings = new AppSettings { ShowRuler = false, TailPauseOnScroll = false, LastThemeName = "Monokai" };
         using var dlg = new SettingsDialog(settings);
         dlg.Show();
-        // Answers the modal reset dialog (tail category only) and then the confirmation box.
+        // Answers the modal reset dialog (view category only) and then the confirmation box.
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
@@ -161,7 +161,7 @@ public class DialogTests : IDisposable
             {
                 if (f is ResetSettingsDialog r)
                 {
-                    Find<CheckedListBox>(r).SetItemChecked(5, true);
+                    Find<CheckedListBox>(r).SetItemChecked(1, true);
                     r.DialogResult = DialogResult.OK;
                 }
                 else if (f != dlg && f.Modal)
@@ -173,7 +173,8 @@ public class DialogTests : IDisposable
         timer.Stop();
 
         Assert.Equal(DialogResult.OK, dlg.DialogResult);
-        Assert.True(dlg.Result.TailPauseOnScroll);
-        Assert.False(dlg.Result.ShowRuler);
+        Assert.True(dlg.Result.ShowRuler);
+        Assert.Equal("", dlg.Result.LastThemeName);
+        Assert.False(dlg.Result.TailPauseOnScroll);
     }
 }
