@@ -2039,8 +2039,8 @@ public sealed class HexView : UserControl
     {
         // this.DeviceDpi is read here too, so Sc() is correct before any DPI-change event arrives.
         _dpiScale = this.DeviceDpi / 96f;
-        using var g = CreateGraphics();
-        var size = TextRenderer.MeasureText(g, "W", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
+        // No CreateGraphics: under Mono a handle made before the view has a parent stays off-screen.
+        var size = TextRenderer.MeasureText("W", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
         _lineHeight     = size.Height + 2;
         _charWidth      = size.Width;
         // Eight hex digits plus two spaces, matching the "{offset:X8}  " text drawn in each row.
