@@ -311,14 +311,14 @@ namespace LargeFileViewer.Controls
         private void UpdateFontMetrics()
         {
             _dpiScale = this.DeviceDpi / 96f;
-            using (var g = CreateGraphics())
+            // No CreateGraphics: under Mono a handle made before the view has a parent stays off-screen.
             {
-                Size textSize = TextRenderer.MeasureText(g, "W", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
+                Size textSize = TextRenderer.MeasureText("W", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
                 // Two pixels of leading are added between rows. Every row-index calculation
                 // divides by this height.
                 _lineHeight = textSize.Height + 2;
                 _charWidth = textSize.Width;
-                _spaceWidth = Math.Max(1, TextRenderer.MeasureText(g, " ", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width);
+                _spaceWidth = Math.Max(1, TextRenderer.MeasureText(" ", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width);
                 RecalcLineNumberWidth();
             }
         }
