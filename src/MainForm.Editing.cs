@@ -17,7 +17,8 @@ public partial class MainForm : Form
         // The constructor applies the settings before it builds the menus.
         if (_closeMI is null) return;
         bool hasDoc = _document is not null;
-        bool isHex = _hexView.Visible;
+        // The toggle, not _hexView.Visible: before the form is shown every control reads as hidden.
+        bool isHex = _hexToggleButton.Checked;
         // Hex editing counts only while the hex view is visible. Commands that would replace or
         // re-read the file, such as reload, the encoding change and the find dialog, are disabled
         // then.
