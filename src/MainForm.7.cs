@@ -195,6 +195,8 @@ public partial class MainForm : Form
 
     private void FindNext()
     {
+        // Read-only hex view: search the file (text, hex or masked hex), not the hidden text view.
+        if (_hexView.Visible && !_hexView.IsEditMode) { FindWithOptions(_searchTextBox.Text.Trim(), new SearchOptions(), true); return; }
         if (_hexView.IsEditMode && _hexView.Visible)
         {
             var doc = _document;
