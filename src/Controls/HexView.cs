@@ -2096,9 +2096,9 @@ public sealed class HexView : UserControl
         foreach (long o in _bookmarks.Keys.OrderBy(o => o))
         {
             if (first == null) first = o;
-            // The search compares against the top of the view, not the caret, so a bookmark on the
-            // first visible byte is skipped and repeated presses keep moving forward.
-            if (o > visible) { next = o; break; }
+            // The search compares against the top of the view, not the caret, so a bookmark in the
+            // first visible row is skipped and repeated presses keep moving forward.
+            if (o >= visible + BytesPerRow) { next = o; break; }
         }
         // With no bookmark past the top of the view it wraps to the lowest offset.
         ScrollToOffset(next ?? first!.Value);
