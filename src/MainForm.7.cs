@@ -466,7 +466,7 @@ public partial class MainForm : Form
             startLine = 0;
         }
 
-        var complexQuery = query.IsSimple ? null : query;
+        var complexQuery = query.IsSimple || useRegex ? null : query;
         var result = ScanForward(filePath, startOffset, startLine, null, keyword, patternBytes, regex, searchEncoding, comparisonType, fileSize, worker, totalEstimate, complexQuery);
 
         // Second pass wraps from the beginning up to the starting line; null from either pass also

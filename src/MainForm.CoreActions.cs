@@ -221,7 +221,7 @@ namespace LargeFileViewer
             // endOffset: 後方検索の開始点
             endOffset = Math.Clamp(endOffset, 0, fileSize);
 
-            var simpleStr = query.IsSimple ? null : query;
+            var simpleStr = query.IsSimple || useRegex ? null : query;
 
             // 1回目: endOffset の手前へ
             var result1 = ScanBackward(filePath, endOffset, keyword, patBytes, regex, enc, comparison,

@@ -79,10 +79,17 @@ public partial class LargeFileTextView : System.Windows.Forms.UserControl
             return cached;
         // NoPadding makes the width cover only the glyphs, so adjacent segment widths can be added
         // together.
-        int w = TextRenderer.MeasureText(seg, Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width;
+        int w = MeasureKeepingTrailingSpaces(seg);
         CacheSmallPlainSegmentWidth(seg, w);
         return w;
     }
+
+    // Mono's MeasureText leaves out trailing spaces; a bar after them keeps them, and its own
+    // width is taken off again.
+    private int MeasureKeepingTrailingSpaces(string seg) => seg.EndsWith(" ", StringComparison.Ordinal)
+        ? TextRenderer.MeasureText(seg + "|", Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width
+            - TextRenderer.MeasureText("|", Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width
+        : TextRenderer.MeasureText(seg, Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width;
 
     private int GdiMeasureSegment(string seg)
     {
@@ -90,7 +97,7 @@ public partial class LargeFileTextView : System.Windows.Forms.UserControl
             return 0;
         if (TryGetSmallPlainSegmentWidth(seg, out int cached))
             return cached;
-        int w = TextRenderer.MeasureText(seg, Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width;
+        int w = MeasureKeepingTrailingSpaces(seg);
         CacheSmallPlainSegmentWidth(seg, w);
         return w;
     }
