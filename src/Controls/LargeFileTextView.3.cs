@@ -470,7 +470,7 @@ namespace LargeFileViewer.Controls
             caretLineStart = NormalizeOffsetForCollapsedFold(caretLineStart);
             // An unknown line number is counted from the file start when the caller asks for it.
             if (onDemandRegionScan && knownLineNumber is null && _document is not null)
-                knownLineNumber = _document.TryEstimateLineNumber(caretLineStart) ?? _document.CountLinesTo(caretLineStart);
+                knownLineNumber = _document.CountLinesTo(caretLineStart);
 
             long bottomPage = clampToBottom
                 ? (bottomPageHint ?? GetBottomVisiblePageOffset())
