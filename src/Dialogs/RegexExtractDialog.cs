@@ -124,7 +124,8 @@ public sealed class RegexExtractDialog : Form
             BorderStyle = BorderStyle.None,
             ClipboardCopyMode = DataGridViewClipboardCopyMode.EnableWithoutHeaderText,
         };
-        _grid.RowTemplate.Height = Font.Height + 4;
+        // As in the sibling grids; Mono draws no cell text in a row lower than Font.Height + 5.
+        _grid.RowTemplate.Height = Font.Height + 8;
 
         _statusLabel = new Label { Dock = DockStyle.Bottom, Height = Dpi(24), TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0), Text = Lang.T("RegexExtract.StatusReady"), ForeColor = SystemColors.GrayText };
 
