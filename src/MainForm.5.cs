@@ -125,8 +125,9 @@ public partial class MainForm : Form
 
         _encodingComboBox.SelectedIndexChanged += EncodingComboBox_SelectedIndexChanged;
 
-        _textView.CaretLineChanged += (_, line) => UpdateLineStatus(line);
-        _textView.FirstVisibleLineChanged += (_, _) => UpdateLineStatus(_textView.CaretLine);
+        // Jumps move the caret or the first line; the menus then follow Back/Forward's state.
+        _textView.CaretLineChanged += (_, line) => { UpdateLineStatus(line); UpdateMenuState(); };
+        _textView.FirstVisibleLineChanged += (_, _) => { UpdateLineStatus(_textView.CaretLine); UpdateMenuState(); };
         _textView.ColumnGuidesChanged += (_, _) => _settings.Save();
 
         _filterButton.Click += (_, _) =>

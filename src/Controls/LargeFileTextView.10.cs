@@ -171,6 +171,9 @@ namespace LargeFileViewer.Controls
         /// <summary>スクロール履歴で1つ前の位置に戻る</summary>
         public void NavigateBack()
         {
+            // The place being left is kept first, so Forward comes back to it: callers push only
+            // the place they jump from.
+            PushNavHistory();
             if (_navCurrent?.Previous == null) return;
             _navCurrent = _navCurrent.Previous;
             // ScrollToFileOffset may call PushNavHistory. The flag stops a back or forward move
@@ -191,7 +194,7 @@ namespace LargeFileViewer.Controls
         }
 
         /// <summary>戻る可能か</summary>
-        public bool CanNavBack => _navCurrent?.Previous != null;
+        public bool CanNavBack => _navCurrent != null && (_navCurrent.Previous != null || _navCurrent.Value != _firstVisibleOffset);
         /// <summary>進む可能か</summary>
         public bool CanNavForward => _navCurrent?.Next != null;
 

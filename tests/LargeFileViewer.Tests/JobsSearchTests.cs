@@ -54,4 +54,25 @@ public class JobsSearchTests : IDisposable
         Call("OpenFileAndJumpToOffset", b, 8L);
         Assert.True(Pump(() => View.CaretLine == 2L), "caret " + View.CaretLine);
     }
+
+    [Fact]
+    public void GoToTimestamp_ThenBackAndForwardThroughTheMenu()
+    {
+        var path = Lines("t.log", Enumerable.Range(0, 300).Select(i => $"2024-03-01 {i / 60 + 10:00}:{i % 60:00}:00 line {i}").ToArray());
+        Call("OpenFile", path, null, true);
+        Call("GotoTimestamp", "2024-03-01 11:30");
+        Assert.Equal(90L, View.CaretLine);
+        Call("GotoTimestamp", "2024-03-01 14:10:00");
+        Assert.Equal(250L, View.CaretLine);
+        var back = F<ToolStripMenuItem>("_navBackMI");
+        var fwd = F<ToolStripMenuItem>("_navForwardMI");
+        Assert.True(back.Enabled && !fwd.Enabled);
+        back.PerformClick();
+        Assert.Equal(90L, View.FirstVisibleLine);
+        back.PerformClick();
+        Assert.Equal(0L, View.FirstVisibleLine);
+        Assert.True(fwd.Enabled);
+        fwd.PerformClick();
+        Assert.Equal(90L, View.FirstVisibleLine);
+    }
 }
