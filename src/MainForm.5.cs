@@ -655,7 +655,9 @@ public partial class MainForm : Form
             _searchTextBox.Items.Add(keyword);
         }
 
-        Shown += (_, _) => EasterEggOverlay.TryShow(this);
+        // The menu state set in the constructor read the hex view as hidden (the form was not
+        // shown yet), so a file opened as hex from the command line needs it again.
+        Shown += (_, _) => { UpdateMenuState(); EasterEggOverlay.TryShow(this); };
     }
 
     private void LoadEncodings()
