@@ -19,6 +19,10 @@ public class JobsSearchTests : IDisposable
         Directory.CreateDirectory(data);
         File.WriteAllText(Path.Combine(data, "settings.json"), "{\"Language\":\"en\",\"UpdateCheckEnabled\":false}");
         _f = new MainForm(Array.Empty<string>());
+    }
+
+    void Show()
+    {
         _f.Show();
         Pump(() => false, 200);
     }
@@ -30,6 +34,23 @@ public class JobsSearchTests : IDisposable
         var sw = Stopwatch.StartNew();
         while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
         return until();
+    }
+
+    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
+    // Answers the next modal dialog: its text boxes get the texts in order, then OK.
+    static void Answer(params string[] texts)
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += (_, _) =>
+        {
+            var d = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+            if (d == null) return;
+            t.Dispose();
+            foreach (var (box, text) in All(d).OfType<TextBox>().Zip(texts, (b, x) => (b, x))) box.Text = text;
+            d.AcceptButton!.PerformClick();
+        };
+        t.Start();
     }
 
     object? Call(string name, params object?[] args) =>
@@ -47,6 +68,7 @@ public class JobsSearchTests : IDisposable
     [Fact]
     public void MultiFileGrepHit_OpensTheFileOnTheHitLine()
     {
+        Show();
         var a = Lines("a.log", "foo", "bar timeout", "baz");
         var b = Lines("b.log", "one", "two", "three timeout");
         Call("OpenFileAndJumpToOffset", a, 4L);
@@ -58,6 +80,7 @@ public class JobsSearchTests : IDisposable
     [Fact]
     public void GoToTimestamp_ThenBackAndForwardThroughTheMenu()
     {
+        Show();
         var path = Lines("t.log", Enumerable.Range(0, 300).Select(i => $"2024-03-01 {i / 60 + 10:00}:{i % 60:00}:00 line {i}").ToArray());
         Call("OpenFile", path, null, true);
         Call("GotoTimestamp", "2024-03-01 11:30");
@@ -74,5 +97,31 @@ public class JobsSearchTests : IDisposable
         Assert.True(fwd.Enabled);
         fwd.PerformClick();
         Assert.Equal(90L, View.FirstVisibleLine);
+    }
+
+    [Fact]
+    public void HexOpenedBeforeTheWindowShows_OffersGoToOffset()
+    {
+        var path = Lines("h.bin", "0123456789abcdef");
+        // As OpenFile does for a binary file given on the command line, before the window shows.
+        var doc = new LargeFileDocument(path, System.Text.Encoding.UTF8);
+        typeof(MainForm).GetField("_document", Any)!.SetValue(_f, doc);
+        Call("OpenFileAsHex", path, doc);
+        Show();
+        Assert.True(F<ToolStripMenuItem>("_gotoOffsetMI").Enabled);
+        Assert.False(F<ToolStripMenuItem>("_gotoMI").Enabled);
+        Answer("0x0C");
+        F<ToolStripMenuItem>("_gotoOffsetMI").PerformClick();
+        Assert.Equal(0x0CL, F<HexView>("_hexView").ActiveOffset);
+    }
+
+    [Fact]
+    public void RangeSearch_ListsEachBlockInTheFilterPanel()
+    {
+        Show();
+        Call("OpenFile", Lines("r.log", "a", "BEGIN 1", "x", "END 1", "b", "begin 2", "END 2", "c"), null, true);
+        Answer("begin", "end");
+        F<ToolStripMenuItem>("_rangeMI").PerformClick();
+        Assert.Equal(new[] { "BEGIN 1", "x", "END 1", "begin 2", "END 2" }, F<FilterView>("_filterView").Lines.Select(l => l.Text));
     }
 }
