@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Reflection;
 using LargeFileViewer.Controls;
 using LargeFileViewer.Core;
+using LargeFileViewer.Dialogs;
+using LargeFileViewer.Utils;
 
 namespace LargeFileViewer.Tests;
 
@@ -47,7 +49,8 @@ public class JobsSearchTests : IDisposable
             var d = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
             if (d == null) return;
             t.Dispose();
-            foreach (var (box, text) in All(d).OfType<TextBox>().Zip(texts, (b, x) => (b, x))) box.Text = text;
+            var boxes = All(d).Where(c => c is TextBox || c is ComboBox { DropDownStyle: ComboBoxStyle.DropDown });
+            foreach (var (box, text) in boxes.Zip(texts, (b, x) => (b, x))) box.Text = text;
             d.AcceptButton!.PerformClick();
         };
         t.Start();
@@ -123,5 +126,33 @@ public class JobsSearchTests : IDisposable
         Answer("begin", "end");
         F<ToolStripMenuItem>("_rangeMI").PerformClick();
         Assert.Equal(new[] { "BEGIN 1", "x", "END 1", "begin 2", "END 2" }, F<FilterView>("_filterView").Lines.Select(l => l.Text));
+    }
+
+    [Fact]
+    public void CsvColumnFilter_ListsMatchingRows_AndKeepsThePatternInTheSearchHistory()
+    {
+        Show();
+        Call("OpenFile", Lines("c.csv", "id,city", "1,Rome", "2,Paris", "3,rome", "4,Roma"), null, true);
+        Answer("rome");
+        var raise = (Delegate)typeof(LargeFileTextView).GetField("CsvColumnFilterRequested", Any)!.GetValue(View)!;
+        // As the column's context menu raises it for column B.
+        raise.DynamicInvoke(View, 1);
+        Assert.True(Pump(() => F<FilterView>("_filterView").HitCount == 2), "hits " + F<FilterView>("_filterView").HitCount);
+        Assert.Equal("rome", F<ToolStripComboBox>("_searchTextBox").Items[0]);
+    }
+
+    [Fact]
+    public void RegexExtract_PutsTheGroupsInTheGrid()
+    {
+        Show();
+        Call("OpenFile", Lines("x.log", "user=ann id=1", "none", "user=bo id=22"), null, true);
+        F<ToolStripMenuItem>("_regexExtractMI").PerformClick();
+        var dlg = Application.OpenForms.OfType<RegexExtractDialog>().Single();
+        All(dlg).OfType<ComboBox>().First().Text = @"user=(\w+) id=(\d+)";
+        All(dlg).OfType<Button>().First(b => b.Text == Lang.T("RegexExtract.BtnExtract")).PerformClick();
+        var grid = All(dlg).OfType<DataGridView>().Single();
+        Assert.True(Pump(() => grid.Rows.Count == 2));
+        Assert.Equal(new object[] { "bo", "22" }, grid.Rows[1].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray());
+        dlg.Dispose();
     }
 }
