@@ -1,0 +1,158 @@
+using System.Diagnostics;
+using System.Reflection;
+using LargeFileViewer.Controls;
+using LargeFileViewer.Core;
+using LargeFileViewer.Dialogs;
+using LargeFileViewer.Utils;
+
+namespace LargeFileViewer.Tests;
+
+// Search and navigation jobs run through the real MainForm, as a user starts them.
+public class JobsSearchTests : IDisposable
+{
+    const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+    readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "jst-" + Guid.NewGuid().ToString("N"))).FullName;
+    readonly MainForm _f;
+
+    public JobsSearchTests()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var data = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "Galvomex");
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "settings.json"), "{\"Language\":\"en\",\"UpdateCheckEnabled\":false}");
+        _f = new MainForm(Array.Empty<string>());
+    }
+
+    void Show()
+    {
+        _f.Show();
+        Pump(() => false, 200);
+    }
+
+    public void Dispose() => _f.Dispose();
+
+    static bool Pump(Func<bool> until, int ms = 10000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
+        return until();
+    }
+
+    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
+    // Answers the next modal dialog: its text boxes get the texts in order, then OK.
+    static void Answer(params string[] texts)
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += (_, _) =>
+        {
+            var d = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+            if (d == null) return;
+            t.Dispose();
+            var boxes = All(d).Where(c => c is TextBox || c is ComboBox { DropDownStyle: ComboBoxStyle.DropDown });
+            foreach (var (box, text) in boxes.Zip(texts, (b, x) => (b, x))) box.Text = text;
+            d.AcceptButton!.PerformClick();
+        };
+        t.Start();
+    }
+
+    object? Call(string name, params object?[] args) =>
+        typeof(MainForm).GetMethods(Any).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(_f, args);
+    T F<T>(string name) => (T)typeof(MainForm).GetField(name, Any)!.GetValue(_f)!;
+    LargeFileTextView View => F<LargeFileTextView>("_textView");
+
+    string Lines(string name, params string[] lines)
+    {
+        var p = Path.Combine(_dir, name);
+        File.WriteAllLines(p, lines);
+        return p;
+    }
+
+    [Fact]
+    public void MultiFileGrepHit_OpensTheFileOnTheHitLine()
+    {
+        Show();
+        var a = Lines("a.log", "foo", "bar timeout", "baz");
+        var b = Lines("b.log", "one", "two", "three timeout");
+        Call("OpenFileAndJumpToOffset", a, 4L);
+        Assert.True(Pump(() => View.CaretLine == 1L), "caret " + View.CaretLine);
+        Call("OpenFileAndJumpToOffset", b, 8L);
+        Assert.True(Pump(() => View.CaretLine == 2L), "caret " + View.CaretLine);
+    }
+
+    [Fact]
+    public void GoToTimestamp_ThenBackAndForwardThroughTheMenu()
+    {
+        Show();
+        var path = Lines("t.log", Enumerable.Range(0, 300).Select(i => $"2024-03-01 {i / 60 + 10:00}:{i % 60:00}:00 line {i}").ToArray());
+        Call("OpenFile", path, null, true);
+        Call("GotoTimestamp", "2024-03-01 11:30");
+        Assert.Equal(90L, View.CaretLine);
+        Call("GotoTimestamp", "2024-03-01 14:10:00");
+        Assert.Equal(250L, View.CaretLine);
+        var back = F<ToolStripMenuItem>("_navBackMI");
+        var fwd = F<ToolStripMenuItem>("_navForwardMI");
+        Assert.True(back.Enabled && !fwd.Enabled);
+        back.PerformClick();
+        Assert.Equal(90L, View.FirstVisibleLine);
+        back.PerformClick();
+        Assert.Equal(0L, View.FirstVisibleLine);
+        Assert.True(fwd.Enabled);
+        fwd.PerformClick();
+        Assert.Equal(90L, View.FirstVisibleLine);
+    }
+
+    [Fact]
+    public void HexOpenedBeforeTheWindowShows_OffersGoToOffset()
+    {
+        var path = Lines("h.bin", "0123456789abcdef");
+        // As OpenFile does for a binary file given on the command line, before the window shows.
+        var doc = new LargeFileDocument(path, System.Text.Encoding.UTF8);
+        typeof(MainForm).GetField("_document", Any)!.SetValue(_f, doc);
+        Call("OpenFileAsHex", path, doc);
+        Show();
+        Assert.True(F<ToolStripMenuItem>("_gotoOffsetMI").Enabled);
+        Assert.False(F<ToolStripMenuItem>("_gotoMI").Enabled);
+        Answer("0x0C");
+        F<ToolStripMenuItem>("_gotoOffsetMI").PerformClick();
+        Assert.Equal(0x0CL, F<HexView>("_hexView").ActiveOffset);
+    }
+
+    [Fact]
+    public void RangeSearch_ListsEachBlockInTheFilterPanel()
+    {
+        Show();
+        Call("OpenFile", Lines("r.log", "a", "BEGIN 1", "x", "END 1", "b", "begin 2", "END 2", "c"), null, true);
+        Answer("begin", "end");
+        F<ToolStripMenuItem>("_rangeMI").PerformClick();
+        Assert.Equal(new[] { "BEGIN 1", "x", "END 1", "begin 2", "END 2" }, F<FilterView>("_filterView").Lines.Select(l => l.Text));
+    }
+
+    [Fact]
+    public void CsvColumnFilter_ListsMatchingRows_AndKeepsThePatternInTheSearchHistory()
+    {
+        Show();
+        Call("OpenFile", Lines("c.csv", "id,city", "1,Rome", "2,Paris", "3,rome", "4,Roma"), null, true);
+        Answer("rome");
+        var raise = (Delegate)typeof(LargeFileTextView).GetField("CsvColumnFilterRequested", Any)!.GetValue(View)!;
+        // As the column's context menu raises it for column B.
+        raise.DynamicInvoke(View, 1);
+        Assert.True(Pump(() => F<FilterView>("_filterView").HitCount == 2), "hits " + F<FilterView>("_filterView").HitCount);
+        Assert.Equal("rome", F<ToolStripComboBox>("_searchTextBox").Items[0]);
+    }
+
+    [Fact]
+    public void RegexExtract_PutsTheGroupsInTheGrid()
+    {
+        Show();
+        Call("OpenFile", Lines("x.log", "user=ann id=1", "none", "user=bo id=22"), null, true);
+        F<ToolStripMenuItem>("_regexExtractMI").PerformClick();
+        var dlg = Application.OpenForms.OfType<RegexExtractDialog>().Single();
+        All(dlg).OfType<ComboBox>().First().Text = @"user=(\w+) id=(\d+)";
+        All(dlg).OfType<Button>().First(b => b.Text == Lang.T("RegexExtract.BtnExtract")).PerformClick();
+        var grid = All(dlg).OfType<DataGridView>().Single();
+        Assert.True(Pump(() => grid.Rows.Count == 2));
+        Assert.Equal(new object[] { "bo", "22" }, grid.Rows[1].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray());
+        dlg.Dispose();
+    }
+}
