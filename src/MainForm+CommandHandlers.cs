@@ -338,6 +338,8 @@ public partial class MainForm : Form
         // The previous temporary extraction is removed before any new one can replace
         // _tempFilePath.
         CleanupTempFile();
+        // Kept so that a failed or cancelled extraction can put back the open document's names.
+        var (oldDisplayName, oldDisplayPath) = (_displayName, _textView.DisplayFilePath);
         _displayName = null;
         _textView.DisplayFilePath = null;
         // sourcePath keeps the path the user chose; filePath may be swapped for a temporary
@@ -456,6 +458,7 @@ public partial class MainForm : Form
             // the view are touched.
             if (temp == null)
             {
+                (_displayName, _textView.DisplayFilePath) = (oldDisplayName, oldDisplayPath);
                 GalvomexLog.Warn(GalvomexLogCategory.FileOpen, "Archive extraction produced no file", LogField.PrivatePath("path", sourcePath), LogField.Safe("extension", ext));
                 return;
             }

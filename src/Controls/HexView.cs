@@ -2039,8 +2039,9 @@ public sealed class HexView : UserControl
     {
         // this.DeviceDpi is read here too, so Sc() is correct before any DPI-change event arrives.
         _dpiScale = this.DeviceDpi / 96f;
-        using var g = CreateGraphics();
-        var size = TextRenderer.MeasureText(g, "W", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
+        // Measured without CreateGraphics: that would create the handle in the constructor, before
+        // the view has a parent, and Mono never moves such a window into its parent later.
+        var size = TextRenderer.MeasureText("W", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
         _lineHeight     = size.Height + 2;
         _charWidth      = size.Width;
         // Eight hex digits plus two spaces, matching the "{offset:X8}  " text drawn in each row.

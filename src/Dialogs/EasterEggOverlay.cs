@@ -3,8 +3,9 @@ using LargeFileViewer.Utils;
 namespace LargeFileViewer.Dialogs;
 
 /// <summary>
-/// A small message laid over a form when Ctrl+Shift is held as the form is shown or the easter-egg
-/// spot is clicked. A click on it closes it.
+/// A small message laid over a form when Ctrl+Alt+Shift is held as the form is shown or the
+/// easter-egg spot is clicked (not Ctrl+Shift alone: Ctrl+Shift+N opens a new window). A click on
+/// it closes it.
 /// </summary>
 public static class EasterEggOverlay
 {
@@ -12,7 +13,8 @@ public static class EasterEggOverlay
 
     public static void TryShow(Form form)
     {
-        if ((Control.ModifierKeys & (Keys.Control | Keys.Shift)) != (Keys.Control | Keys.Shift)) return;
+        const Keys keys = Keys.Control | Keys.Alt | Keys.Shift;
+        if ((Control.ModifierKeys & keys) != keys) return;
         // Only one overlay per form.
         if (form.Controls.ContainsKey(OverlayName)) return;
 
