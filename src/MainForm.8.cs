@@ -294,8 +294,9 @@ public partial class MainForm
         _trayIcon = new NotifyIcon { Text = "Galvomex" };
         using var stream = GetType().Assembly
             .GetManifestResourceStream("LargeFileEditor.Resources.Galvomex.ico");
-        if (stream != null)
-            _trayIcon.Icon = new Icon(stream);
+        // Without the resource the tray takes the window's default icon: Mono shows no tray icon
+        // that has none.
+        _trayIcon.Icon = stream != null ? new Icon(stream) : Icon;
         _trayIcon.DoubleClick += (_, _) => ShowFromTray();
         BuildTrayContextMenu();
         _trayIcon.Visible = _settings.ResidentInTray;
