@@ -32,7 +32,7 @@ public sealed class MacroManagerDialog : Form
         _macroFolder = macroFolder;
 
         Text = Lang.T("Macro.Manager.Title");
-        AutoScaleMode = AutoScaleMode.Dpi;
+        AutoScaleMode = AutoScaleMode.Font;
         AutoScaleDimensions = new SizeF(7F, 15F);
         StartPosition = FormStartPosition.CenterParent;
         FormBorderStyle = FormBorderStyle.SizableToolWindow;
