@@ -2336,7 +2336,7 @@ private static AppSettings CloneSettings(AppSettings src)
 
         // The fields are filled before their change handlers are attached, so loading does not
         // write the same values back into the config.
-        LoadProvider(_settings.AiSelectedProvider);
+        LoadProvider(_settings.AiSelectedProvider = cmbProvider.SelectedItem!.ToString()!);
 
         var dependents = new[] { (Control)cmbProvider, txtUrl, txtKey, txtModel, btnFetchModels, numTimeout, btnTest };
         void SetEnabled(bool enabled)
