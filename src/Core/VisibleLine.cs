@@ -8,6 +8,6 @@ public sealed class VisibleLine
     public long? LineNumber { get; init; }
     public string Text { get; init; } = string.Empty;
     public int SubLineIndex { get; init; }
-    public bool IsWrapped { get; init; }
+    public bool IsWrapped => SubLineIndex > 0;
     public int FoldHintStart { get; init; } = -1;
 }

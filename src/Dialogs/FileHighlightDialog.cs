@@ -150,7 +150,8 @@ public sealed class FileHighlightDialog : Form
         grid.CellValueChanged += (_, _) => SyncRules(grid);
         // Removing rows raises RowsRemoved rather than CellValueChanged, so this handler is what
         // keeps Result current after deletions.
-        grid.RowsRemoved      += (_, _) => SyncRules(grid);
+        // Mono's grid removes its rows while the dialog is disposed; that must not empty Result.
+        grid.RowsRemoved      += (_, _) => { if (!Disposing) SyncRules(grid); };
 
         // ── 하단 버튼 ──────────────────────────────────────
         var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = Dpi(52) };

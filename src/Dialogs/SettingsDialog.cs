@@ -1013,7 +1013,8 @@ public sealed class SettingsDialog : Form
         grid.DefaultCellStyle.SelectionForeColor = grid.DefaultCellStyle.ForeColor;
 
         grid.CellValueChanged += (_, _) => { if (!reloadingGuides) SyncGuidesFromGrid(grid); };
-        grid.RowsRemoved += (_, _) => { if (!reloadingGuides) SyncGuidesFromGrid(grid); };
+        // Mono's grid removes its rows while the dialog is disposed; that must not empty the list.
+        grid.RowsRemoved += (_, _) => { if (!reloadingGuides && !Disposing) SyncGuidesFromGrid(grid); };
         grid.CellDoubleClick += (_, e) =>
         {
             if (e.RowIndex < 0 || e.ColumnIndex != 1) return;
@@ -1298,7 +1299,7 @@ public sealed class SettingsDialog : Form
         // Every edit and every removal rewrites HighlightRules from the whole grid, so the list
         // always mirrors the visible rows except those with an empty keyword.
         grid.CellValueChanged += (_, _) => { SyncHighlightRules(grid); };
-        grid.RowsRemoved += (_, _) => { SyncHighlightRules(grid); };
+        grid.RowsRemoved += (_, _) => { if (!Disposing) SyncHighlightRules(grid); };
 
         var btnDelete = new Button { Text = Lang.T("Common.DeleteRow") };
         DialogLayoutHelper.ConfigureButton(this, btnDelete, 96);
