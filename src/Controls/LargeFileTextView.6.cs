@@ -79,10 +79,15 @@ public partial class LargeFileTextView : System.Windows.Forms.UserControl
             return cached;
         // NoPadding makes the width cover only the glyphs, so adjacent segment widths can be added
         // together.
-        int w = TextRenderer.MeasureText(seg, Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width;
+        int w = MeasureNoPadding(seg);
         CacheSmallPlainSegmentWidth(seg, w);
         return w;
     }
+
+    // Mono's TextRenderer leaves trailing spaces out of a width; a closing "x" keeps them in.
+    private int MeasureNoPadding(string seg) => seg.EndsWith(" ")
+        ? MeasureNoPadding(seg + "x") - MeasureNoPadding("x")
+        : TextRenderer.MeasureText(seg, Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width;
 
     private int GdiMeasureSegment(string seg)
     {
@@ -90,7 +95,7 @@ public partial class LargeFileTextView : System.Windows.Forms.UserControl
             return 0;
         if (TryGetSmallPlainSegmentWidth(seg, out int cached))
             return cached;
-        int w = TextRenderer.MeasureText(seg, Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width;
+        int w = MeasureNoPadding(seg);
         CacheSmallPlainSegmentWidth(seg, w);
         return w;
     }

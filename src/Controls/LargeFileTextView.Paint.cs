@@ -734,10 +734,7 @@ public partial class LargeFileTextView
         if (_measureCacheFirstTabIndex < 0 || _measureCacheFirstTabIndex >= charCount)
         {
             // 无 Tab：探针测量 — GDI measure with huge width, TextRenderer only
-            width = TextRenderer.MeasureText(
-                text[..charCount], Font,
-                new Size(int.MaxValue, _lineHeight),
-                TextFormatFlags.NoPadding).Width;
+            width = MeasureNoPadding(text[..charCount]);
         }
         else
         {
