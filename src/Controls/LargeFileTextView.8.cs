@@ -428,7 +428,7 @@ public partial class LargeFileTextView : UserControl
             int segW = measureEndX ? layout.MeasurePlainSegment(start, end) : 0;
             var drawP = new Point(x, y);
             if (bg.HasValue)
-                TextRenderer.DrawText(g, segSpan, Font, drawP, fg, bg.Value, flags);
+                DrawTextOnBack(g, segSpan, drawP, fg, bg.Value, flags);
             else
                 TextRenderer.DrawText(g, segSpan, Font, drawP, fg, flags);
             // When measureEndX is false, the start x is returned and not the end. Callers that use
@@ -455,7 +455,7 @@ public partial class LargeFileTextView : UserControl
                 int subEndX = layout.MeasurePlainSegment(segBegin, tabPos);
                 var subP = new Point(x, y);
                 if (bg.HasValue)
-                    TextRenderer.DrawText(g, subSpan, Font, subP, fg, bg.Value, flags);
+                    DrawTextOnBack(g, subSpan, subP, fg, bg.Value, flags);
                 else
                     TextRenderer.DrawText(g, subSpan, Font, subP, fg, flags);
                 x += subEndX;
@@ -487,13 +487,20 @@ public partial class LargeFileTextView : UserControl
             int segWidth = measureEndX ? layout.MeasurePlainSegment(segBegin, end) : 0;
             var drawP = new Point(x, y);
             if (bg.HasValue)
-                TextRenderer.DrawText(g, segSpan, Font, drawP, fg, bg.Value, flags);
+                DrawTextOnBack(g, segSpan, drawP, fg, bg.Value, flags);
             else
                 TextRenderer.DrawText(g, segSpan, Font, drawP, fg, flags);
             if (measureEndX) x += segWidth;
         }
 
         return x;
+    }
+
+    // Mono's TextRenderer draws no back colour, so the band under the text is filled first.
+    private void DrawTextOnBack(Graphics g, ReadOnlySpan<char> text, Point p, Color fg, Color bg, TextFormatFlags flags)
+    {
+        using (var brush = new SolidBrush(bg)) g.FillRectangle(brush, p.X, p.Y, MeasureNoPadding(text.ToString()), _lineHeight);
+        TextRenderer.DrawText(g, text, Font, p, fg, bg, flags);
     }
 
     /// <summary>
@@ -513,7 +520,7 @@ public partial class LargeFileTextView : UserControl
             int w = GdiMeasureSegment(text);
             var drawP = new Point(drawX, y);
             if (bg.HasValue)
-                TextRenderer.DrawText(g, text.AsSpan(), Font, drawP, fg, bg.Value, flags);
+                DrawTextOnBack(g, text.AsSpan(), drawP, fg, bg.Value, flags);
             else
                 TextRenderer.DrawText(g, text.AsSpan(), Font, drawP, fg, flags);
             return drawX + w;
@@ -534,7 +541,7 @@ public partial class LargeFileTextView : UserControl
                     int w = GdiMeasureSegment(sub);
                     var subP = new Point(drawX, y);
                     if (bg.HasValue)
-                        TextRenderer.DrawText(g, sub.AsSpan(), Font, subP, fg, bg.Value, flags);
+                        DrawTextOnBack(g, sub.AsSpan(), subP, fg, bg.Value, flags);
                     else
                         TextRenderer.DrawText(g, sub.AsSpan(), Font, subP, fg, flags);
                     drawX += w;
