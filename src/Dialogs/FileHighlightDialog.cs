@@ -177,6 +177,8 @@ public sealed class FileHighlightDialog : Form
         };
 
         Utils.DialogLayoutHelper.ConfigureButton(this, okBtn, 75);
+        // Mono's grid raises CellValueChanged while a typed row is still the new row, so OK syncs again.
+        okBtn.Click += (_, _) => SyncRules(grid);
         Utils.DialogLayoutHelper.ConfigureButton(this, cancelBtn, 75);
 
         // In a RightToLeft flow the control added first sits at the far right, so Cancel ends up
