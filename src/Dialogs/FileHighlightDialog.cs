@@ -150,8 +150,9 @@ public sealed class FileHighlightDialog : Form
         grid.CellValueChanged += (_, _) => SyncRules(grid);
         // Removing rows raises RowsRemoved rather than CellValueChanged, so this handler is what
         // keeps Result current after deletions.
-        // Mono's grid removes its rows while the dialog is disposed; that must not empty Result.
-        grid.RowsRemoved      += (_, _) => { if (!Disposing) SyncRules(grid); };
+        // Mono removes the grid's new row when it is bound and every row when it is disposed; a
+        // user's removal always leaves the new row in the removed row's place.
+        grid.RowsRemoved      += (_, e) => { if (e.RowIndex < grid.Rows.Count) SyncRules(grid); };
 
         // ── 하단 버튼 ──────────────────────────────────────
         var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = Dpi(52) };

@@ -1299,7 +1299,9 @@ public sealed class SettingsDialog : Form
         // Every edit and every removal rewrites HighlightRules from the whole grid, so the list
         // always mirrors the visible rows except those with an empty keyword.
         grid.CellValueChanged += (_, _) => { SyncHighlightRules(grid); };
-        grid.RowsRemoved += (_, _) => { if (!Disposing) SyncHighlightRules(grid); };
+        // Mono removes the grid's new row when it is bound and every row when it is disposed; a
+        // user's removal always leaves the new row in the removed row's place.
+        grid.RowsRemoved += (_, e) => { if (e.RowIndex < grid.Rows.Count) SyncHighlightRules(grid); };
 
         var btnDelete = new Button { Text = Lang.T("Common.DeleteRow") };
         DialogLayoutHelper.ConfigureButton(this, btnDelete, 96);
