@@ -150,7 +150,9 @@ public sealed class FileHighlightDialog : Form
         grid.CellValueChanged += (_, _) => SyncRules(grid);
         // Removing rows raises RowsRemoved rather than CellValueChanged, so this handler is what
         // keeps Result current after deletions.
-        grid.RowsRemoved      += (_, _) => SyncRules(grid);
+        // Mono removes the grid's new row when it is bound and every row when it is disposed; a
+        // user's removal always leaves the new row in the removed row's place.
+        grid.RowsRemoved      += (_, e) => { if (e.RowIndex < grid.Rows.Count) SyncRules(grid); };
 
         // ── 하단 버튼 ──────────────────────────────────────
         var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = Dpi(52) };
@@ -176,6 +178,8 @@ public sealed class FileHighlightDialog : Form
         };
 
         Utils.DialogLayoutHelper.ConfigureButton(this, okBtn, 75);
+        // Mono's grid raises CellValueChanged while a typed row is still the new row, so OK syncs again.
+        okBtn.Click += (_, _) => SyncRules(grid);
         Utils.DialogLayoutHelper.ConfigureButton(this, cancelBtn, 75);
 
         // In a RightToLeft flow the control added first sits at the far right, so Cancel ends up
