@@ -73,7 +73,9 @@ internal static class GalvomexLog
                     Directory.CreateDirectory(directory);
 
                 _cts = new CancellationTokenSource();
-                _writerTask = Task.Run(() => WriterLoop(_cts.Token));
+                // The token is taken here: the task may start only after Shutdown has cleared _cts.
+                CancellationToken token = _cts.Token;
+                _writerTask = Task.Run(() => WriterLoop(token));
                 Volatile.Write(ref _enabled, true);
 
                 EnqueueRaw($"===== {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} Galvomex diagnostic log started =====", GalvomexLogLevel.Info);
