@@ -683,6 +683,7 @@ namespace LargeFileViewer.Controls
                 exactVerticalPosition: true,
                 clampToBottom: false,
                 placeBottom: true);
+            RecalcApproxLineNumberForOffset(_firstVisibleOffset, "end", forceSynchronousExact: true);
 
             // When wrapping, the bottom page can start partway through a wrapped line. The
             // sub-line is reapplied after the scroll, which resets it.

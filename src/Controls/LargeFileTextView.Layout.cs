@@ -317,6 +317,8 @@ namespace LargeFileViewer.Controls
                 ReEstimateApproxLineNumberImmediate(shifted);
                 FirstVisibleOffset = shifted;
             }
+            // The estimate is then replaced by the exact count from the nearest index anchor.
+            RecalcApproxLineNumberForOffset(_firstVisibleOffset, "page", forceSynchronousExact: true);
         }
 
         /// <summary>

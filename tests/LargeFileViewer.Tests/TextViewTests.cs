@@ -192,6 +192,24 @@ public class TextViewTests
     }
 
     [Fact]
+    public void View_PageDownGivesExactLineNumberOnceIndexed()
+    {
+        string text = Lines(3000, i => "item " + (i + 1));
+        var (form, view, doc) = Open(text);
+        using (form)
+        {
+            doc.StartExactLineCount();
+            var until = DateTime.UtcNow.AddSeconds(5);
+            while (!doc.LineCountExact && DateTime.UtcNow < until) Pump();
+            view.ScrollPage(1);
+            view.ScrollPage(1);
+            long real = text.Substring(0, (int)view.FirstVisibleOffset).Count(c => c == '\n');
+            Assert.True(real > 10);
+            Assert.Equal(real, view.FirstVisibleLine);
+        }
+    }
+
+    [Fact]
     public void FilterView_RegexWithExclude()
     {
         var doc = new LargeFileDocument(WriteFile("ERR1 disk\nok\nERR2 skip me\nERR3 net\n"), new UTF8Encoding(false));
