@@ -2037,7 +2037,7 @@ public sealed class HexView : UserControl
 
     private void UpdateFontMetrics()
     {
-        // this.DeviceDpi is read here too, so Sc() is correct before any DPI-change event arrives.
+        // DeviceDpi is read here too, so Sc() is correct before any DPI-change event arrives.
         _dpiScale = this.DeviceDpi / 96f;
         // No CreateGraphics: under Mono a handle made before the view has a parent stays off-screen.
         var size = TextRenderer.MeasureText("W", Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);

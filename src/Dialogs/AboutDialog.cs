@@ -17,7 +17,7 @@ public sealed class AboutDialog : WinForms.Form
         MaximizeBox           = false;
 
         BuildUI();
-        // Minimum size is set in Load, after autoscaling has run, so this.DeviceDpi and the scaled
+        // Minimum size is set in Load, after autoscaling has run, so DeviceDpi and the scaled
         // Width and Height are final.
         Load += (_, _) =>
         {

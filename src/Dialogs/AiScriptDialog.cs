@@ -40,7 +40,7 @@ public sealed class AiScriptDialog : Form
         ShowInTaskbar = false;
         BuildUI();
 
-        // Sizes are in 96-DPI units scaled by this.DeviceDpi; at 144 DPI the scale is 1.5, giving
+        // Sizes are in 96-DPI units scaled by DeviceDpi; at 144 DPI the scale is 1.5, giving
         // 780x720 with a 600x570 minimum.
         Load += (_, _) => { float s = this.DeviceDpi / 96f; Width = (int)(520 * s); Height = (int)(480 * s); MinimumSize = new Size((int)(400 * s), (int)(380 * s)); };
         FormClosing += (_, e) =>

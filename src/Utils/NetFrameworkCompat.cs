@@ -17,7 +17,6 @@ public static class NetFrameworkCompat
     {
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
-        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
     }
 
@@ -89,11 +88,9 @@ public static class NetFrameworkCompat
     {
         public bool Contains(char value) => s.IndexOf(value) >= 0;
         public bool StartsWith(char value) => s.Length > 0 && s[0] == value;
-        public bool EndsWith(char value) => s.Length > 0 && s[s.Length - 1] == value;
         public string[] Split(char separator, StringSplitOptions options) => s.Split(new[] { separator }, options);
 
         public static string Join(char separator, IEnumerable<string> values) => string.Join(separator.ToString(), values);
-        public static string Join(char separator, params string[] values) => string.Join(separator.ToString(), values);
     }
 
     extension(Encoding encoding)
@@ -156,8 +153,6 @@ public static class NetFrameworkCompat
 
     extension(TextRenderer)
     {
-        public static void DrawText(IDeviceContext dc, ReadOnlySpan<char> text, Font font, Point pt, Color foreColor) =>
-            TextRenderer.DrawText(dc, text.ToString(), font, pt, foreColor);
         public static void DrawText(IDeviceContext dc, ReadOnlySpan<char> text, Font font, Point pt, Color foreColor, TextFormatFlags flags) =>
             TextRenderer.DrawText(dc, text.ToString(), font, pt, foreColor, flags);
         public static void DrawText(IDeviceContext dc, ReadOnlySpan<char> text, Font font, Point pt, Color foreColor, Color backColor, TextFormatFlags flags) =>
