@@ -577,11 +577,12 @@ public partial class MainForm : Form
             }
 
             // Closing is cancelled while hex edits are pending. The async helper asks the user and
-            // then closes again once edit mode has ended.
+            // then closes again once edit mode has ended; it starts after this handler has returned,
+            // so its Close is not nested inside this one.
             if (_hexView.IsEditMode)
             {
                 e.Cancel = true;
-                ConfirmAndLeaveHexEditModeThenCloseAsync();
+                BeginInvoke(new Action(() => _ = ConfirmAndLeaveHexEditModeThenCloseAsync()));
                 return;
             }
 

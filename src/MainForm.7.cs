@@ -31,13 +31,14 @@ public partial class MainForm : Form
             InvalidateDocumentOperations();
             _textView.Folding = null;
             _foldingManager?.Stop();
+            // The view is detached before the old document is disposed so it never paints from a
+            // disposed document, and before the column view is turned off so that nothing reads
+            // the old file, which may be a temporary file already deleted.
+            _textView.Document = null;
             _textView.ColumnViewEnabled = false;
             _colViewButton.Checked = false;
             if (_colViewMI != null) _colViewMI.Checked = false;
 
-            // The view is detached before the old document is disposed so it never paints from a
-            // disposed document.
-            _textView.Document = null;
             _document?.Dispose();
 
             _document = new LargeFileDocument(filePath, encoding);

@@ -289,6 +289,8 @@ public partial class LargeFileTextView : UserControl
             // post chunks that belong to the previous file.
             CancelCsvProfiling(resetState: true);
             _document = value;
+            // The old file's visible lines go too; a hidden view would keep them until it paints.
+            _lastVisibleLines = Array.Empty<VisibleLine>();
             StopTail();
             _pinnedLineNumber = null;
             _pinnedLineText = null;

@@ -14,6 +14,7 @@ public class JobsStartupTests : IDisposable
     readonly string _data = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "Galvomex");
     readonly System.Windows.Forms.Timer _driver = new() { Interval = 100 };
     readonly List<string> _closed = new(); // captions of the modal dialogs the driver accepted
+    string? _press; // when set, the driver presses the button with this text instead
 
     public JobsStartupTests()
     {
@@ -25,7 +26,9 @@ public class JobsStartupTests : IDisposable
             foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
             {
                 _closed.Add(f.Text);
-                if (f.AcceptButton != null) f.AcceptButton.PerformClick(); else f.Close();
+                var answer = f.Controls.OfType<Button>().FirstOrDefault(b => b.Text == _press);
+                if (answer != null) answer.PerformClick();
+                else if (f.AcceptButton != null) f.AcceptButton.PerformClick(); else f.Close();
             }
         };
         _driver.Start();
@@ -112,6 +115,41 @@ public class JobsStartupTests : IDisposable
         // The hex view's window sits inside its panel on screen (Mono left it outside: a blank view).
         var r = hex.RectangleToScreen(hex.ClientRectangle);
         Assert.True(hex.Parent!.RectangleToScreen(hex.Parent.ClientRectangle).Contains(r), r.ToString());
+    }
+
+    [Fact]
+    public void TextFileAfterABinaryShownAsHex_Opens()
+    {
+        Settings(",\"ShowBinaryDetectionDialog\":false");
+        var bin = Path.Combine(_dir, "b2.dat");
+        File.WriteAllBytes(bin, Enumerable.Range(0, 4096).Select(i => (byte)i).ToArray());
+        var f = Form(Lines("t2.txt", 30));
+        Call(f, "OpenFile", bin, null, true);
+        Assert.True(Pump(() => F<HexView>(f, "_hexView").Visible && Doc(f)?.FilePath == bin));
+        var one = Lines("one.txt", 1);
+        Call(f, "OpenFile", one, null, true);
+        Assert.True(Pump(() => Doc(f)?.FilePath == one));
+        Assert.Empty(_closed);
+    }
+
+    [Fact]
+    public void ExitWithUnsavedHexEdits_No_DiscardsThemAndCloses()
+    {
+        Settings(",\"ShowBinaryDetectionDialog\":false");
+        var bin = Path.Combine(_dir, "e.dat");
+        var bytes = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        File.WriteAllBytes(bin, bytes);
+        var f = Form(bin);
+        Call(f, "StartHexEditMode");
+        var hex = F<HexView>(f, "_hexView");
+        foreach (char c in "4f")
+            typeof(HexView).GetMethod("OnKeyPress", Any)!.Invoke(hex, new object[] { new KeyPressEventArgs(c) });
+        _press = "No";
+        File.Delete(Path.Combine(_data, "settings.json"));
+        f.Close();
+        Assert.True(Pump(() => f.IsDisposed));
+        Assert.Equal(bytes, File.ReadAllBytes(bin));
+        Assert.True(File.Exists(Path.Combine(_data, "settings.json"))); // saved on the way out
     }
 
     [Fact]

@@ -154,6 +154,21 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void SecondArchive_OpensAfterALineOfTheFirstWasClicked()
+    {
+        var f = Form();
+        foreach (var name in new[] { "one.log.gz", "two.log.gz" })
+        {
+            var gz = Path.Combine(_dir, name);
+            var bytes = Encoding.UTF8.GetBytes(name + "\nsecond\n");
+            using (var s = new GZipStream(File.Create(gz), CompressionMode.Compress)) s.Write(bytes, 0, bytes.Length);
+            Open(f, gz);
+            Assert.True(Pump(() => Doc(f)?.GetLineText(0) == name), name);
+            View(f).SetCaretLine(1); // a clicked line
+        }
+    }
+
+    [Fact]
     public void EncodingSwitch_ReopensWithTheChosenEncoding()
     {
         var path = Path.Combine(_dir, "e.txt");
