@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 
 namespace LargeFileViewer.Services;
@@ -27,6 +28,49 @@ internal static class AiRequestHelper
         int                     timeoutSec,
         CancellationToken       ct)
     {
+        // SendAsync has read the whole body within the per-try timeout before it returns.
+        using var res = await SendAsync(http, requestFactory, providerName, endpointUrl, timeoutSec,
+            HttpCompletionOption.ResponseContentRead, ct);
+        return await res.Content.ReadAsStringAsync(ct);
+    }
+
+    /// <summary>
+    /// SendWithRetryAsync for a streamed answer: the same retries and error texts, but the per-try
+    /// timeout ends with the response headers, and the body is handed back line by line as it arrives.
+    /// </summary>
+    public static async IAsyncEnumerable<string> StreamLinesWithRetryAsync(
+        HttpClient              http,
+        Func<HttpRequestMessage> requestFactory,
+        string                  providerName,
+        string                  endpointUrl,
+        int                     timeoutSec,
+        [EnumeratorCancellation] CancellationToken ct)
+    {
+        using var res = await SendAsync(http, requestFactory, providerName, endpointUrl, timeoutSec,
+            HttpCompletionOption.ResponseHeadersRead, ct);
+        // A cancel closes the response, which ends a read still waiting for the next line.
+        using var abort  = ct.Register(res.Dispose);
+        using var reader = new StreamReader(await res.Content.ReadAsStreamAsync());
+        while (true)
+        {
+            string? line;
+            try { line = await reader.ReadLineAsync(); }
+            catch when (ct.IsCancellationRequested) { throw new OperationCanceledException(ct); }
+            if (line == null) yield break;
+            yield return line;
+        }
+    }
+
+    // The retry loop; a successful response goes back to the caller, who disposes it.
+    private static async Task<HttpResponseMessage> SendAsync(
+        HttpClient              http,
+        Func<HttpRequestMessage> requestFactory,
+        string                  providerName,
+        string                  endpointUrl,
+        int                     timeoutSec,
+        HttpCompletionOption    completion,
+        CancellationToken       ct)
+    {
         int attempt = 0;
         while (true)
         {
@@ -42,12 +86,12 @@ internal static class AiRequestHelper
                 // A new request is built on every pass because an HttpRequestMessage cannot be
                 // sent twice.
                 using var req = requestFactory();
-                using var res = await http.SendAsync(req, timeoutCts.Token);
-                // The body is read before the status check so that error replies can feed their
-                // detail into the message.
-                var body      = await res.Content.ReadAsStringAsync(timeoutCts.Token);
+                var res = await http.SendAsync(req, completion, timeoutCts.Token);
+                if (res.IsSuccessStatusCode) return res;
 
-                if (res.IsSuccessStatusCode) return body;
+                using var failed = res;
+                // The body of an error reply is read so that its detail can feed into the message.
+                var body      = await res.Content.ReadAsStringAsync(timeoutCts.Token);
 
                 int code = (int)res.StatusCode;
 

@@ -32,7 +32,7 @@ public sealed class ClaudeBackend : IAiBackend
     public async Task<string> CompleteWithHistoryAsync(string systemPrompt, IReadOnlyList<ChatMessage> history,
         string userMessage, CancellationToken ct)
     {
-        var body = await PostAsync(systemPrompt, history, userMessage, false, ct);
+        var body = await PostAsync(systemPrompt, history, userMessage, false, AiRequestHelper.SendWithRetryAsync, ct);
         using var doc = JsonDocument.Parse(body);
         var sb = new StringBuilder();
         foreach (var block in doc.RootElement.GetProperty("content").EnumerateArray())
@@ -42,14 +42,13 @@ public sealed class ClaudeBackend : IAiBackend
     }
 
     /// <summary>
-    /// AiRequestHelper hands back the whole body, so the server-sent events are read once it has
-    /// arrived; each content_block_delta yields its text in order.
+    /// AiRequestHelper hands back the body line by line as it arrives, so each content_block_delta
+    /// yields its text as soon as it is read.
     /// </summary>
     public async IAsyncEnumerable<string> StreamWithHistoryAsync(string systemPrompt, IReadOnlyList<ChatMessage> history,
         string userMessage, [EnumeratorCancellation] CancellationToken ct)
     {
-        var body = await PostAsync(systemPrompt, history, userMessage, true, ct);
-        foreach (var line in body.Split('\n'))
+        await foreach (var line in PostAsync(systemPrompt, history, userMessage, true, AiRequestHelper.StreamLinesWithRetryAsync, ct))
         {
             var l = line.Trim();
             if (!l.StartsWith("data:", StringComparison.Ordinal)) continue;
@@ -74,8 +73,10 @@ public sealed class ClaudeBackend : IAiBackend
         return true;
     }
 
-    private Task<string> PostAsync(string systemPrompt, IReadOnlyList<ChatMessage> history, string userMessage,
-        bool stream, CancellationToken ct)
+    // send is AiRequestHelper's SendWithRetryAsync, or StreamLinesWithRetryAsync for a streamed answer.
+    private T PostAsync<T>(string systemPrompt, IReadOnlyList<ChatMessage> history, string userMessage,
+        bool stream, Func<HttpClient, Func<HttpRequestMessage>, string, string, int, CancellationToken, T> send,
+        CancellationToken ct)
     {
         var messages = history.Select(m => new { role = m.Role, content = m.Content }).ToList();
         messages.Add(new { role = "user", content = userMessage });
@@ -86,7 +87,7 @@ public sealed class ClaudeBackend : IAiBackend
 
         var url = BaseUrl + "/v1/messages";
         var key = _cfg.ApiKey;
-        return AiRequestHelper.SendWithRetryAsync(Http,
+        return send(Http,
             () => WithHeaders(new HttpRequestMessage(HttpMethod.Post, url)
                 { Content = new StringContent(json, Encoding.UTF8, "application/json") }, key),
             ProviderName, url, _cfg.TimeoutSec, ct);

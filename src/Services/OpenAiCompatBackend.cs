@@ -35,21 +35,20 @@ public sealed class OpenAiCompatBackend : IAiBackend
     public async Task<string> CompleteWithHistoryAsync(string systemPrompt, IReadOnlyList<ChatMessage> history,
         string userMessage, CancellationToken ct)
     {
-        var body = await PostAsync(systemPrompt, history, userMessage, false, ct);
+        var body = await PostAsync(systemPrompt, history, userMessage, false, AiRequestHelper.SendWithRetryAsync, ct);
         using var doc = JsonDocument.Parse(body);
         return doc.RootElement.GetProperty("choices")[0].GetProperty("message")
             .GetProperty("content").GetString() ?? "";
     }
 
     /// <summary>
-    /// AiRequestHelper hands back the whole body, so the "data:" events are read once it has
-    /// arrived; each yields its delta text in order.
+    /// AiRequestHelper hands back the body line by line as it arrives, so each "data:" event yields
+    /// its delta text as soon as it is read.
     /// </summary>
     public async IAsyncEnumerable<string> StreamWithHistoryAsync(string systemPrompt, IReadOnlyList<ChatMessage> history,
         string userMessage, [EnumeratorCancellation] CancellationToken ct)
     {
-        var body = await PostAsync(systemPrompt, history, userMessage, true, ct);
-        foreach (var line in body.Split('\n'))
+        await foreach (var line in PostAsync(systemPrompt, history, userMessage, true, AiRequestHelper.StreamLinesWithRetryAsync, ct))
         {
             var l = line.Trim();
             if (!l.StartsWith("data:", StringComparison.Ordinal)) continue;
@@ -74,8 +73,10 @@ public sealed class OpenAiCompatBackend : IAiBackend
         return true;
     }
 
-    private Task<string> PostAsync(string systemPrompt, IReadOnlyList<ChatMessage> history, string userMessage,
-        bool stream, CancellationToken ct)
+    // send is AiRequestHelper's SendWithRetryAsync, or StreamLinesWithRetryAsync for a streamed answer.
+    private T PostAsync<T>(string systemPrompt, IReadOnlyList<ChatMessage> history, string userMessage,
+        bool stream, Func<HttpClient, Func<HttpRequestMessage>, string, string, int, CancellationToken, T> send,
+        CancellationToken ct)
     {
         var messages = new List<object> { new { role = "system", content = systemPrompt } };
         foreach (var m in history) messages.Add(new { role = m.Role, content = m.Content });
@@ -84,7 +85,7 @@ public sealed class OpenAiCompatBackend : IAiBackend
 
         var url = BaseUrl + "/chat/completions";
         var key = _cfg.ApiKey;
-        return AiRequestHelper.SendWithRetryAsync(Http,
+        return send(Http,
             () => Authorize(new HttpRequestMessage(HttpMethod.Post, url)
                 { Content = new StringContent(json, Encoding.UTF8, "application/json") }, key),
             ProviderName, url, _cfg.TimeoutSec, ct);

@@ -8,10 +8,11 @@ Speaks the two API shapes the program uses, on 127.0.0.1 only:
 The answer echoes the last user message behind a prefix naming the model, the number of
 messages and the system prompt's length; streamed answers come word by word.
 
-Usage: python3 ai_provider.py PORT [--key KEY] [--fail-first N]
+Usage: python3 ai_provider.py PORT [--key KEY] [--fail-first N] [--delay SECONDS]
   PORT 0 picks a free port. The first stdout line is "listening on http://127.0.0.1:PORT".
   --key KEY       refuse (401) requests whose x-api-key / Bearer token is not KEY
   --fail-first N  answer the first N POST requests with 429 (Retry-After: 1)
+  --delay SECONDS wait this long before each chunk of a streamed answer
   --quiet         no request log on stderr
 """
 import argparse
@@ -117,6 +118,7 @@ class Handler(BaseHTTPRequestHandler):
         self.close_connection = True  # no Content-Length: the body ends when the socket closes
 
         def event(name, obj):
+            time.sleep(args.delay)
             line = (f"event: {name}\n" if name else "") + "data: " + (
                 obj if isinstance(obj, str) else json.dumps(obj, ensure_ascii=False)) + "\n\n"
             self.wfile.write(line.encode("utf-8"))
@@ -149,6 +151,7 @@ def main():
     p.add_argument("port", type=int)
     p.add_argument("--key", default="")
     p.add_argument("--fail-first", type=int, default=0)
+    p.add_argument("--delay", type=float, default=0)
     p.add_argument("--quiet", action="store_true")
     args = p.parse_args()
     fails_left = args.fail_first

@@ -54,6 +54,20 @@ public class AiTests(AiStandIn stub) : IClassFixture<AiStandIn>
         Assert.Equal(await ai.AskWithHistoryAsync(history, "what next in this log?"), string.Concat(chunks));
     }
 
+    [Theory]
+    [InlineData("Ollama")]
+    [InlineData("Claude")]
+    public async Task AskStreaming_FirstChunkArrivesWhileLastIsHeldBack(string provider)
+    {
+        // One event a second: the last chunk comes after more than ten seconds, the first within three.
+        using var slow = new AiStandIn("--key test-key --delay 1");
+        var chunks = slow.Service(provider).AskStreamingAsync([], "slow answer?").GetAsyncEnumerator();
+        var first = chunks.MoveNextAsync().AsTask();
+        Assert.Same(first, await Task.WhenAny(first, Task.Delay(6000)));
+        Assert.True(first.Result);
+        await chunks.DisposeAsync();
+    }
+
     [Fact]
     public async Task HttpErrors_401Text_And400DetailFromBody()
     {
