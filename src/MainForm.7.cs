@@ -272,7 +272,7 @@ public partial class MainForm : Form
 
         if (_textView.CaretLine.HasValue)
         {
-            startLine = _textView.CaretLine.Value + 1;
+            startLine = _textView.GetCaretFileLine() + 1;
             startOffset = _textView.GetCaretFileOffset();
             // Text search starts on the line after the caret so repeating Find Next moves past the
             // current match.

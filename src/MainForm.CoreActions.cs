@@ -62,7 +62,7 @@ namespace LargeFileViewer
             }
 
             long searchStartTicks = Stopwatch.GetTimestamp();
-            long endLine   = _textView.CaretLine ?? _textView.ApproxFirstVisibleLine;
+            long endLine   = _textView.GetCaretFileLine();
             long endOffset = _textView.GetCaretFileOffset();
             GalvomexLog.Info(GalvomexLogCategory.Search, "FindPrev starting",
                 LogField.PrivatePath("path", capturedDoc.FilePath),

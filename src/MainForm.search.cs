@@ -135,14 +135,14 @@ public partial class MainForm
             // Forward starts at the next line, so a match on the caret line is skipped and
             // repeating Find Next moves on.
             startOffset = capturedDoc.GetNextLineOffset(_textView.GetCaretFileOffset());
-            startLine = (_textView.CaretLine ?? _textView.ApproxFirstVisibleLine) + 1;
+            startLine = _textView.GetCaretFileLine() + 1;
         }
         else
         {
             // Backward starts one byte before the caret, clamped at 0 for a caret at the file
             // start.
             startOffset = Math.Max(0, _textView.GetCaretFileOffset() - 1);
-            startLine = Math.Max(0, (_textView.CaretLine ?? _textView.ApproxFirstVisibleLine) - 1);
+            startLine = Math.Max(0, _textView.GetCaretFileLine() - 1);
         }
 
         Regex? rx = null;

@@ -177,9 +177,10 @@ namespace LargeFileViewer.Controls
             if (_navCurrent?.Previous == null) return;
             _navCurrent = _navCurrent.Previous;
             // ScrollToFileOffset may call PushNavHistory. The flag stops a back or forward move
-            // from being recorded as a new jump that would cut off the forward history.
+            // from being recorded as a new jump that would cut off the forward history. The place is
+            // not clamped to the last page, so the view lands on the recorded place itself.
             _navSuppressPush = true;
-            ScrollToFileOffset(_navCurrent.Value, immediate: false);
+            ScrollToFileOffset(_navCurrent.Value, immediate: false, clampToBottom: false);
             _navSuppressPush = false;
         }
 
@@ -189,7 +190,7 @@ namespace LargeFileViewer.Controls
             if (_navCurrent?.Next == null) return;
             _navCurrent = _navCurrent.Next;
             _navSuppressPush = true;
-            ScrollToFileOffset(_navCurrent.Value, immediate: false);
+            ScrollToFileOffset(_navCurrent.Value, immediate: false, clampToBottom: false);
             _navSuppressPush = false;
         }
 

@@ -87,9 +87,9 @@ public partial class LargeFileTextView : System.Windows.Forms.UserControl
     // Mono's MeasureText leaves out trailing spaces; a bar after them keeps them, and its own
     // width is taken off again.
     private int MeasureKeepingTrailingSpaces(string seg) => seg.EndsWith(" ", StringComparison.Ordinal)
-        ? TextRenderer.MeasureText(seg + "|", Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width
+        ? TextRenderer.MeasureText(seg + "|", Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width
             - TextRenderer.MeasureText("|", Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width
-        : TextRenderer.MeasureText(seg, Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding).Width;
+        : TextRenderer.MeasureText(seg, Font, new Size(int.MaxValue, _lineHeight), TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width;
 
     private int GdiMeasureSegment(string seg)
     {
@@ -514,7 +514,7 @@ public partial class LargeFileTextView : System.Windows.Forms.UserControl
             // The loop stops at the first token beyond the right edge, so no token listed after it
             // is drawn.
             if (tokenX > textArea.Right) break;
-            DrawTextWithTabs(g, layout, token.CharOffset, end, y, color, null, "DrawTextWithTabs.Syntax", TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping, false);
+            DrawTextWithTabs(g, layout, token.CharOffset, end, y, color, null, "DrawTextWithTabs.Syntax", TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping | TextFormatFlags.NoPrefix, false);
         }
     }
 

@@ -356,12 +356,12 @@ public partial class LargeFileTextView : UserControl
             // Plain text before the match in the visible range
             if (mStart > pos)
                 DrawTextWithTabs(g, layout, pos, mStart, y, rawFg, null, "DrawTextWithTabs.Highlight",
-                    TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping,
+                    TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping | TextFormatFlags.NoPrefix,
                     false);
 
             // Match (has background)
             DrawTextWithTabs(g, layout, mStart, mEnd, y, m.ForeColor, m.BackColor, "DrawTextWithTabs.Highlight",
-                TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping,
+                TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping | TextFormatFlags.NoPrefix,
                 false);
 
             pos = mEnd;
@@ -370,7 +370,7 @@ public partial class LargeFileTextView : UserControl
         // Plain text after the last match in the visible range
         if (pos < visibleEndChar)
             DrawTextWithTabs(g, layout, pos, visibleEndChar, y, rawFg, null, "DrawTextWithTabs.Highlight",
-                TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping,
+                TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping | TextFormatFlags.NoPrefix,
                 false);
     }
 

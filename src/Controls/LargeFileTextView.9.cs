@@ -592,6 +592,14 @@ namespace LargeFileViewer.Controls
             return _firstVisibleOffset;
         }
 
+        // The line of the place GetCaretFileOffset returns: the caret line when it is on screen,
+        // else the top line.
+        public long GetCaretFileLine()
+        {
+            EnsureViewportSnapshot();
+            return _selectionStartLine is long line && IsLineVisibleInViewport(line) ? line : _approxFirstVisibleLine;
+        }
+
         private static long ColToByteOffset(string text, int col, Encoding enc)
         {
             if (string.IsNullOrEmpty(text) || col <= 0) return 0;

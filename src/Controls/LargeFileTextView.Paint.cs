@@ -420,7 +420,7 @@ public partial class LargeFileTextView
                     // The whole visible range is drawn once in the base colour. The matched inline
                     // segments are then painted over it.
                     DrawTextWithTabs(g, layout, visStart, visEnd, y, logFg, null, "DrawTextWithTabs.Inline",
-                        TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping, false);
+                        TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping | TextFormatFlags.NoPrefix, false);
                     // 收集所有内联规则的匹配范围
                     var segments = new List<(int Start, int End, Color Fg, Color? Bg)>();
                     foreach (var rule in matchedInlineRules)
@@ -451,7 +451,7 @@ public partial class LargeFileTextView
                             continue;
                         }
                         DrawTextWithTabs(g, layout, drawStart, drawEnd, y, segFg, segBg, "DrawTextWithTabs.Inline",
-                            TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping, false);
+                            TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping | TextFormatFlags.NoPrefix, false);
                         lastEnd2 = e;
                     }
                     // 搜索高亮叠加在内联规则之上
@@ -465,7 +465,7 @@ public partial class LargeFileTextView
                         int hlEnd = Math.Min(match.StartIndex + matchLen, visEnd);
                         if (hlEnd <= hlStart) continue;
                         DrawTextWithTabs(g, layout, hlStart, hlEnd, y, match.ForeColor, match.BackColor ?? Color.Yellow, "DrawTextWithTabs.Highlight",
-                            TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping, false);
+                            TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPrefix, false);
                     }
                 }
                 else if (highlightMatches.Count > 0)
@@ -478,7 +478,7 @@ public partial class LargeFileTextView
                     // 无高亮：按默认前景色绘制
                     var defaultColor = (logFg != ForeColor) ? logFg : this.ForeColor;
                     DrawTextWithTabs(g, layout, visStart, visEnd, y, defaultColor, null, "DrawTextWithTabs.Normal",
-                        TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping, false);
+                        TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoClipping | TextFormatFlags.NoPrefix, false);
                 }
             }
             finally
@@ -529,7 +529,7 @@ public partial class LargeFileTextView
                         var oldHintClip = g.Clip;
                         g.SetClip(hintClip);
                         TextRenderer.DrawText(g, hintText, hintFont, hintRect, _theme.LineNumberFg,
-                            TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
+                            TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
                         g.Clip = oldHintClip;
                     }
                 }

@@ -40,7 +40,7 @@ public class JobsSearchTests : IDisposable
 
     static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
-    // Answers the next modal dialog: its text boxes get the texts in order, then OK.
+    // Answers the next modal dialog: its text and number boxes get the texts in order, then OK.
     static void Answer(params string[] texts)
     {
         var t = new System.Windows.Forms.Timer { Interval = 100 };
@@ -49,8 +49,10 @@ public class JobsSearchTests : IDisposable
             var d = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
             if (d == null) return;
             t.Dispose();
-            var boxes = All(d).Where(c => c is TextBox || c is ComboBox { DropDownStyle: ComboBoxStyle.DropDown });
-            foreach (var (box, text) in boxes.Zip(texts, (b, x) => (b, x))) box.Text = text;
+            var boxes = All(d).Where(c => c is TextBox { Parent: not UpDownBase } || c is NumericUpDown || c is ComboBox { DropDownStyle: ComboBoxStyle.DropDown });
+            // Mono's NumericUpDown does not always take a text set from code, so it gets the value.
+            foreach (var (box, text) in boxes.Zip(texts, (b, x) => (b, x)))
+                if (box is NumericUpDown n) n.Value = decimal.Parse(text); else box.Text = text;
             d.AcceptButton!.PerformClick();
         };
         t.Start();
@@ -100,6 +102,40 @@ public class JobsSearchTests : IDisposable
         Assert.True(fwd.Enabled);
         fwd.PerformClick();
         Assert.Equal(90L, View.FirstVisibleLine);
+    }
+
+    [Fact]
+    public void BackAndForward_AfterGoToTheLastLine_ReturnToTheRecordedPlaces()
+    {
+        Show();
+        Call("OpenFile", Lines("e.log", Enumerable.Range(1, 200).Select(i => "line " + i).ToArray()), null, true);
+        Answer("200");
+        F<ToolStripMenuItem>("_gotoMI").PerformClick();
+        long end = View.FirstVisibleOffset;
+        Answer("50");
+        F<ToolStripMenuItem>("_gotoMI").PerformClick();
+        var back = F<ToolStripMenuItem>("_navBackMI");
+        var fwd = F<ToolStripMenuItem>("_navForwardMI");
+        back.PerformClick();
+        Assert.Equal(end, View.FirstVisibleOffset);
+        back.PerformClick();
+        Assert.Equal(0L, View.FirstVisibleOffset);
+        fwd.PerformClick();
+        fwd.PerformClick();
+        Assert.Equal(49L, View.FirstVisibleLine);
+    }
+
+    [Fact]
+    public void FindNext_WithTheCaretOffScreen_LabelsTheHitWithItsLine()
+    {
+        Show();
+        Call("OpenFile", Lines("f.log", Enumerable.Range(1, 200).Select(i => i == 9 ? "a timeout" : "line " + i).ToArray()), null, true);
+        View.GoToLine(44);
+        View.ScrollLines(-44);
+        F<ToolStripComboBox>("_searchTextBox").Text = "timeout";
+        F<ToolStripMenuItem>("_findMI").PerformClick();
+        Assert.True(Pump(() => View.CaretLine != 44L), "caret " + View.CaretLine);
+        Assert.Equal((8L, 8L), (View.CaretLine!.Value, View.FirstVisibleLine));
     }
 
     [Fact]

@@ -124,6 +124,23 @@ public class TextViewTests
     }
 
     [Fact]
+    public void View_DrawsAmpersandsAsText()
+    {
+        // The black text of a line of '&' reaches as far right as that of a line of '#'.
+        int Right(char c)
+        {
+            var (form, view, _) = Open(new string(c, 60) + "\n");
+            using (form)
+            using (var bmp = new Bitmap(view.Width, view.Height))
+            {
+                view.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+                return Enumerable.Range(0, bmp.Width - 40).Last(x => Enumerable.Range(0, bmp.Height).Any(y => bmp.GetPixel(x, y).GetBrightness() < 0.25f));
+            }
+        }
+        Assert.InRange(Right('&') - Right('#'), -8, 8);
+    }
+
+    [Fact]
     public void View_CopyWithLineNumbers_AndBase64TransformCopy()
     {
         var (form, view, doc) = Open(Lines(20, i => "row" + i));
