@@ -591,7 +591,7 @@ public partial class LargeFileTextView : UserControl
             // with an 8 px character a 40 px cell gets 56 px.
             int w = TextRenderer.MeasureText(g, cols[i], Font,
                         new Size(int.MaxValue, _lineHeight),
-                        TextFormatFlags.NoPadding).Width + charPad * 2;
+                        TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width + charPad * 2;
             // Measured widths only ever grow, so a narrow line that scrolls into view never
             // shrinks a column.
             if (w > _columnWidths[i])

@@ -136,7 +136,7 @@ namespace LargeFileViewer.Controls
 
                 int targetWidth = TextRenderer.MeasureText(
                     graphics, text, Font, new Size(int.MaxValue, _lineHeight),
-                    TextFormatFlags.NoPadding).Width + textPadding;
+                    TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width + textPadding;
                 // Automatic widths only grow, so columns do not jump narrower while profiling goes
                 // on.
                 if (targetWidth > _columnWidths[ci])
@@ -281,7 +281,7 @@ namespace LargeFileViewer.Controls
 
                     int w = TextRenderer.MeasureText(g, parts[i], Font,
                         new Size(int.MaxValue, _lineHeight),
-                        TextFormatFlags.NoPadding).Width;
+                        TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width;
                     w += textPadding;
                     if (w > widths[i]) widths[i] = w;
                 }
@@ -331,7 +331,7 @@ namespace LargeFileViewer.Controls
             int w = Math.Max(_charWidth * 4,
                 TextRenderer.MeasureText(g, longest, Font,
                     new Size(int.MaxValue, _lineHeight),
-                    TextFormatFlags.NoPadding).Width + textPadding);
+                    TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width + textPadding);
             _columnWidths[colIndex] = w;
             // The fitted width is stored as a manual width so later profiling chunks do not widen
             // it again.
@@ -365,7 +365,7 @@ namespace LargeFileViewer.Controls
                 int w = Math.Max(_charWidth * 4,
                     TextRenderer.MeasureText(g, maxWidths[i], Font,
                         new Size(int.MaxValue, _lineHeight),
-                        TextFormatFlags.NoPadding).Width + textPadding);
+                        TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width + textPadding);
                 _columnWidths[i] = w;
                 if (_csvManualWidths != null && i < _csvManualWidths.Length) _csvManualWidths[i] = w;
             }

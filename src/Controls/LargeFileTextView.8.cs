@@ -208,10 +208,10 @@ public partial class LargeFileTextView : UserControl
                 // text rect that DrawColumnCells uses, which starts at drawX + charWidth.
                 int x1 = cellX + _charWidth + (left > 0 ? TextRenderer.MeasureText(
                     cell.Substring(0, left), Font, new Size(int.MaxValue, _lineHeight),
-                    TextFormatFlags.NoPadding).Width : 0);
+                    TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width : 0);
                 int x2 = cellX + _charWidth + TextRenderer.MeasureText(
                     cell.Substring(0, right), Font, new Size(int.MaxValue, _lineHeight),
-                    TextFormatFlags.NoPadding).Width;
+                    TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width;
 
                 // The clip is the cell rectangle intersected with the text area, so a highlight
                 // never spills into the next column or over the line-number gutter.
@@ -232,7 +232,7 @@ public partial class LargeFileTextView : UserControl
                     new Rectangle(x1, y, width, _lineHeight),
                     m.ForeColor,
                     hlBack,
-                    TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping);
+                    TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPrefix);
                 g.ResetClip();
             }
 
@@ -305,7 +305,7 @@ public partial class LargeFileTextView : UserControl
             g.SetClip(clipRect);
             TextRenderer.DrawText(
                 g, cell, Font, textRect, ForeColor,
-                TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping);
+                TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPrefix);
             g.ResetClip();
 
             // Cell divider (right border)

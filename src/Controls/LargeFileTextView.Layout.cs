@@ -603,12 +603,17 @@ namespace LargeFileViewer.Controls
                         int v = _vScrollBar.Value;
                         // The tracking position is read with GetScrollInfo, because the
                         // scrollbar's Value does not change during a drag. The Value is used only
-                        // when the handle is missing or the call fails.
+                        // when the handle is missing or the call fails, or cannot be made (Mono has
+                        // no user32; its scrollbar's Value follows the drag).
                         if (_vScrollBar.IsHandleCreated)
                         {
                             var si = new SCROLLINFO { cbSize = System.Runtime.InteropServices.Marshal.SizeOf<SCROLLINFO>(), fMask = SIF_TRACKPOS };
-                            if (GetScrollInfo(_vScrollBar.Handle, SB_CTL, ref si))
-                                v = si.nTrackPos;
+                            try
+                            {
+                                if (GetScrollInfo(_vScrollBar.Handle, SB_CTL, ref si))
+                                    v = si.nTrackPos;
+                            }
+                            catch (EntryPointNotFoundException) { }
                         }
 
                         v = Math.Clamp(v, _vScrollBar.Minimum, _vScrollBar.Maximum);

@@ -12,6 +12,7 @@ public class TextViewTests
     private sealed class KeyView : LargeFileTextView
     {
         public void Press(char c) => OnKeyPress(new KeyPressEventArgs(c));
+        public void Send(int msg, int wParam) { var m = Message.Create(Handle, msg, (IntPtr)wParam, IntPtr.Zero); WndProc(ref m); }
     }
 
     private static string WriteFile(string text, string ext = ".log")
@@ -138,6 +139,19 @@ public class TextViewTests
             }
         }
         Assert.InRange(Right('&') - Right('#'), -8, 8);
+    }
+
+    [Fact]
+    public void View_ThumbReleasedMidway_ScrollsThere()
+    {
+        var (form, view, _) = Open(Lines(2000, i => "row " + i));
+        using (form)
+        {
+            view.Controls.OfType<VScrollBar>().Single().Value = 1000; // Mono's Value follows the drag
+            view.Send(0x115, 4); // WM_VSCROLL, SB_THUMBPOSITION
+            Pump();
+            Assert.InRange(view.ApproxFirstVisibleLine, 900, 1100);
+        }
     }
 
     [Fact]
