@@ -254,7 +254,7 @@ public partial class MainForm
         };
         viModeMI.Click += (_, _) =>
         {
-            _textView.ViMode = viModeMI.Checked;
+            _textView.ViMode = _settings.ViMode = viModeMI.Checked;
             // The status label text depends on the vi mode flag, so it is refreshed right after
             // the flag changes.
             _fileStatusLabel.Text = ViModeStatusText();

@@ -25,22 +25,7 @@ public partial class MainForm : Form
         // apart after the settings are replaced; the notice is shown because the new language is
         // not applied to the current UI here.
         string oldLanguage = _settings.Language;
-        using var dlg = new SettingsDialog(_settings,
-            onThemePreview: theme =>
-            {
-                // This callback previews a theme live while the dialog is open; every view that
-                // has a theme must be listed here and again in the cancel branch, or a view keeps
-                // the previewed colours after Cancel.
-                _textView.ApplyTheme(theme);
-                _hexView.ApplyTheme(theme);
-                _hexStructureView?.ApplyTheme(theme);
-                _hexDataInspector?.ApplyTheme(theme);
-                _filterView?.ApplyTheme(theme);
-                _symbolNavigatorView?.ApplyTheme(theme);
-                _processMonitorDialog?.ApplyTheme(theme);
-                _textView.Refresh();
-                _hexView.Refresh();
-            });
+        using var dlg = new SettingsDialog(_settings, onThemePreview: PreviewTheme);
         if (dlg.ShowDialog(this) == DialogResult.OK)
         {
             // The dialog's result replaces the settings object, so anything that captured the old
@@ -66,6 +51,22 @@ public partial class MainForm : Form
             _symbolNavigatorView?.ApplyTheme(theme);
             _processMonitorDialog?.ApplyTheme(theme);
         }
+    }
+
+    private void PreviewTheme(ViewerTheme theme)
+    {
+        // This callback previews a theme live while the dialog is open; every view that
+        // has a theme must be listed here and again in the cancel branch, or a view keeps
+        // the previewed colours after Cancel.
+        _textView.ApplyTheme(theme);
+        _hexView.ApplyTheme(theme);
+        _hexStructureView?.ApplyTheme(theme);
+        _hexDataInspector?.ApplyTheme(theme);
+        _filterView?.ApplyTheme(theme);
+        _symbolNavigatorView?.ApplyTheme(theme);
+        _processMonitorDialog?.ApplyTheme(theme);
+        _textView.Refresh();
+        _hexView.Refresh();
     }
 
     private void UpdateRecentFilesMenu(ToolStripMenuItem parent)

@@ -548,13 +548,15 @@ public partial class MainForm
             list.Items.Add(display);
         }
 
+        // The chosen window is activated once the list has closed: ShowDialog activates the owner
+        // again when it returns.
+        MainForm? chosen = null;
         list.DoubleClick += (_, _) =>
         {
             int i = list.SelectedIndex;
             if (i >= 0 && i < wins.Count)
             {
-                wins[i].BringToFront();
-                wins[i].Activate();
+                chosen = wins[i];
                 // A double-click closes the dialog itself. The button closes it through its
                 // DialogResult instead.
                 dlg.Close();
@@ -571,10 +573,7 @@ public partial class MainForm
         {
             int i = list.SelectedIndex;
             if (i >= 0 && i < wins.Count)
-            {
-                wins[i].BringToFront();
-                wins[i].Activate();
-            }
+                chosen = wins[i];
         };
 
         var flow = new FlowLayoutPanel
@@ -593,6 +592,8 @@ public partial class MainForm
         dlg.AcceptButton = btn;
 
         dlg.ShowDialog(this);
+        chosen?.BringToFront();
+        chosen?.Activate();
     }
 
     #endregion

@@ -477,13 +477,18 @@ public partial class MainForm : Form
 
     private void OpenSettings()
     {
-        // Theme name and highlight signature are captured before the dialog runs, because
-        // dlg.Result replaces _settings and the old values would be lost.
+        // Theme name, highlight signature and language are captured before the dialog runs,
+        // because dlg.Result replaces _settings and the old values would be lost.
         var previousThemeName = _settings.LastThemeName;
         var previousHighlightSignature = HighlightRulesSignature(_settings.HighlightRules);
-        using var dlg = new SettingsDialog(_settings, ExportSettings, ImportSettings);
+        string oldLanguage = _settings.Language;
+        using var dlg = new SettingsDialog(_settings, ExportSettings, ImportSettings, PreviewTheme);
         if (dlg.ShowDialog(this) != DialogResult.OK)
+        {
+            // On cancel the theme resolved from the unchanged settings undoes the live preview.
+            PreviewTheme(ResolveTheme(_settings));
             return;
+        }
 
         _settings = dlg.Result;
         if (!string.Equals(previousThemeName, _settings.LastThemeName, StringComparison.Ordinal))
@@ -516,6 +521,9 @@ public partial class MainForm : Form
         if (_document != null)
             ApplyExtensionPreset(_document.FilePath);
         _settings.Save();
+        if (_settings.Language != oldLanguage)
+            MessageBox.Show(this, Lang.T("Settings.General.LanguageChangedMsg"),
+                Lang.T("Common.Info"), MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     private static string HighlightRulesSignature(IEnumerable<SavedHighlightRule> rules)

@@ -101,6 +101,60 @@ public class JobsToolsTests : IDisposable
     }
 
     [Fact]
+    public void Settings_ThemeEditorPreviewsOnTheViewAndCancelUndoesIt()
+    {
+        var f = Form("a.log");
+        var before = View(f).BackColor;
+        Color? previewed = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var top = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
+            if (top is ThemeEditorDialog editor)
+            {
+                All(editor).OfType<Button>().First(b => b.Text == Lang.T("ThemeEditor.BtnReset")).PerformClick();
+                previewed = View(f).BackColor;
+                editor.Close();
+            }
+            else if (top is SettingsDialog dlg && previewed == null)
+            {
+                // The navigation list comes first; page 2 holds the theme.
+                All(dlg).OfType<ListBox>().First().SelectedIndex = 2;
+                All(dlg).OfType<ComboBox>().First(c => c.Items.Contains(ViewerTheme.Presets[1].Name)).SelectedIndex = 1;
+                // The editor opens modally, so the click runs after this tick.
+                dlg.BeginInvoke(() => All(dlg).OfType<Button>().First(b => b.Text == Lang.T("Settings.View.ThemeCustom")).PerformClick());
+            }
+            else top?.Close();
+        };
+        timer.Start();
+        Call(f, "OpenSettings");
+        Assert.Equal(((Color)ViewerTheme.Presets[1].Background).ToArgb(), previewed?.ToArgb());
+        Assert.Equal(before, View(f).BackColor);
+    }
+
+    [Fact]
+    public void Settings_HighlightRuleTypedIntoTheNewRowIsKept()
+    {
+        var f = Form("a.log");
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal) is not SettingsDialog dlg) return;
+            timer.Stop();
+            All(dlg).OfType<ListBox>().First().SelectedIndex = 4;
+            var grid = All(dlg).OfType<DataGridView>().First(g => g.Columns.Contains("Keyword"));
+            grid.CurrentCell = grid.Rows[grid.NewRowIndex].Cells["Keyword"];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = "ERROR";
+            grid.EndEdit();
+            dlg.AcceptButton.PerformClick();
+        };
+        timer.Start();
+        Call(f, "OpenSettings");
+        Assert.Equal(["ERROR"], F<AppSettings>(f, "_settings").HighlightRules.Select(r => r.Keyword));
+    }
+
+    [Fact]
     public void CustomKeyBinding_ReachesMenuAndShortcutList()
     {
         var s = new AppSettings();
@@ -151,6 +205,44 @@ public class JobsToolsTests : IDisposable
         Call(a, "ShowWindowList");
         Assert.Contains(Path.Combine(_dir, "a.log"), listed!);
         Assert.Contains(Path.Combine(_dir, "b.log"), listed!);
+    }
+
+    [Fact]
+    public void WindowList_SwitchActivatesTheChosenWindow()
+    {
+        // Activation is the window manager's job; Debian's openbox manages the display for this test.
+        using var wm = Process.Start(new ProcessStartInfo("openbox") { UseShellExecute = false })!;
+        try
+        {
+            var a = Form("a.log");
+            var b = Form("b.log");
+            a.Activate();
+            Assert.True(Pump(() => System.Windows.Forms.Form.ActiveForm == a));
+            using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal);
+                if (dlg == null) return;
+                All(dlg).OfType<ListBox>().First().SelectedItem = Path.Combine(_dir, "b.log");
+                dlg.AcceptButton.PerformClick();
+            };
+            timer.Start();
+            Call(a, "ShowWindowList");
+            Pump(() => false, 500);
+            Assert.Same(b, System.Windows.Forms.Form.ActiveForm);
+        }
+        finally { wm.Kill(); }
+    }
+
+    [Fact]
+    public void ViMode_MenuToggleShowsInTheStatusBar()
+    {
+        var f = Form("a.log");
+        var item = F<ToolStripMenuItem>(f, "_viModeMIRef");
+        item.PerformClick();
+        Assert.Equal("vi", F<ToolStripStatusLabel>(f, "_fileStatusLabel").Text);
+        item.PerformClick();
+        Assert.Equal("", F<ToolStripStatusLabel>(f, "_fileStatusLabel").Text);
     }
 
     [Fact]
