@@ -286,6 +286,9 @@ public partial class MainForm : Form
                 // file.
                 _textView.ScrollToFileOffset(0, true, 0, true, true, null, true);
                 UpdateAllStatus();
+                _document.StartExactLineCount();
+                _encodingComboBox.SelectedIndex = _encodingComboBox.Items.Cast<EncodingItem>().ToList()
+                    .FindIndex(i => i.Encoding.CodePage == enc.CodePage && i.Encoding.GetPreamble().Length == enc.GetPreamble().Length);
             }
             catch { /* best-effort */ }
         }

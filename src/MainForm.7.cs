@@ -66,6 +66,8 @@ public partial class MainForm : Form
                         _document.Dispose();
                         _document = null;
                         RefreshNavigatorContext();
+                        UpdateAllStatus();
+                        UpdateMenuState();
                         return;
                     }
                     if (r == DialogResult.No)

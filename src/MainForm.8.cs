@@ -81,8 +81,10 @@ public partial class MainForm
         var enc = GetSelectedEncoding();
         if (enc == null) return;
         // Picking the encoding the document already uses is a no-op, so the file is not reopened
-        // or recounted. WebName is compared ignoring case.
-        if (enc.WebName.Equals(_document.Encoding.WebName, StringComparison.OrdinalIgnoreCase)) return;
+        // or recounted. WebName is compared ignoring case, and the preamble length tells UTF-8 with
+        // and without a BOM apart.
+        if (enc.WebName.Equals(_document.Encoding.WebName, StringComparison.OrdinalIgnoreCase)
+            && enc.GetPreamble().Length == _document.Encoding.GetPreamble().Length) return;
 
         _encodingFallback = false; // 手動エンコーディング選択時はリセット
         var encSw = System.Diagnostics.Stopwatch.GetTimestamp();

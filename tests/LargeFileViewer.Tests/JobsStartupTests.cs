@@ -133,6 +133,19 @@ public class JobsStartupTests : IDisposable
     }
 
     [Fact]
+    public void BinaryFile_Cancelled_LeavesNoFileInTheTitleOrStatusBar()
+    {
+        var bin = Path.Combine(_dir, "c.dat");
+        File.WriteAllBytes(bin, Enumerable.Range(0, 4096).Select(i => (byte)i).ToArray());
+        var f = Form(Lines("c.txt", 3));
+        _press = "Cancel";
+        Call(f, "OpenFile", bin, null, true);
+        Assert.True(Pump(() => _closed.Count == 1));
+        Assert.Null(Doc(f));
+        Assert.DoesNotContain("c.txt", f.Text + F<ToolStripStatusLabel>(f, "_fileStatusLabel").Text);
+    }
+
+    [Fact]
     public void ExitWithUnsavedHexEdits_No_DiscardsThemAndCloses()
     {
         Settings(",\"ShowBinaryDetectionDialog\":false");
@@ -176,6 +189,17 @@ public class JobsStartupTests : IDisposable
         Call(g, "ResetSessionDialog"); // the driver presses Reset with the default choices
         Assert.Equal(0L, F<LargeFileTextView>(g, "_textView").FirstVisibleOffset);
         Assert.Equal(before - 1, Directory.GetFiles(sessions, "*.session.json").Length);
+    }
+
+    [Fact]
+    public void ResetSession_Encoding_ShowsTheDetectedEncodingInTheBox()
+    {
+        var f = Form(Lines("re.txt", 400));
+        var combo = F<ToolStripComboBox>(f, "_encodingComboBox");
+        combo.SelectedIndex = 4; // Shift_JIS
+        Call(f, "ResetSessionDialog"); // the driver presses Reset with the default choices
+        Assert.Equal(0, combo.SelectedIndex); // UTF-8, which the file is read with again
+        Assert.True(Pump(() => Doc(f)!.LineCountExact));
     }
 
     [Fact]

@@ -183,6 +183,17 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void EncodingSwitch_BetweenUtf8WithAndWithoutBom_IsTaken()
+    {
+        var f = Form(Lines("bom.txt", 3));
+        var combo = F<ToolStripComboBox>(f, "_encodingComboBox");
+        combo.SelectedIndex = 1; // UTF-8 with BOM
+        Assert.Equal(3, Doc(f)!.Encoding.GetPreamble().Length); // the status bar shows "(BOM)" from it
+        combo.SelectedIndex = 0; // UTF-8
+        Assert.Empty(Doc(f)!.Encoding.GetPreamble());
+    }
+
+    [Fact]
     public void RecentFiles_ListsOpenedFilesAndReopensFromTheMenu()
     {
         var a = Lines("ra.txt", 5);
