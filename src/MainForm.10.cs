@@ -722,7 +722,7 @@ public partial class MainForm
         var thresholdBytes = _settings.LongLineThresholdKB * 1024;
         var dlg = new LongLineDialog(_document, LongLineDialog.ScanMode.LongLines, thresholdBytes);
         dlg.JumpRequested += (_, offset) =>
-            _textView.ScrollToFileOffset(offset, false);
+            _textView.ScrollToFileOffset(offset, false, onDemandRegionScan: true);
         dlg.Show(this);
     }
 
@@ -735,7 +735,7 @@ public partial class MainForm
         }
         var dlg = new LongLineDialog(_document, LongLineDialog.ScanMode.EncodingErrors, 1024);
         dlg.JumpRequested += (_, offset) =>
-            _textView.ScrollToFileOffset(offset, false);
+            _textView.ScrollToFileOffset(offset, false, onDemandRegionScan: true);
         dlg.Show(this);
     }
 

@@ -404,7 +404,7 @@ public partial class MainForm : Form
                 _ctrlMIRef.Checked = _ctrlCharsButton.Checked;
             }
 
-            _textView.ShowControlChars = _ctrlCharsButton.Checked;
+            _textView.ShowControlChars = _settings.ShowControlChars = _ctrlCharsButton.Checked;
             _textView.InvalidateView();
         };
 
@@ -478,7 +478,7 @@ public partial class MainForm : Form
             // the value.
             int bytesPerRow = _hexBytesButton.Checked ? 32 : 16;
             _hexBytesButton.Text = bytesPerRow.ToString();
-            _hexView.BytesPerRow = bytesPerRow;
+            _hexView.BytesPerRow = _settings.HexBytesPerRow = bytesPerRow;
         };
 
         _hexToggleButton.Click += (_, _) =>

@@ -625,6 +625,9 @@ public sealed class HexView : UserControl
         // The raw length is used here, so a length of 0 or less leaves _selEnd before _selAnchor;
         // NormalizedSelection then swaps them.
         _selEnd = offset + highlightLength - 1;
+        // In edit mode the edit caret goes to the target too, so typing, the status bar and the
+        // inspector all use the place jumped to.
+        if (IsEditMode) { _editCaretOffset = offset; _pendingHighNibble = false; }
         ClampFirstVisibleRow();
         UpdateScrollBar();
         Invalidate();

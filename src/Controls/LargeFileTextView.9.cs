@@ -637,10 +637,11 @@ namespace LargeFileViewer.Controls
             _document.RefreshFileSize();
             long newSize = _document.FileSize;
             // If the file has shrunk, it is treated as rotated. Cached line data is dropped,
-            // counting restarts, and the view resets to the top.
+            // counting restarts, and the view and the caret reset to the top.
             if (newSize < oldSize)
             {
                 _document.ResetForRotation();
+                SetCaretLineAndCol(null, 0);
                 _document.StartExactLineCount();
                 _tailNewLinesFromOffset = 0;
                 _firstVisibleOffset = 0;
@@ -946,7 +947,8 @@ namespace LargeFileViewer.Controls
             }
             if (!_tailMode) return;
             if (_document == null) return;
-            ScrollToEnd();
+            // The poll's own path, so a change the watcher sees first still runs the watch pattern.
+            OnTailPollTick(sender, e);
         }
         #endregion
 

@@ -193,6 +193,15 @@ public class HexTests
     }
 
     [Fact]
+    public void HexViewEditModeJumpMovesTheEditCaret()
+    {
+        using var view = EditView(TempFile(new byte[64]));
+        view.ScrollToOffset(0x20, 2);
+        Assert.Equal(0x20, view.ActiveOffset);
+        view.EndEditMode();
+    }
+
+    [Fact]
     public void FindReplaceDialogReplacesMaskedPattern()
     {
         var path = TempFile(Encoding.ASCII.GetBytes("A1-A2-B3"));

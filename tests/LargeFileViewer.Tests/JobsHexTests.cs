@@ -90,6 +90,19 @@ public class JobsHexTests : IDisposable
     }
 
     [Fact]
+    public void RowWidthButton_SurvivesApplyingTheSettings()
+    {
+        var path = Path.Combine(_dir, "w.bin");
+        File.WriteAllBytes(path, new byte[4096]);
+        var f = Form(path);
+        F<ToolStripButton>(f, "_hexBytesButton").PerformClick();
+        // What Settings > OK runs.
+        typeof(MainForm).GetMethod("ApplySettings", Any, null, new[] { typeof(Models.AppSettings) }, null)!
+            .Invoke(f, new object[] { F<Models.AppSettings>(f, "_settings") });
+        Assert.Equal(32, F<HexView>(f, "_hexView").BytesPerRow);
+    }
+
+    [Fact]
     public void CopyFormats_AndBookmarksStepThroughRows()
     {
         var path = Path.Combine(_dir, "c.bin");

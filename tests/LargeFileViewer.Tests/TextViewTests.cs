@@ -192,6 +192,39 @@ public class TextViewTests
     }
 
     [Fact]
+    public void View_TailRotation_DropsTheOldCaretLine()
+    {
+        var (form, view, doc) = Open(Lines(300, i => "t" + i));
+        using (form)
+        {
+            view.StartTail();
+            view.GoToLine(250);
+            File.WriteAllText(doc.FilePath, Lines(5, i => "r" + i));
+            var until = DateTime.UtcNow.AddSeconds(5);
+            while (doc.FileSize > 100 && DateTime.UtcNow < until) Pump();
+            view.StopTail();
+            Assert.True(view.GetStatusLine() < 5, $"status line {view.GetStatusLine()}");
+        }
+    }
+
+    [Fact]
+    public void View_TailWatchPattern_BookmarksTheAppendedMatch()
+    {
+        var (form, view, doc) = Open(Lines(10, i => "t" + i));
+        using (form)
+        {
+            view.TailWatchPattern = "ALERT";
+            view.TailWatchBookmark = true;
+            view.StartTail();
+            File.AppendAllText(doc.FilePath, "quiet\nALERT here\n");
+            var until = DateTime.UtcNow.AddSeconds(5);
+            while (!view.HasBookmarks && DateTime.UtcNow < until) Pump();
+            view.StopTail();
+            Assert.True(view.HasBookmarks);
+        }
+    }
+
+    [Fact]
     public void View_CsvColumnViewSplitsCells()
     {
         var (form, view, doc) = Open("id,name,city\n1,alice,paris\n2,bob,rome\n", ".csv");
