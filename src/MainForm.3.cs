@@ -144,24 +144,24 @@ public partial class MainForm
 
         var lineNumMI = new ToolStripMenuItem(Lang.T("Menu.View.LineNumbers"))
         { CheckOnClick = true, Checked = _settings.ShowLineNumbers, ShortcutKeys = KeyBindingManager.GetKey("ToggleLineNumbers"), Tag = "ToggleLineNumbers" };
-        // Line number, header, ruler and footer items change the view flag and the setting, then
-        // repaint; no toolbar button mirrors them.
-        lineNumMI.Click += (_, _) => { _textView.ShowLineNumbers = _settings.ShowLineNumbers = lineNumMI.Checked; _textView.InvalidateView(); };
+        // Line number, header, ruler and footer items change only the view flag and repaint; no
+        // toolbar button mirrors them.
+        lineNumMI.Click += (_, _) => { _textView.ShowLineNumbers = lineNumMI.Checked; _textView.InvalidateView(); };
         // 表示メニューの表示ON/OF切替項目
         var headerMI = new ToolStripMenuItem(Lang.T("Menu.View.Header"))
         { CheckOnClick = true, Checked = _settings.ShowHeader, ShortcutKeys = KeyBindingManager.GetKey("ToggleHeader"), Tag = "ToggleHeader" };
-        headerMI.Click += (_, _) => { _textView.ShowHeader = _settings.ShowHeader = headerMI.Checked; _textView.InvalidateView(); };
+        headerMI.Click += (_, _) => { _textView.ShowHeader = headerMI.Checked; _textView.InvalidateView(); };
         var rulerMI = new ToolStripMenuItem(Lang.T("Menu.View.Ruler"))
         { CheckOnClick = true, Checked = _settings.ShowRuler, ShortcutKeys = KeyBindingManager.GetKey("ToggleRuler"), Tag = "ToggleRuler" };
-        rulerMI.Click += (_, _) => { _textView.ShowRuler = _settings.ShowRuler = rulerMI.Checked; _textView.InvalidateView(); };
+        rulerMI.Click += (_, _) => { _textView.ShowRuler = rulerMI.Checked; _textView.InvalidateView(); };
         var footerMI = new ToolStripMenuItem(Lang.T("Menu.View.Footer"))
         { CheckOnClick = true, Checked = _settings.ShowFooter, ShortcutKeys = KeyBindingManager.GetKey("ToggleFooter"), Tag = "ToggleFooter" };
-        footerMI.Click += (_, _) => { _textView.ShowFooter = _settings.ShowFooter = footerMI.Checked; _textView.InvalidateView(); };
+        footerMI.Click += (_, _) => { _textView.ShowFooter = footerMI.Checked; _textView.InvalidateView(); };
         var ctrlMI = new ToolStripMenuItem(Lang.T("Menu.View.ControlChars"))
         { CheckOnClick = true, Checked = _settings.ShowControlChars, ShortcutKeys = KeyBindingManager.GetKey("ToggleControlChars"), Tag = "ToggleControlChars" };
         // The control-character toolbar button is set directly rather than clicked, so the view
         // state is applied here and not twice.
-        ctrlMI.Click += (_, _) => { _ctrlCharsButton.Checked = ctrlMI.Checked; _textView.ShowControlChars = _settings.ShowControlChars = ctrlMI.Checked; _textView.InvalidateView(); };
+        ctrlMI.Click += (_, _) => { _ctrlCharsButton.Checked = ctrlMI.Checked; _textView.ShowControlChars = ctrlMI.Checked; _textView.InvalidateView(); };
         _ctrlMIRef = ctrlMI;
 
         _minimapMI = new ToolStripMenuItem(Lang.T("Menu.View.Minimap"))

@@ -404,7 +404,7 @@ public partial class MainForm : Form
                 _ctrlMIRef.Checked = _ctrlCharsButton.Checked;
             }
 
-            _textView.ShowControlChars = _settings.ShowControlChars = _ctrlCharsButton.Checked;
+            _textView.ShowControlChars = _ctrlCharsButton.Checked;
             _textView.InvalidateView();
         };
 

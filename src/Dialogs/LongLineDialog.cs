@@ -218,7 +218,7 @@ public sealed class LongLineDialog : Form
 
                 _statusLabel.Text = results.Count == 0
                     ? Lang.T("LongLineDialog.NoLongLine", _thresholdBytes / 1024)
-                    : Lang.T("LongLineDialog.FoundLong", $"{results.Count:N0}");
+                    : $"{results.Count:N0} 行見つかりました（ダブルクリックでジャンプ）";
             }
             else
             {
@@ -240,7 +240,7 @@ public sealed class LongLineDialog : Form
 
                 _statusLabel.Text = results.Count == 0
                     ? Lang.T("LongLineDialog.NoEncError")
-                    : Lang.T("LongLineDialog.FoundEncError", $"{results.Count:N0}");
+                    : $"{results.Count:N0} 行に異常が見つかりました（ダブルクリックでジャンプ）";
             }
         }
         catch (OperationCanceledException) { }

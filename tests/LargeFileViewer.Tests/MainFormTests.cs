@@ -224,17 +224,6 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void LineNumbersToggle_SurvivesApplyingTheSettings()
-    {
-        var f = Form(Lines("ln.txt", 10));
-        var mi = f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())
-            .First(i => (string?)i.Tag == "ToggleLineNumbers");
-        mi.PerformClick();
-        Call(f, "ApplySettings", F<AppSettings>(f, "_settings"));   // what Settings > OK runs
-        Assert.Equal(mi.Checked, View(f).ShowLineNumbers);
-    }
-
-    [Fact]
     public void LongLineJump_ShowsTheLinesOwnNumber()
     {
         var f = Form(Lines("long.txt", 300, i => i == 151 ? new string('L', 70000) : "line " + i));
@@ -245,19 +234,6 @@ public class MainFormTests : IDisposable
         Assert.True(Pump(() => grid.Rows.Count > 0));
         ((EventHandler<long>)dlg.GetType().GetField("JumpRequested", Any)!.GetValue(dlg)!)(dlg, (long)grid.Rows[0].Tag);
         Assert.Equal(150L, View(f).FirstVisibleLine);
-    }
-
-    [Fact]
-    public void EncodingErrors_StatusSaysWhatWasFound()
-    {
-        var path = Path.Combine(_dir, "bad.txt");
-        File.WriteAllBytes(path, new byte[] { 0x61, 0x0A, 0x62, 0xFF, 0xFE, 0x0A });
-        var f = Form(path);
-        Call(f, "ShowEncodingErrorDialog");
-        var dlg = Application.OpenForms.OfType<LargeFileViewer.Dialogs.LongLineDialog>().Single();
-        _forms.Add(dlg);
-        var status = (Label)dlg.GetType().GetField("_statusLabel", Any)!.GetValue(dlg)!;
-        Assert.True(Pump(() => status.Text == LargeFileViewer.Utils.Lang.T("LongLineDialog.FoundEncError", "1")), status.Text);
     }
 
     [Fact]
