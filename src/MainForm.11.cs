@@ -295,6 +295,8 @@ namespace LargeFileViewer
             // Single-page mode renders one page per call chain. _printHasMorePages still records
             // whether more exist.
             e.HasMorePages = _printSinglePageMode ? false : morePages;
+            // Nothing was drawn on a page before the range, so the next page goes on this sheet.
+            if (!printThisPage && morePages) PrintPageHandler(e, doc, s);
         }
 
         private void PrintFile()

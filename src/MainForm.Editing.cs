@@ -409,7 +409,7 @@ public partial class MainForm : Form
 
         _scriptMenuMI.DropDownItems.Add(new ToolStripMenuItem(Lang.T("Script.OpenFolder"), null, (_, _) =>
         {
-            string userDir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath)!, "scripts");
+            string userDir = AppPaths.UserScriptsDir;
             Directory.CreateDirectory(userDir);
             System.Diagnostics.Process.Start("explorer.exe", userDir);
         }));

@@ -688,11 +688,11 @@ public partial class LargeFileTextView : Sys.UserControl
                 e.Handled = true;
                 break;
             case 'd':
-                ScrollPage(1);
+                ScrollLines(VisibleLineCount / 2);
                 e.Handled = true;
                 break;
             case 'u':
-                ScrollPage(-1);
+                ScrollLines(-VisibleLineCount / 2);
                 e.Handled = true;
                 break;
             case ' ':
@@ -705,9 +705,7 @@ public partial class LargeFileTextView : Sys.UserControl
                 break;
             case 'G':
                 // Go to last line
-                ScrollToFileOffset(
-                    _document!.GetNLinesBack(Math.Max(0, _document.FileSize - 1), 1),
-                    sourceAlreadyReconciled: true);
+                ScrollToBottomVisiblePage();
                 e.Handled = true;
                 break;
             case 'H':
@@ -844,12 +842,10 @@ public partial class LargeFileTextView : Sys.UserControl
                 break;
             case '>':
             case 'G':
-                // With a count, G goes to that line. Without one, it goes to the start of the last
-                // line.
+                // With a count, G goes to that line. Without one, it shows the last page, as
+                // Ctrl+End does.
                 if (count > 0) GoToLine(count - 1);
-                else ScrollToFileOffset(
-                    _document!.GetNLinesBack(Math.Max(0, _document.FileSize - 1), 1),
-                    sourceAlreadyReconciled: true);
+                else ScrollToBottomVisiblePage();
                 e.Handled = true;
                 break;
             case '/':
@@ -890,7 +886,7 @@ public partial class LargeFileTextView : Sys.UserControl
         // passed on. This does not apply while a colon command or search is being typed.
         if (_viMode && ViKeyPriority && !_viColonMode && !_viSearchMode)
         {
-            var ctrl = (keyData & Sys.Keys.Control) != 0;
+            var ctrl = (keyData & Sys.Keys.Modifiers) == Sys.Keys.Control;
             var code = keyData & Sys.Keys.KeyCode;
             if (ctrl)
             {

@@ -31,6 +31,25 @@ public class JobsPrintTests : IDisposable
         Assert.Equal(300L, typeof(MainForm).GetField("_printCurrentLine", Any)!.GetValue(f));
     }
 
+    // J78: a page range gives only its pages, with no blank sheet for each page before it.
+    [Fact]
+    public void Print_PageRangeGivesOnlyThosePages()
+    {
+        var path = Path.Combine(_dir, "r.txt");
+        File.WriteAllLines(path, Enumerable.Range(1, 300).Select(i => "line " + i));
+        using var f = new MainForm([path]);
+        f.Show();
+        Application.DoEvents();
+        var s = (PrintSettings)typeof(MainForm).GetField("_printSettings", Any)!.GetValue(f)!;
+        s.PageRange = "2-3";
+        s.ParsePageRange();
+        using var pd = (PrintDocument)typeof(MainForm).GetMethod("CreatePrintDocument", Any)!.Invoke(f, null)!;
+        var ctrl = new PreviewPrintController();
+        pd.PrintController = ctrl;
+        pd.Print();
+        Assert.Equal(2, ctrl.GetPreviewPageInfo().Length);
+    }
+
     // J79: every long-line option is on screen under Mono's table layout, and Preview stores the choices.
     [Fact]
     public void PrintSettings_WrapIsVisibleAndPreviewAppliesChoices()

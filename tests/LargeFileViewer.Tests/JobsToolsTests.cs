@@ -246,6 +246,56 @@ public class JobsToolsTests : IDisposable
     }
 
     [Fact]
+    public void ViMode_GShowsTheLastPageWithItsLineNumbers()
+    {
+        var f = Form("a.log");
+        F<ToolStripMenuItem>(f, "_viModeMIRef").PerformClick();
+        Call(View(f), "OnKeyPress", new KeyPressEventArgs('G'));
+        Pump(() => false, 200);
+        var lines = File.ReadAllText(Path.Combine(_dir, "a.log")).Substring(0, (int)View(f).FirstVisibleOffset);
+        Assert.Equal(lines.Count(c => c == '\n'), View(f).FirstVisibleLine);
+    }
+
+    [Fact]
+    public void ViMode_DScrollsHalfAPageAsTheShortcutListSays()
+    {
+        var f = Form("a.log");
+        F<ToolStripMenuItem>(f, "_viModeMIRef").PerformClick();
+        Call(View(f), "OnKeyPress", new KeyPressEventArgs('d'));
+        Assert.Equal(View(f).VisibleLineCount / 2, View(f).FirstVisibleLine);
+    }
+
+    [Fact]
+    public void ScriptMenu_OpenFolderOpensTheUserScriptsFolder()
+    {
+        var f = Form();
+        Call(f, "RebuildScriptMenu");
+        if (Directory.Exists(AppPaths.UserScriptsDir)) Directory.Delete(AppPaths.UserScriptsDir, true);
+        var stubs = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'))!;
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + ":" + path);
+        try { Items(F<ToolStripMenuItem>(f, "_scriptMenuMI").DropDownItems).First(i => i.Text == Lang.T("Script.OpenFolder")).PerformClick(); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.True(Directory.Exists(AppPaths.UserScriptsDir));
+    }
+
+    [Fact]
+    public void ViMode_CtrlShiftBStillTogglesTheBookmark()
+    {
+        var f = Form("a.log");
+        F<ToolStripMenuItem>(f, "_viModeMIRef").PerformClick();
+        View(f).GoToLine(40);
+        // The bookmark's comment prompt is confirmed as it opens.
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) => Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal)?.AcceptButton?.PerformClick();
+        timer.Start();
+        var msg = Message.Create(View(f).Handle, 0x100, (IntPtr)(int)Keys.B, IntPtr.Zero);
+        View(f).GetType().GetMethod("ProcessCmdKey", Any)!.Invoke(View(f), [msg, Keys.Control | Keys.Shift | Keys.B]);
+        Assert.Single(View(f).GetBookmarks());
+    }
+
+    [Fact]
     public void About_ShowsVersionAndSupportLink()
     {
         using var about = new AboutDialog();
