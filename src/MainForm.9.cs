@@ -421,6 +421,8 @@ public partial class MainForm : Form
                         // saved before being applied to the UI.
                         _settings = st;
                         _settings.Save();
+                        KeyBindingManager.Load(_settings.KeyBindings);
+                        ApplyKeyBindingsToMenus();
                         ApplySettings(_settings);
                         if (_document != null)
                             ApplyExtensionPreset(_document.FilePath);

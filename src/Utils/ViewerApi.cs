@@ -919,10 +919,9 @@ public sealed class ViewerApi
             throw new ArgumentOutOfRangeException(nameof(endCol), $"終了列 {endCol} は範囲外です（1 〜 {endLength + 1}）");
         UI(() =>
         {
-            // Selection is set before scrolling so the view scrolls to the start line with the new
-            // selection already in place.
-            _textView.SetSelection(sl0, startCol - 1, el0, endCol - 1);
+            // Selection is set after scrolling, because GoToLine puts a bare caret on the line.
             _textView.GoToLine(sl0);
+            _textView.SetSelection(sl0, startCol - 1, el0, endCol - 1);
         });
     }
 
@@ -937,8 +936,8 @@ public sealed class ViewerApi
         {
             long zl = Math.Max(0, line - 1);
             var lineText = doc.GetLineText(zl);
-            _textView.SetSelection(zl, 0, zl, lineText.Length);
             _textView.GoToLine(zl);
+            _textView.SetSelection(zl, 0, zl, lineText.Length);
         });
     }
 

@@ -252,4 +252,23 @@ public class MainFormTests : IDisposable
         Assert.Equal(7, F<AppSettings>(f, "_settings").MaxRecentFiles);
         Assert.Equal(7, AppSettings.Load().MaxRecentFiles);
     }
+
+    // J64: imported key bindings reach the menus at once, as Settings OK does.
+    [Fact]
+    public void Settings_Import_AppliesTheImportedKeyBindings()
+    {
+        var f = Form();
+        var s = F<AppSettings>(f, "_settings");
+        s.KeyBindings["GoToLine"] = (int)(Keys.Control | Keys.L);
+        s.Save();
+        _pick = Path.Combine(_dir, "keys.zip");
+        Call(f, "ExportSettings");
+        Assert.True((bool)Call(f, "ImportSettings")!);
+        var item = All2(F<MenuStrip>(f, "_menuStrip").Items).Single(i => (i.Tag as string) == "GoToLine");
+        Utils.KeyBindingManager.Load(new());
+        Assert.Equal(Keys.Control | Keys.L, item.ShortcutKeys);
+    }
+
+    static IEnumerable<ToolStripMenuItem> All2(ToolStripItemCollection items) =>
+        items.OfType<ToolStripMenuItem>().SelectMany(i => All2(i.DropDownItems).Prepend(i));
 }

@@ -82,4 +82,14 @@ public class ScriptTests : IDisposable
         Assert.Null(Run(() => _engine.RunCodeAsync(script, "m")));
         Assert.Equal(149L, _view.CaretLine);
     }
+
+    // J66: select and selectLine leave the selection in place for getSelectedText.
+    [Fact]
+    public void SelectLine_And_Select_KeepTheSelection()
+    {
+        Assert.Null(Run(() => _engine.RunCodeAsync(
+            "console.log(galvomex.selectLine(150) || galvomex.getSelectedText());" +
+            "console.log(galvomex.select(150, 1, 150, 6) || galvomex.getSelectedText());", "sel")));
+        Assert.Equal(new[] { "Log:ERROR here", "Log:ERROR" }, _log);
+    }
 }
