@@ -522,6 +522,9 @@ public partial class MainForm : Form
             _textView.Document = _document;
             _hexView.TextEncoding = _document.Encoding;
             _filterView?.SetDocument(_document);
+            // Folds hold offsets of the old text, so they are parsed again (or dropped when off).
+            if (_textView.Folding != null) StartFolding(_document.FilePath);
+            else { _foldingManager?.Dispose(); _foldingManager = null; }
             _textView.InvalidateView();
             UpdateAllStatus();
             // The exact line count starts after the status is refreshed, so the status first shows

@@ -732,7 +732,9 @@ public sealed class LargeFileDocument : IDisposable
 
         isApproximate = true;
         var fileLength = _snapshotFileSize;
-        var totalLines = Math.Max(1L, LineCountEstimate);
+        // While the count runs, LineCountEstimate is the partial count so far; the initial
+        // estimate is used until the count passes it.
+        var totalLines = Math.Max(1L, LineCountExact ? LineCountEstimate : Math.Max(LineCountEstimate, InitialLineCountEstimate));
         // Without a close anchor, an approximate offset is guessed by spreading the remaining
         // estimated lines evenly over the remaining bytes. The result is clamped to lie between
         // the anchor and end of file.

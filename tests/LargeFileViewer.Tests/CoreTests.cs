@@ -26,6 +26,18 @@ public class CoreTests : IDisposable
         return doc;
     }
 
+    [Fact]
+    public void LineJumpDuringTheLineCount_LandsNearTheLine()
+    {
+        // A jump made while the count runs (e.g. --line at start-up) sees only a partial count.
+        var doc = Doc("count.log", string.Concat(Enumerable.Range(0, 200_000).Select(i => $"line{i:D5}\n")));
+        long guess = -1;
+        doc.LineCountUpdated += (_, _) => { if (guess < 0 && !doc.LineCountExact) guess = doc.GetLineStartOffsetFast(150_000, 50_000, out _); };
+        doc.StartExactLineCount();
+        for (int i = 0; i < 200 && !doc.LineCountExact; i++) Thread.Sleep(50);
+        Assert.InRange(guess, 1_400_000, 1_600_000); // line 150,000 starts at byte 1,500,000
+    }
+
     private static FoldingManager Fold(LargeFileDocument doc, IFoldingParser parser)
     {
         var fm = new FoldingManager();

@@ -128,6 +128,18 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void Reload_FoldsTheChangedText()
+    {
+        var path = Path.Combine(_dir, "f.json");
+        File.WriteAllText(path, "{\n  \"a\": {\n    \"b\": 1\n  }\n}\n");
+        var f = Form(path);
+        Assert.True(Pump(() => View(f).Folding?.GetFoldStartingAt(1) != null));
+        File.WriteAllText(path, "{\n  \"pre\": 0,\n  \"a\": {\n    \"b\": 1\n  }\n}\n");
+        Call(f, "ReloadFile");
+        Assert.True(Pump(() => View(f).Folding?.GetFoldStartingAt(2) != null, 3000));
+    }
+
+    [Fact]
     public void CompressedFiles_OpenTheirEntry()
     {
         var bytes = Encoding.UTF8.GetBytes("alpha\nbeta\n");
