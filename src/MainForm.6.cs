@@ -238,10 +238,10 @@ public partial class MainForm : Form
         {
             if (show)
             {
-                // The splitter is sized before Panel2 is shown, so the navigator opens at its
-                // computed width instead of a stale one.
-                ConfigureNavigatorSplitterLayout();
+                // The splitter is sized after Panel2 is shown, so the navigator opens at its
+                // computed width instead of the one Mono sets when Panel2 is shown.
                 _rootSplitContainer.Panel2Collapsed = false;
+                ConfigureNavigatorSplitterLayout();
             }
             else
             {

@@ -191,4 +191,14 @@ public class JobsSearchTests : IDisposable
         Assert.Equal(new object[] { "bo", "22" }, grid.Rows[1].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray());
         dlg.Dispose();
     }
+
+    [Fact]
+    public void NavigatorPanel_OpensAtItsOwnWidth()
+    {
+        Show();
+        Call("OpenFile", Lines("n.xml", "<root>", "  <item/>", "</root>"), null, true);
+        F<ToolStripMenuItem>("_navigatorMI").PerformClick();
+        var split = F<SplitContainer>("_rootSplitContainer");
+        Assert.True(split.Panel2.Width < split.Width / 2, "navigator " + split.Panel2.Width + " of " + split.Width);
+    }
 }
