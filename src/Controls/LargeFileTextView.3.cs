@@ -219,6 +219,8 @@ namespace LargeFileViewer.Controls
                 var (charStart, _) = CsvCellToCharRange(lineText, cellIndex);
                 _selectionStartCol = charStart;
             }
+            // The status bar follows the caret line, as for a caret set in the text.
+            CaretLineChanged?.Invoke(this, lineNumber);
         }
 
         private void SetCsvSelectionEnd(long lineNumber, long lineOffset, int cellIndex)

@@ -12,6 +12,7 @@ public class TextViewTests
     private sealed class KeyView : LargeFileTextView
     {
         public void Press(char c) => OnKeyPress(new KeyPressEventArgs(c));
+        public void Down(Keys k) => OnKeyDown(new KeyEventArgs(k));
         public void Send(int msg, int wParam) { var m = Message.Create(Handle, msg, (IntPtr)wParam, IntPtr.Zero); WndProc(ref m); }
     }
 
@@ -236,6 +237,10 @@ public class TextViewTests
             view.ScrollToFileOffset(doc.GetLineStartOffset(1) + 3, setCaretToLine: true, knownLineNumber: 1);
             view.ActivateCsvCellAtCaret();
             Assert.Equal("alice", view.GetSelectedText());
+            long? told = null; // what the status bar hears when the cell moves down
+            view.CaretLineChanged += (_, line) => told = line;
+            view.Down(Keys.Down);
+            Assert.Equal(2L, told);
         }
     }
 
