@@ -641,6 +641,9 @@ public partial class MainForm
 
         if (parser == null)
         {
+            // The previous file's manager goes too, so turning folding on later parses this file.
+            _foldingManager?.Dispose();
+            _foldingManager = null;
             _textView.Folding = null;
             ApplySyntaxHighlightForCurrentFile();
             SetFoldChecked(false);

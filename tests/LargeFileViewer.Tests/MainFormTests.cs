@@ -140,6 +140,20 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void FoldingOn_ForATextFileAfterAJsonFile_SaysItCannotFold()
+    {
+        var json = Path.Combine(_dir, "g.json");
+        File.WriteAllText(json, "{\n  \"a\": {\n    \"b\": 1\n  }\n}\n");
+        var f = Form(json);
+        Assert.True(Pump(() => View(f).Folding?.GetFoldStartingAt(1) != null));
+        Open(f, Lines("plain.txt", 5));
+        Call(f, "ToggleFolding", true);
+        Assert.Null(View(f).Folding);
+        Assert.False(F<ToolStripButton>(f, "_foldButton").Checked);
+        Assert.Equal(LargeFileViewer.Utils.Lang.T("Fold.Warning.UnsupportedFormat"), F<ToolStripStatusLabel>(f, "_foldingStatusLabel").Text);
+    }
+
+    [Fact]
     public void CompressedFiles_OpenTheirEntry()
     {
         var bytes = Encoding.UTF8.GetBytes("alpha\nbeta\n");
