@@ -1302,8 +1302,10 @@ public sealed class SettingsDialog : Form
         // Mono removes the grid's new row when it is bound and every row when it is disposed; a
         // user's removal always leaves the new row in the removed row's place.
         grid.RowsRemoved += (_, e) => { if (e.RowIndex < grid.Rows.Count) SyncHighlightRules(grid); };
-        // Mono's grid raises CellValueChanged while a typed row is still the new row, so OK syncs again.
-        FormClosing += (_, _) => { if (DialogResult == DialogResult.OK) SyncHighlightRules(grid); };
+        // Mono's grid raises CellValueChanged while a typed row is still the new row, so OK syncs again,
+        // unless Reset replaced the rule list (the grid still shows the old rules).
+        var shownRules = _settings.HighlightRules;
+        FormClosing += (_, _) => { if (DialogResult == DialogResult.OK && _settings.HighlightRules == shownRules) SyncHighlightRules(grid); };
 
         var btnDelete = new Button { Text = Lang.T("Common.DeleteRow") };
         DialogLayoutHelper.ConfigureButton(this, btnDelete, 96);

@@ -177,4 +177,31 @@ public class DialogTests : IDisposable
         Assert.Equal("", dlg.Result.LastThemeName);
         Assert.False(dlg.Result.TailPauseOnScroll);
     }
+
+    [Fact]
+    public void ResetSettingsDialog_HighlightResetIsNotRefilledFromTheGrid()
+    {
+        var settings = new AppSettings { HighlightRules = [new() { Keyword = "ERROR" }] };
+        using var dlg = new SettingsDialog(settings);
+        dlg.Show();
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (f is ResetSettingsDialog r)
+                {
+                    Find<CheckedListBox>(r).SetItemChecked(3, true);
+                    r.DialogResult = DialogResult.OK;
+                }
+                else if (f != dlg && f.Modal)
+                    f.DialogResult = DialogResult.Yes;
+            }
+        };
+        timer.Start();
+        Find<Button>(dlg, Lang.T("Settings.Reset.Button")).PerformClick();
+        timer.Stop();
+
+        Assert.Empty(dlg.Result.HighlightRules);
+    }
 }
