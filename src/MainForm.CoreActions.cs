@@ -28,16 +28,16 @@ namespace LargeFileViewer
                 // only tried when the input does not parse as masked.
                 if (masked.HasValue)
                 {
-                    // Searching backward from one byte before the current hit offset keeps the
-                    // match under the cursor from being found again.
-                    var prev = _hexView.FindBytesBackwardMasked(masked.Value.Item1, masked.Value.Item2, _hexSearchOffset - 1);
+                    // The search limit is the last byte of a match starting one byte before the
+                    // current hit, so the match under the cursor is not found again.
+                    var prev = _hexView.FindBytesBackwardMasked(masked.Value.Item1, masked.Value.Item2, _hexSearchOffset + masked.Value.Item1.Length - 2);
                     HandleHexSearchResult(prev, masked.Value.Item1.Length);
                     return;
                 }
                 bool hdense = IsHexPattern(hkeyword) || IsDenseHexPattern(hkeyword);
                 var hpattern = BuildHexSearchPattern(hkeyword, hdense, _document.Encoding);
                 if (hpattern == null) return;
-                var prev2 = _hexView.FindBytesBackward(hpattern, _hexSearchOffset - 1);
+                var prev2 = _hexView.FindBytesBackward(hpattern, _hexSearchOffset + hpattern.Length - 2);
                 HandleHexSearchResult(prev2, hpattern.Length);
                 return;
             }

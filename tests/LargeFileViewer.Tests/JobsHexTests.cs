@@ -138,4 +138,21 @@ public class JobsHexTests : IDisposable
         // A bookmark in the middle of the top row does not hold F2 there: it wraps to the first.
         Assert.Equal(new[] { 2L, 4L, 2L }, rows);
     }
+
+    [Fact]
+    public void EditModeBackwardSearch_StepsBackOneOverlappingHitAtATime()
+    {
+        var path = Path.Combine(_dir, "o.bin");
+        File.WriteAllBytes(path, Encoding.ASCII.GetBytes("xxAAAAyy").Concat(new byte[256]).ToArray());
+        var f = Form(path);
+        typeof(MainForm).GetMethod("StartHexEditMode", Any)!.Invoke(f, null);
+        F<ToolStripComboBox>(f, "_searchTextBox").Text = "41 41";
+        var hits = new List<long?>();
+        foreach (var mi in new[] { "_findMI", "_findMI", "_findMI", "_findPrevMI", "_findPrevMI" })
+        {
+            F<ToolStripMenuItem>(f, mi).PerformClick();
+            hits.Add(F<HexView>(f, "_hexView").ActiveOffset);
+        }
+        Assert.Equal(new long?[] { 2, 3, 4, 3, 2 }, hits);
+    }
 }
