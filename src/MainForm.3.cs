@@ -43,7 +43,7 @@ public partial class MainForm
         { ShortcutKeys = KeyBindingManager.GetKey("ResetSession"), Tag = "ResetSession" };
         _fileInfoMI = new ToolStripMenuItem(Lang.T("Menu.File.FileInfo"), null, (_, _) => ShowFileInfo())
         { ShortcutKeys = KeyBindingManager.GetKey("FileInfo"), Tag = "FileInfo" };
-        var exitMI = new ToolStripMenuItem(Lang.T("Menu.File.Exit"),  null, (_, _) => ExitApplication())
+        var exitMI = new ToolStripMenuItem(Lang.T("Menu.File.Exit"),  null, (_, _) => Close())
         { ShortcutKeys = KeyBindingManager.GetKey("FileExit"), Tag = "FileExit" };
         _printMI = new ToolStripMenuItem(Lang.T("Menu.File.Print"), null, (_, _) => PrintFile())
         { ShortcutKeys = KeyBindingManager.GetKey("Print"), Tag = "Print" };

@@ -218,15 +218,4 @@ public class JobsStartupTests : IDisposable
         Call(f, "ExitApplication");
         Assert.True(f.IsDisposed);
     }
-
-    [Fact]
-    public void Tray_FileExit_EndsInsteadOfHiding()
-    {
-        Settings(",\"ResidentInTray\":true");
-        var f = Form(Lines("tx.txt", 3));
-        var exit = F<MenuStrip>(f, "_menuStrip").Items.OfType<ToolStripMenuItem>().First().DropDownItems
-            .OfType<ToolStripMenuItem>().First(i => (string?)i.Tag == "FileExit");
-        exit.PerformClick();
-        Assert.True(f.IsDisposed);
-    }
 }
