@@ -521,6 +521,7 @@ public partial class MainForm : Form
             _document.Reopen(_document.Encoding);
             _textView.Document = _document;
             _hexView.TextEncoding = _document.Encoding;
+            if (_hexLoadedFilePath == _document.FilePath) _hexView.OpenFile(_document.FilePath);
             _filterView?.SetDocument(_document);
             // Folds hold offsets of the old text, so they are parsed again (or dropped when off).
             if (_textView.Folding != null) StartFolding(_document.FilePath);

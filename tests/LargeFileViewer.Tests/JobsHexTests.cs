@@ -155,4 +155,19 @@ public class JobsHexTests : IDisposable
         }
         Assert.Equal(new long?[] { 2, 3, 4, 3, 2 }, hits);
     }
+
+    [Fact]
+    public void Reload_ShowsTheGrownFileInHex_AndKeepsTheBookmarks()
+    {
+        var path = Path.Combine(_dir, "r.bin");
+        File.WriteAllBytes(path, new byte[4096]);
+        var f = Form(path);
+        var hex = F<HexView>(f, "_hexView");
+        hex.ScrollToOffset(0x22);
+        hex.ToggleBookmark();
+        File.AppendAllText(path, new string('x', 512));
+        F<ToolStripMenuItem>(f, "_reloadMI").PerformClick();
+        Assert.Equal(4608L, hex.CurrentLength);
+        Assert.Equal(0x22L, hex.GetBookmarksWithInfo().Single().Offset);
+    }
 }
