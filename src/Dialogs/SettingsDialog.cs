@@ -885,9 +885,11 @@ public sealed class SettingsDialog : Form
                     Directory.CreateDirectory(themesDir);
                     // The file is copied into the themes folder under its own file name,
                     // overwriting any file with the same name, and the setting points at the copy
-                    // rather than at the original.
+                    // rather than at the original. A file picked from the themes folder itself
+                    // is already the copy.
                     var dest = Path.Combine(themesDir, Path.GetFileName(dlg.FileName));
-                    File.Copy(dlg.FileName, dest, overwrite: true);
+                    if (Path.GetFullPath(dlg.FileName) != Path.GetFullPath(dest))
+                        File.Copy(dlg.FileName, dest, overwrite: true);
                     _settings.LastThemeName = theme.Name;
                     _settings.LastThemeJsonPath = dest;
                     if (!themeCombo.Items.Contains(theme.Name))

@@ -295,6 +295,23 @@ public class MainFormTests : IDisposable
         Assert.Equal(Keys.Control | Keys.L, item.ShortcutKeys);
     }
 
+    // J60: a theme picked in the themes folder, where the load dialog opens, loads instead of
+    // failing to copy the file onto itself.
+    [Fact]
+    public void Settings_LoadThemeFromTheThemesFolder()
+    {
+        Directory.CreateDirectory(Utils.AppPaths.ThemesDir);
+        _pick = Path.Combine(Utils.AppPaths.ThemesDir, "Mine.json");
+        var theme = ViewerTheme.Dark;
+        theme.Name = "Mine";
+        theme.SaveToJson(_pick);
+        using var dlg = new Dialogs.SettingsDialog(new AppSettings());
+        dlg.Show();
+        All(dlg).OfType<ListBox>().First().SelectedIndex = 2; // the View page
+        All(dlg).OfType<Button>().First(b => b.Text == Utils.Lang.T("Settings.View.JsonTheme")).PerformClick();
+        Assert.Equal(_pick, dlg.Result.LastThemeJsonPath);
+    }
+
     static IEnumerable<ToolStripMenuItem> All2(ToolStripItemCollection items) =>
         items.OfType<ToolStripMenuItem>().SelectMany(i => All2(i.DropDownItems).Prepend(i));
 }
