@@ -130,8 +130,10 @@ public class JobsSearchTests : IDisposable
     {
         Show();
         Call("OpenFile", Lines("f.log", Enumerable.Range(1, 200).Select(i => i == 9 ? "a timeout" : "line " + i).ToArray()), null, true);
+        Assert.True(Pump(() => View.Document?.LineCountExact == true)); // exact places, not estimates
         View.GoToLine(44);
         View.ScrollLines(-44);
+        Assert.Equal(0L, View.FirstVisibleLine); // caret line 44 is off screen (else a "not found" box waits)
         F<ToolStripComboBox>("_searchTextBox").Text = "timeout";
         F<ToolStripMenuItem>("_findMI").PerformClick();
         Assert.True(Pump(() => View.CaretLine != 44L), "caret " + View.CaretLine);
