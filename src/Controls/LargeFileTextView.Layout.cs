@@ -329,8 +329,10 @@ namespace LargeFileViewer.Controls
         public void GoToLine(long lineNumber)
         {
             if (_document == null) return;
-            // Negative line numbers are treated as line 0.
+            // Negative line numbers are treated as line 0, and once the count is exact a line past
+            // the end as the last line.
             lineNumber = Math.Max(0, lineNumber);
+            if (_document.LineCountExact) lineNumber = Math.Min(lineNumber, Math.Max(0, _document.LineCountEstimate - 1));
             bool gotoScrollTraceEnabled = GalvomexLog.IsEnabled(
                 GalvomexLogCategory.Scroll,
                 GalvomexLogLevel.Debug);

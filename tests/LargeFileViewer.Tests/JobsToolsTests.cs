@@ -208,6 +208,22 @@ public class JobsToolsTests : IDisposable
     }
 
     [Fact]
+    public void SyncScroll_PastTheEndOfAShorterFileStopsAtItsLastLine()
+    {
+        var a = Form("a.log");
+        var path = Path.Combine(_dir, "c.log");
+        File.WriteAllLines(path, Enumerable.Range(1, 50).Select(i => "c " + i));
+        var c = new MainForm([path]);
+        _forms.Add(c);
+        c.Show();
+        Assert.True(Pump(() => F<LargeFileDocument?>(c, "_document")?.LineCountExact == true));
+        Call(a, "SetSyncTarget", c);
+        View(a).GoToLine(199);
+        Assert.True(Pump(() => View(c).ApproxFirstVisibleLine != 0));
+        Assert.Equal(49, View(c).ApproxFirstVisibleLine);
+    }
+
+    [Fact]
     public void WindowList_SwitchActivatesTheChosenWindow()
     {
         // Activation is the window manager's job; Debian's openbox manages the display for this test.
