@@ -147,13 +147,11 @@ public class DialogTests : IDisposable
         Assert.Empty(settings.ExtensionPresets);
     }
 
-    [Fact]
-    public void ResetSettingsDialog_ResetsOnlyChosenCategory()
+    // Shows the dialog and presses Reset, ticking one category in the modal reset dialog and then
+    // answering the confirmation box.
+    private static void Reset(SettingsDialog dlg, int category)
     {
-        var settings = new AppSettings { ShowRuler = false, TailPauseOnScroll = false, LastThemeName = "Monokai" };
-        using var dlg = new SettingsDialog(settings);
         dlg.Show();
-        // Answers the modal reset dialog (view category only) and then the confirmation box.
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
@@ -161,7 +159,7 @@ public class DialogTests : IDisposable
             {
                 if (f is ResetSettingsDialog r)
                 {
-                    Find<CheckedListBox>(r).SetItemChecked(1, true);
+                    Find<CheckedListBox>(r).SetItemChecked(category, true);
                     r.DialogResult = DialogResult.OK;
                 }
                 else if (f != dlg && f.Modal)
@@ -171,6 +169,14 @@ public class DialogTests : IDisposable
         timer.Start();
         Find<Button>(dlg, Lang.T("Settings.Reset.Button")).PerformClick();
         timer.Stop();
+    }
+
+    [Fact]
+    public void ResetSettingsDialog_ResetsOnlyChosenCategory()
+    {
+        var settings = new AppSettings { ShowRuler = false, TailPauseOnScroll = false, LastThemeName = "Monokai" };
+        using var dlg = new SettingsDialog(settings);
+        Reset(dlg, 1); // the view category only
 
         Assert.Equal(DialogResult.OK, dlg.DialogResult);
         Assert.True(dlg.Result.ShowRuler);
@@ -183,24 +189,7 @@ public class DialogTests : IDisposable
     {
         var settings = new AppSettings { HighlightRules = [new() { Keyword = "ERROR" }] };
         using var dlg = new SettingsDialog(settings);
-        dlg.Show();
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-            {
-                if (f is ResetSettingsDialog r)
-                {
-                    Find<CheckedListBox>(r).SetItemChecked(3, true);
-                    r.DialogResult = DialogResult.OK;
-                }
-                else if (f != dlg && f.Modal)
-                    f.DialogResult = DialogResult.Yes;
-            }
-        };
-        timer.Start();
-        Find<Button>(dlg, Lang.T("Settings.Reset.Button")).PerformClick();
-        timer.Stop();
+        Reset(dlg, 3); // the highlight category
 
         Assert.Empty(dlg.Result.HighlightRules);
     }
