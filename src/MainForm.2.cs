@@ -80,7 +80,7 @@ namespace LargeFileViewer
 
             _menuStrip = new MenuStrip();
             _toolStrip = new ToolStrip();
-            _statusStrip = new StatusStrip();
+            _statusStrip = new StatusStrip { ShowItemToolTips = true };
             _openButton = new ToolStripButton(Lang.T("Toolbar.Open")) { ToolTipText = Lang.T("Toolbar.Open.Tooltip") };
             _searchLabel = new ToolStripLabel(Lang.T("Toolbar.SearchLabel"));
             _searchTextBox = new ToolStripComboBox

@@ -270,12 +270,10 @@ public partial class MainForm : Form
 
         _macroRecorder.RecordFindNext(keyword, useRegex, caseSensitive: false, querySyntax: true);
 
-        long startLine;
         long startOffset;
 
         if (_textView.CaretLine.HasValue)
         {
-            startLine = _textView.GetCaretFileLine() + 1;
             startOffset = _textView.GetCaretFileOffset();
             // Text search starts on the line after the caret so repeating Find Next moves past the
             // current match.
@@ -283,7 +281,6 @@ public partial class MainForm : Form
         }
         else
         {
-            startLine = _textView.ApproxFirstVisibleLine;
             startOffset = _textView.FirstVisibleOffset;
         }
 
@@ -296,7 +293,9 @@ public partial class MainForm : Form
         _searchWorker.DoWork += (sender, e) =>
         {
             var worker = (BackgroundWorker)sender!;
-            var result = SearchWithProgress(capturedDoc, keyword, startLine, startOffset, useRegex, worker);
+            // The view's line number may still be an estimate (a jump while the count runs), so
+            // the start line is counted from the start offset, which is where the scan begins.
+            var result = SearchWithProgress(capturedDoc, keyword, capturedDoc.CountLinesTo(startOffset), startOffset, useRegex, worker);
             e.Result = result;
         };
 

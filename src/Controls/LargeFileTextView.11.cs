@@ -451,11 +451,12 @@ public partial class LargeFileTextView : UserControl
             if (firstLineNumber.HasValue)
             {
                 // Exact line numbers from the snapshot replace the approximate counter, and
-                // listeners hear only of real changes.
+                // listeners hear only of a line that neither this nor UpdateScrollBars told them.
                 _approxFirstVisibleLine = firstLineNumber.Value;
-                if (_firstVisibleLine != firstLineNumber.Value)
+                _firstVisibleLine = firstLineNumber.Value;
+                if (_lastFiredFirstVisibleLine != _firstVisibleLine)
                 {
-                    _firstVisibleLine = firstLineNumber.Value;
+                    _lastFiredFirstVisibleLine = _firstVisibleLine;
                     FirstVisibleLineChanged?.Invoke(this, _firstVisibleLine);
                 }
             }

@@ -402,6 +402,7 @@ namespace LargeFileViewer.Controls
                 // correction check that the same document is still open when it runs.
                 var doc = _document;
                 var target = lineNumber;
+                var placedOffset = _firstVisibleOffset;
                 System.Threading.Tasks.Task.Run(() =>
                 {
                     try
@@ -412,8 +413,9 @@ namespace LargeFileViewer.Controls
                         // there.
                         BeginInvoke(new System.Action(() =>
                         {
-                            // Drops the correction if another file was opened while indexing ran.
-                            if (!ReferenceEquals(_document, doc)) return;
+                            // Drops the correction if another file was opened, or the view was
+                            // moved (a search, a scroll), while indexing ran.
+                            if (!ReferenceEquals(_document, doc) || _firstVisibleOffset != placedOffset) return;
                             _approxFirstVisibleLine = target;
                             _firstVisibleSubLine = 0;
                             _firstVisibleOffset = NormalizeOffsetForCollapsedFold(exactOffset);

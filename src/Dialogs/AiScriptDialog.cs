@@ -16,6 +16,8 @@ public sealed class AiScriptDialog : Form
     private CancellationTokenSource? _cts;
     private bool _allowClose;
     private bool _isRetrying;
+    // Set while a run this dialog started is going; the shared engine also completes other scripts.
+    private bool _ownRunPending;
     private bool _isGenerating;
 
     private readonly TextBox _descBox = new();
@@ -244,6 +246,7 @@ public sealed class AiScriptDialog : Form
         SetStatus(Lang.T("AiScript.Running"), Color.Gray);
         // Not awaited; the outcome arrives through ScriptCompleted, which resets the status and
         // the Run button.
+        _ownRunPending = true;
         _scriptEngine.RunCodeAsync(_lastGeneratedCode, Lang.T("AiScript.ScriptName"));
     }
 
@@ -254,6 +257,8 @@ public sealed class AiScriptDialog : Form
         if (IsDisposed || !IsHandleCreated) return;
         BeginInvoke(async () =>
         {
+            if (!_ownRunPending) return;
+            _ownRunPending = false;
             _btnRun.Enabled = !string.IsNullOrEmpty(_lastGeneratedCode);
             if (error == null)
             {
@@ -285,6 +290,7 @@ public sealed class AiScriptDialog : Form
                         _lastGeneratedCode = fixed_;
                         _codeBox.Text = NormalizeCrLf(fixed_);
                         SetStatus(Lang.T("AiScript.RetryRunning"), Color.Gray);
+                        _ownRunPending = true;
                         _scriptEngine.RunCodeAsync(_lastGeneratedCode, Lang.T("AiScript.ScriptName"));
                         // _isRetrying stays true here so the completion of this second run cannot
                         // trigger another retry.

@@ -221,6 +221,30 @@ public class JobsToolsTests : IDisposable
         View(a).GoToLine(199);
         Assert.True(Pump(() => View(c).ApproxFirstVisibleLine != 0));
         Assert.Equal(49, View(c).ApproxFirstVisibleLine);
+        // The shorter window's clamped line is not sent back to the window the user scrolled.
+        Pump(() => false, 500);
+        Assert.Equal(199, View(a).ApproxFirstVisibleLine);
+    }
+
+    // J70/J65: the AI Script window, closed (hidden), leaves a menu script's error alone and still
+    // takes its own run's error.
+    [Fact]
+    public void AiScript_ActsOnlyOnTheRunsItStarted()
+    {
+        Save(new AppSettings { AiEnabled = true });
+        var f = Form("a.log");
+        Call(f, "OpenAiScriptDialog");
+        F<AppSettings>(f, "_settings").AiEnabled = false;
+        var dlg = F<AiScriptDialog>(f, "_aiScriptDialog");
+        var code = F<TextBox>(dlg, "_codeBox");
+        code.Text = "throw new Error('own');";
+        dlg.Hide();
+        var menuRun = F<ScriptEngine>(f, "_scriptEngine").RunCodeAsync("throw new Error('menu');", "menu");
+        Assert.True(Pump(() => menuRun.IsCompleted));
+        Pump(() => false, 300);
+        Assert.Equal("throw new Error('own');", code.Text);
+        Call(dlg, "OnRunClick", null, EventArgs.Empty);
+        Assert.True(Pump(() => code.Text.Contains("own") && code.Text.Contains("// ")), code.Text);
     }
 
     [Fact]

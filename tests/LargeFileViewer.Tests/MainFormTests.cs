@@ -104,6 +104,23 @@ public class MainFormTests : IDisposable
         Assert.True(Pump(() => View(f).CaretLine == 69L), "caret " + View(f).CaretLine);
     }
 
+    // J01 on a large file: while the line count runs a jump is an estimate. The search after it
+    // names its hit's true line, and the jump's late correction leaves a view moved since in place.
+    [Fact]
+    public void LineJumpDuringTheCount_SearchNamesTheTrueLine_CorrectionKeepsALaterMove()
+    {
+        var path = Lines("big.log", 1_000_000, i => i == 750_000 ? "the needle" : i < 200_000 ? "l" + i : "longer line " + i);
+        var f = Form(path, "--line", "700000", "--search", "needle");
+        Assert.True(Pump(() => View(f).CaretLine != 699_999L, 30000));
+        Assert.Equal(749_999L, View(f).CaretLine);
+
+        Open(f, path);
+        View(f).GoToLine(700_000);
+        View(f).ScrollToFileOffset(0);
+        Pump(() => false, 1000);
+        Assert.Equal(0L, View(f).FirstVisibleOffset);
+    }
+
     [Fact]
     public void OpenFromDialog_ThenClose_ReleasesTheDocument()
     {
