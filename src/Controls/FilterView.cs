@@ -654,6 +654,12 @@ public sealed class FilterView : UserControl
                 _listPanel.Invalidate();
                 return;
             }
+            if (e.Error is not null)
+            {
+                _countLabel.Text = Lang.T("Search.ErrorLabel");
+                _listPanel.Invalidate();
+                return;
+            }
 
             var results = e.Result as List<FilterLine> ?? new List<FilterLine>();
             SetResults(results);
@@ -1124,13 +1130,14 @@ public sealed class FilterView : UserControl
                     var line = _lines[i];
                     // Backslash is escaped first so the backslashes added by the later
                     // replacements are not doubled again. Other control characters are written
-                    // unescaped.
+                    // as \u escapes.
                     var escaped = line.Text
                         .Replace("\\", "\\\\")
                         .Replace("\"", "\\\"")
                         .Replace("\r", "\\r")
                         .Replace("\n", "\\n")
                         .Replace("\t", "\\t");
+                    escaped = Regex.Replace(escaped, @"[\x00-\x1F]", m => $"\\u{(int)m.Value[0]:X4}");
                     // No comma after the last element, as JSON arrays require.
                     var comma = i < _lines.Count - 1 ? "," : "";
                     writer.WriteLine($"  {{\"lineNumber\":{line.LineNumber + 1},\"offset\":{line.Offset},\"text\":\"{escaped}\"}}{comma}");
