@@ -269,6 +269,8 @@ public partial class LargeFileTextView : UserControl
             _controlCharFont?.Dispose();
             _controlCharFont = null;
             _bookmarkTooltip.Dispose();
+            _caretTimer.Stop();
+            _caretTimer.Dispose();
             if (_autoCopyTimer != null)
             {
                 _autoCopyTimer.Stop();
