@@ -494,7 +494,7 @@ public partial class LargeFileTextView : UserControl
 
         int mouseY = e.Y;
         Rectangle textArea = GetTextAreaBounds();
-        int lineIndex = (mouseY - textArea.Top) / _lineHeight;
+        int lineIndex = (mouseY - textArea.Top - PinnedAreaHeight) / _lineHeight;
         if (lineIndex < 0 || lineIndex >= _lastVisibleLines!.Count) return;
 
         VisibleLine line = _lastVisibleLines[lineIndex];
