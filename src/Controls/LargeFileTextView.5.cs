@@ -103,7 +103,7 @@ public partial class LargeFileTextView : Sys.UserControl
 
         // F2 is only the default when no action is bound to it. Shift+F2 then goes to the previous
         // bookmark, and a bound NextBookmark action also honours Shift for reverse.
-        if (action == "NextBookmark" || (e.KeyCode == Sys.Keys.F2 && !e.Shift && action == null))
+        if (action == "NextBookmark" || (e.KeyCode == Sys.Keys.F2 && action == null))
         {
             if (e.Shift)
                 JumpToPreviousBookmark();
