@@ -225,6 +225,7 @@ public partial class LargeFileTextView
         int baseX = textArea.Left - _horizontalOffsetPixels;
         int savedHorizontalOffset = _horizontalOffsetPixels;
         bool largeLineWindowed = false;
+        int windowStart = 0;
         // Lines over 16000 characters are cut to the slice around the visible columns before any
         // colouring, so the later steps measure and draw only that slice. The horizontal offset is
         // set to zero for the slice and baseX starts at the text area's left edge.
@@ -238,6 +239,7 @@ public partial class LargeFileTextView
             if (endIndex <= startIndex)
                 endIndex = Math.Min(text.Length, startIndex + Math.Max(16, textArea.Width / Math.Max(1, _charWidth)));
             text = text[startIndex..endIndex];
+            windowStart = startIndex;
             // While windowed, the slice's index 0 sits at the text area's left edge, so anything
             // that reads _horizontalOffsetPixels must see 0. It is restored from
             // savedHorizontalOffset after the fold hint. An early return before that point would
@@ -311,7 +313,17 @@ public partial class LargeFileTextView
         // drawn, so only the cell selection shows.
         if (!_columnViewEnabled || _csvSelStartCell < 0)
         {
-            DrawSelectionHighlight(g, textArea, y, lineNumber, text, line, layout);
+            _selectionStartCol -= windowStart;
+            _selectionEndCol -= windowStart;
+            try
+            {
+                DrawSelectionHighlight(g, textArea, y, lineNumber, text, line, layout);
+            }
+            finally
+            {
+                _selectionStartCol += windowStart;
+                _selectionEndCol += windowStart;
+            }
         }
 
         // Draw line number area
@@ -402,10 +414,11 @@ public partial class LargeFileTextView
                         var columnHighlights = _highlightManager.GetMatchRanges(text);
                         if (columnHighlights.Count > 0)
                             DrawHighlightOverlay(g, textArea, y, text, columnHighlights);
-                        // The clip is restored here as well as in finally. The early return skips
-                        // syntax colouring, the fold hint, the offset restore, control characters,
-                        // the underline and the caret for CSV lines.
+                        // The clip is restored here as well as in finally, and the horizontal
+                        // offset is restored here. The early return skips syntax colouring, the
+                        // fold hint, control characters, the underline and the caret for CSV lines.
                         g.Clip = oldClip;
+                        _horizontalOffsetPixels = savedHorizontalOffset;
                         return;
                     }
                 }
@@ -608,9 +621,9 @@ public partial class LargeFileTextView
                     g.DrawLine(caretPen, caretX, y + 1, caretX, y + _lineHeight - 2);
                 }
             }
-            else
+            else if (!largeLineWindowed || (_selectionStartCol >= windowStart && _selectionStartCol - windowStart <= text.Length))
             {
-                caretX = layout.BaseX + layout.MeasurePrefixWidth(_selectionStartCol);
+                caretX = layout.BaseX + layout.MeasurePrefixWidth(_selectionStartCol - windowStart);
                 using var caretPen = new Pen(_theme.CaretColor, 2);
                 g.DrawLine(caretPen, caretX, y + 1, caretX, y + _lineHeight - 2);
             }
