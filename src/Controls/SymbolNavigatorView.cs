@@ -461,6 +461,8 @@ public sealed class SymbolNavigatorView : UserControl
         {
             _kindFilterPanel.SuspendLayout();
             _kindFilterPanel.Controls.Clear();
+            foreach (CheckBox oldChip in _kindChips.Values)
+                oldChip.Dispose();
             _kindChips.Clear();
 
             // Kinds are ordered by the fixed rank from GetKindSortOrder, then alphabetically.
