@@ -483,7 +483,7 @@ namespace LargeFileViewer.Controls
             // HScrollBar.Value only reaches Maximum - LargeChange + 1, so Maximum is padded by
             // LargeChange - 1 to make the last offset equal maxHScroll. Example: content 900,
             // viewport 600 gives maxHScroll 300, LargeChange 600, Maximum 899, top Value 300.
-            _previewHScroll.Maximum = Math.Max(0, maxHScroll + _previewHScroll.LargeChange - 1);
+            _previewHScroll.Maximum = Math.Max(0, maxHScroll + viewportW - 1);
 
             // A shrinking range can leave Value past the new end, so it is clamped. With no
             // scrolling it resets to 0 so the strip is not left shifted off to the left.
