@@ -88,6 +88,7 @@ public sealed class FoldingManager : IDisposable
     private object? _parserState;
     private bool _parseFinished;
     private bool _parsing;
+    private bool _continueParsing;
     /// <summary>
     /// Set by CollapseAll before parsing ends. Every fold merged afterwards starts collapsed, until
     /// the final chunk is merged.
@@ -295,6 +296,7 @@ public sealed class FoldingManager : IDisposable
 
         using (EnterTimedLock("Start", IsFoldingLockTimingEnabled()))
         {
+            _collapseAllPending = false;
             _folds.Clear();
             _foldByKey.Clear();
             _foldsByStartOffset.Clear();
@@ -742,6 +744,8 @@ public sealed class FoldingManager : IDisposable
         while (visibleIndex < visibleLine)
         {
             // Find the next collapsed fold that starts at or after current fileLine
+            while (ci < collapsed.Count && collapsed[ci].StartLine < fileLine)
+                ci++;
             long nextStart = ci < collapsed.Count ? collapsed[ci].StartLine : long.MaxValue;
 
             // Lines available before the next collapsed fold
@@ -1305,6 +1309,7 @@ public sealed class FoldingManager : IDisposable
 
         _ = Task.Run(() =>
         {
+            _continueParsing = false;
             // Cancellation and read or parse failures end this pass quietly. Progress so far stays
             // merged.
             try { ParseNextChunk(ct); }
@@ -1314,7 +1319,7 @@ public sealed class FoldingManager : IDisposable
 
             // A collapse-all request that is still pending re-arms the parser
             // so it is fulfilled once the whole document has been parsed.
-            if (_collapseAllPending && !_parseFinished)
+            if ((_collapseAllPending || _continueParsing) && !_parseFinished)
                 ScheduleNextChunk(ct);
 
         }, ct);
@@ -1358,6 +1363,7 @@ public sealed class FoldingManager : IDisposable
             // parsed line.
             if (buffer.Lines.Count == 0)
             {
+                ct.ThrowIfCancellationRequested();
                 // No more data — finalize remaining open folds
                 var eofFolds = new List<FoldRange>();
                 long finalizeStarted = diagnostics ? Stopwatch.GetTimestamp() : 0;
@@ -1688,6 +1694,7 @@ public sealed class FoldingManager : IDisposable
                 // Stop after a bounded amount of work so collapse,
                 // language-switch, and cancellation requests do not
                 // wait behind an unbounded scan.
+                _continueParsing = true;
                 ScheduleNextChunk(ct);
                 break;
             }
