@@ -177,6 +177,7 @@ public sealed class XmlFoldingParser : IFoldingParser
         string? openingTagName = null;
         int depth = 0;
         bool inTag = false;
+        bool inComment = false;
         bool inQuote = false;
         char quoteChar = '\0';
         var tagBuffer = new StringBuilder(128);
@@ -212,6 +213,13 @@ public sealed class XmlFoldingParser : IFoldingParser
 
                 int closeGt = line.IndexOf('>', markerIndex + closeMarker.Length);
                 startScan = closeGt >= 0 ? closeGt + 1 : line.Length;
+                if (string.Equals(rawTextStripName, openingTagName, StringComparison.OrdinalIgnoreCase) && --depth == 0)
+                {
+                    endLine = fold.StartLine + currentLine;
+                    endOffset = lineOffset;
+                    hint = $"<{openingTagName}> ... {endLine - fold.StartLine - 1} lines </{openingTagName}>";
+                    return endLine > fold.StartLine;
+                }
                 rawTextStripName = null;
                 inTag = false;
             }
@@ -221,10 +229,25 @@ public sealed class XmlFoldingParser : IFoldingParser
                 cancellationToken.ThrowIfCancellationRequested();
                 char ch = line[i];
 
+                if (inComment)
+                {
+                    if (ch == '>' && i >= 2 && line[i - 1] == '-' && line[i - 2] == '-')
+                    {
+                        inComment = false;
+                    }
+                    continue;
+                }
+
                 if (!inTag)
                 {
                     if (ch == '<')
                     {
+                        if (string.CompareOrdinal(line, i, "<!--", 0, 4) == 0)
+                        {
+                            inComment = true;
+                            i += 3;
+                            continue;
+                        }
                         inTag = true;
                         inQuote = false;
                         quoteChar = '\0';
