@@ -155,8 +155,8 @@ public sealed class LargeFileDocument : IDisposable
             else if (!prevEndedWithLf && currEndedWithLf) added -= 1;
             LineCountEstimate += added;
             // An anchor at the new end of file is recorded only when the file was not empty before
-            // the append.
-            if (prevSize > 0) _lineIndex.Add(LineCountEstimate, _snapshotFileSize);
+            // the append and now ends with LF.
+            if (prevSize > 0 && currEndedWithLf) _lineIndex.Add(LineCountEstimate, _snapshotFileSize);
             GalvomexLog.Info(GalvomexLogCategory.Tail, "File append counted",
                 LogField.PrivatePath("path", _filePath),
                 LogField.Safe("previousSize", prevSize),
@@ -352,8 +352,8 @@ public sealed class LargeFileDocument : IDisposable
         // also bump it through ResetExactLineCount, ResetForRotation or Dispose.
         var myGeneration = Interlocked.Increment(ref _lineCountGeneration);
         var filePath = _filePath;
-        // The size is captured now, so bytes appended during the scan are left out and are counted
-        // later by RefreshFileSize's incremental path.
+        // The size is captured now; bytes appended and refreshed during the scan are counted when
+        // the scan finishes.
         var fileSize = _snapshotFileSize;
         var scanStartTicks = Stopwatch.GetTimestamp();
         GalvomexLog.Info(GalvomexLogCategory.LineIndex, "LineIndex scan starting",
@@ -484,6 +484,19 @@ public sealed class LargeFileDocument : IDisposable
                     var lastByte = fs.ReadByte();
                     if (lastByte != 0x0A && lastByte != 0x0D)
                         totalLines++;
+                }
+
+                // Bytes picked up by RefreshFileSize while the scan ran are counted here, the same
+                // way as its incremental path.
+                var currentSize = _snapshotFileSize;
+                if (currentSize > fileSize)
+                {
+                    var extra = CountNewlinesInRange(fileSize, currentSize);
+                    var prevEndedWithLf = fileSize == 0 || LastByteIs(fs, fileSize - 1, (byte)'\n');
+                    var currEndedWithLf = LastByteIs(fs, currentSize - 1, (byte)'\n');
+                    if (prevEndedWithLf && !currEndedWithLf) extra += 1;
+                    else if (!prevEndedWithLf && currEndedWithLf) extra -= 1;
+                    totalLines += extra;
                 }
 
                 LineCountEstimate = totalLines;
@@ -1703,10 +1716,12 @@ public sealed class LargeFileDocument : IDisposable
 
         fs.Seek(seekPos, SeekOrigin.Begin);
         long lineNumber = 0;
-        // Numbering starts from the nearest indexed anchor for this offset and counts from 0 when
-        // none is found.
-        if (_lineIndex.TryFindNearestLineByOffset(seekPos, out var anchor))
+        // Numbering uses an indexed anchor at this offset, or otherwise counts the line breaks
+        // before it.
+        if (_lineIndex.TryFindNearestLineByOffset(seekPos, out var anchor) && anchor.Offset == seekPos)
             lineNumber = anchor.LineNumber;
+        else
+            lineNumber = CountLinesTo(seekPos);
 
         while (fs.Position < fileLen)
         {
@@ -2331,8 +2346,10 @@ public sealed class LargeFileDocument : IDisposable
 
         fs.Seek(startOffset, SeekOrigin.Begin);
         long lineNumber = 0;
-        if (_lineIndex.TryFindNearestLineByOffset(startOffset, out var anchor))
+        if (_lineIndex.TryFindNearestLineByOffset(startOffset, out var anchor) && anchor.Offset == startOffset)
             lineNumber = anchor.LineNumber;
+        else
+            lineNumber = CountLinesTo(startOffset);
 
         while (fs.Position < fileLen)
         {
