@@ -130,7 +130,21 @@ public static class MultiFileGrepEngine
     private static List<string> EnumerateFiles(string folder, string fileFilter, bool includeSubdirs)
     {
         var result = new List<string>();
-        var option = includeSubdirs ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+        // Each folder is listed on its own, so one that denies access is skipped alone and the
+        // rest of the walk goes on.
+        IEnumerable<string> EnumerateReadable(string dir, string pattern)
+        {
+            string[] files, subdirs;
+            try
+            {
+                files = Directory.GetFiles(dir, pattern);
+                subdirs = includeSubdirs ? Directory.GetDirectories(dir) : Array.Empty<string>();
+            }
+            catch (UnauthorizedAccessException) { yield break; }
+            foreach (var f in files) yield return f;
+            foreach (var sub in subdirs)
+                foreach (var f in EnumerateReadable(sub, pattern)) yield return f;
+        }
 
         // fileFilter may be "*.txt", "*.log;*.txt", or "*.*"
         var parts = fileFilter.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -144,7 +158,7 @@ public static class MultiFileGrepEngine
         {
             try
             {
-                foreach (var f in Directory.EnumerateFiles(folder, part.Trim(), option))
+                foreach (var f in EnumerateReadable(folder, part.Trim()))
                 {
                     if (seen.Add(f)) result.Add(f);
                 }
