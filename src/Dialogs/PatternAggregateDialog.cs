@@ -294,7 +294,7 @@ public sealed class PatternAggregateDialog : Form
         RememberPattern(pattern);
 
         // Cancels any scan still running before a new one starts. The old scan's continuation
-        // still runs its own finally block and can overwrite the grid when it completes.
+        // still runs its own finally block, but leaves the dialog alone once it is no longer current.
         _cts?.Cancel();
         _cts = new CancellationTokenSource();
         var ct = _cts.Token;
@@ -319,19 +319,21 @@ public sealed class PatternAggregateDialog : Form
         {
             // If the scan is cancelled or fails, _results keeps the empty list cleared above, and
             // the finally block shows the no-result state.
-            _results = await Task.Run(() => Scan(_doc, pattern, rx, _selStart, _selEnd, progress, ct), ct);
+            var found = await Task.Run(() => Scan(_doc, pattern, rx, _selStart, _selEnd, progress, ct), ct);
+            if (ct == _cts?.Token)
+                _results = found;
         }
         catch (OperationCanceledException)
         {
         }
         catch (Exception ex)
         {
-            if (!IsDisposed)
+            if (!IsDisposed && ct == _cts?.Token)
                 _statusLabel.Text = ex.Message;
         }
         finally
         {
-            if (!IsDisposed)
+            if (!IsDisposed && ct == _cts?.Token)
             {
                 _btnScan.Enabled = true;
                 _btnStop.Enabled = false;
