@@ -78,6 +78,7 @@ public sealed class PrintPreviewForm : Form
     private readonly ToolStripButton _nextBtn;
     private readonly ToolStripStatusLabel _statusLabel;
     private readonly CancellationTokenSource _cts = new();
+    private Task _renderTask = Task.CompletedTask;
 
     public PrintPreviewForm(RenderContext ctx, int estimatedPageCount)
     {
@@ -192,8 +193,10 @@ public sealed class PrintPreviewForm : Form
         KeyPreview = true;
         KeyDown += OnKeyDown;
 
-        FormClosed += (_, _) => {
+        FormClosed += async (_, _) => {
             _cts.Cancel();
+            // A page render already running on the worker finishes before its state is released.
+            try { await _renderTask; } catch { }
             DisposePages();
             _ctx.Cleanup();
         };
@@ -218,7 +221,7 @@ public sealed class PrintPreviewForm : Form
             bool hasMore;
             try
             {
-                (image, hasMore) = await Task.Run(() =>
+                var renderTask = Task.Run(() =>
                 {
                     var img = _ctx.RenderNextPage();
                     // HasMorePages is asked right after each page on the same worker call, so the
@@ -226,6 +229,8 @@ public sealed class PrintPreviewForm : Form
                     var more = _ctx.HasMorePages();
                     return (img, more);
                 }, _cts.Token);
+                _renderTask = renderTask;
+                (image, hasMore) = await renderTask;
             }
             catch (OperationCanceledException) { break; }
             catch { break; }
