@@ -463,7 +463,8 @@ public sealed class RegexExtractDialog : Form
         var doc = _doc;
         var rx = _lastRegex;
         var headers = _headers;
-        bool includeLineNum = _chkLineNum.Checked;
+        // The line-number column follows the header built at extract time, not the current checkbox.
+        bool includeLineNum = headers.Length > BuildHeaders(rx, false).Length;
         var progress = new Progress<long>(n =>
         {
             if (!IsDisposed) _statusLabel.Text = Lang.T("RegexExtract.StatusExportProgress", n);
