@@ -77,9 +77,10 @@ public partial class MainForm : Form
             {
                 var (start, offset) = lineStarts[i];
                 // The end is the byte before the next line start, i.e. the newline itself is
-                // excluded; the last line in the chunk runs to the end of the read bytes, which
-                // may be a line cut at the chunk's upper edge.
+                // excluded; the last line in the chunk runs to the end of the read bytes, less a
+                // trailing LF, and is cut at the chunk's upper edge only when longer than a chunk.
                 int end = i + 1 < lineStarts.Count ? lineStarts[i + 1].index - 1 : read;
+                if (i + 1 >= lineStarts.Count && end > start && buffer[end - 1] == (byte)'\n') end--;
                 // Empty lines are skipped without matching.
                 if (end <= start) continue;
 
@@ -98,10 +99,12 @@ public partial class MainForm : Form
                 }
             }
 
-            // The next chunk ends where this one began; because line starts are taken only after a
-            // newline, the partial line at the start of this chunk is read whole in the next chunk
-            // (at the cost of rereading).
-            pos = readStart;
+            // The next chunk ends at this chunk's first line start, so the partial line at the start
+            // of this chunk is read whole in the next chunk (at the cost of rereading); a chunk with
+            // no usable line start makes the next chunk end where this one began.
+            pos = lineStarts.Count > 0 && lineStarts[0].offset > readStart && lineStarts[0].offset < pos
+                ? lineStarts[0].offset
+                : readStart;
             // Progress is capped at 99 so the bar only shows complete when the caller finishes;
             // e.g. with a 100 MB file and pos at 20 MB this reports 80.
             if (totalEstimate > 0)
