@@ -307,7 +307,7 @@ namespace LargeFileViewer
 
         private void OnFilterProgress(object sender, (int done, int hits, bool searching) args)
         {
-            if (args.searching)
+            if (!args.searching)
                 _hitCountLabel.Text = args.hits > 0
                     ? Lang.T("MultiGrep.HitCount", $"{args.hits:N0}")
                     : Lang.T("MultiGrep.NoHits");
