@@ -95,6 +95,7 @@ namespace LargeFileViewer
             {
                 var worker = (BackgroundWorker)s!;
                 e.Result = SearchPrevWithProgress(capturedDoc, keyword, endLine, endOffset, useRegex, worker);
+                if (worker.CancellationPending) e.Cancel = true;
             };
 
             _searchWorker.ProgressChanged += (_, e) =>
@@ -323,6 +324,8 @@ namespace LargeFileViewer
                     int localEnd = (li + 1 < lineStarts.Count)
                         ? lineStarts[li + 1].localIdx - 1
                         : read;
+                    // The chunk's last line runs to the end of the read bytes, less a trailing LF.
+                    if (li + 1 >= lineStarts.Count && localEnd > localStart && buf[localEnd - 1] == (byte)'\n') localEnd--;
 
                     // 改行文字を含む場合は除く
                     if (localEnd <= localStart) continue;
@@ -361,7 +364,11 @@ namespace LargeFileViewer
                     }
                 }
 
-                chunkEnd = chunkStart;
+                // The next chunk ends at this chunk's first line start, so a line cut by the
+                // chunk boundary is read whole there.
+                chunkEnd = (chunkStart > 0 && lineStarts.Count > 0 && lineStarts[0].fileOffset < chunkEnd)
+                    ? lineStarts[0].fileOffset
+                    : chunkStart;
 
                 // 進捗通知
                 if (totalEstimate > 0)
