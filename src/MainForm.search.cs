@@ -371,10 +371,10 @@ public partial class MainForm
                 ? text.Normalize(NormalizationForm.FormKC)
                 : text;
             var m = rx.Match(target);
-            if (!m.Success) return (false, 0);
             // whole-word 边界检验
-            if (opts.WholeWord && !FindWordBoundary(target, m.Index, m.Length))
-                return (false, 0);
+            while (m.Success && opts.WholeWord && !FindWordBoundary(target, m.Index, m.Length))
+                m = m.NextMatch();
+            if (!m.Success) return (false, 0);
             idx = m.Index;
             return (true, idx);
         }
@@ -392,11 +392,14 @@ public partial class MainForm
             idx = text.IndexOf(keyword, cmp);
         }
 
-        if (idx < 0) return (false, 0);
-
         // whole-word 边界检验（ci/plain 路径）
-        if (opts.WholeWord && !FindWordBoundary(text, idx, keyword.Length))
-            return (false, 0);
+        while (idx >= 0 && opts.WholeWord && !FindWordBoundary(text, idx, keyword.Length))
+            idx = ci != null
+                ? ci.IndexOf(text, keyword, idx + 1, cmpOpts)
+                : text.IndexOf(keyword, idx + 1,
+                    opts.MatchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
+
+        if (idx < 0) return (false, 0);
 
         return (true, idx);
     }
