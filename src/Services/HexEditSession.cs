@@ -48,7 +48,7 @@ namespace LargeFileViewer.Services
 
         private readonly string _filePath;
         private FileStream _originalStream;
-        private readonly long _originalLength;
+        private long _originalLength;
         /// <summary>
         /// Count of valid bytes in _addBuf. The buffer only grows and old bytes are never
         /// rewritten, so undo can restore a smaller count while older pieces still point at valid
@@ -61,7 +61,7 @@ namespace LargeFileViewer.Services
         /// record, restored together by Undo.
         /// </summary>
         private readonly Stack<(List<Piece> Pieces, int AddUsed, List<(long Off, long Len)> Deleted)> _undoStack = new();
-        private readonly DateTime _originalModifiedUtc;
+        private DateTime _originalModifiedUtc;
 
         /// <summary>
         /// Original-file ranges removed by deletes, kept only for reporting; they are not merged
@@ -1206,11 +1206,19 @@ namespace LargeFileViewer.Services
                 tempPath = null!;
 
 
-                // Reopened onto the saved file, but _originalLength, _originalModifiedUtc, _pieces
-                // and the undo stack are left as they were.
+                // Reopened onto the saved file; the piece table, undo stack and stored length and
+                // timestamp are reset to describe it.
                 _originalStream = new FileStream(
                     _filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite,
                     4096, FileOptions.RandomAccess);
+                _originalLength = _originalStream.Length;
+                _originalModifiedUtc = File.GetLastWriteTimeUtc(_filePath);
+                _pieces = new List<Piece>
+                {
+                    new Piece { Source = PieceSource.Original, Offset = 0, Length = _originalLength }
+                };
+                _undoStack.Clear();
+                _deletedRanges = new();
 
                 IsModified = false;
                 GalvomexLog.Info(GalvomexLogCategory.General, "HEX編集: 保存完了",
