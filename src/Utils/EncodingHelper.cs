@@ -86,8 +86,9 @@ public static class EncodingHelper
             else return false;
             for (int j = 1; j <= extra; j++)
             {
-                // A sequence cut off at the end of the sample also counts as invalid.
-                if (i + j >= data.Length || (data[i + j] & 0xC0) != 0x80)
+                // A sequence cut off at the end of the sample is accepted, as the sample may end mid-character.
+                if (i + j >= data.Length) return true;
+                if ((data[i + j] & 0xC0) != 0x80)
                     return false;
             }
             i += extra + 1;
