@@ -669,7 +669,7 @@ public sealed class ViewerApi
     private static int FindLiteralIndex(string text, string pattern, StringComparison comparison, bool wholeWord, bool forward, bool normalizeWidth, bool caseSensitive)
     {
         if (!wholeWord)
-            return FindLiteralOccurrence(text, pattern, comparison, forward, forward ? 0 : text.Length - pattern.Length, normalizeWidth, caseSensitive);
+            return FindLiteralOccurrence(text, pattern, comparison, forward, forward ? 0 : text.Length - 1, normalizeWidth, caseSensitive);
 
         if (forward)
         {
@@ -686,7 +686,7 @@ public sealed class ViewerApi
             return -1;
         }
 
-        for (int start = text.Length - pattern.Length; start >= 0;)
+        for (int start = text.Length - 1; start >= 0;)
         {
             int index = FindLiteralOccurrence(text, pattern, comparison, false, start, normalizeWidth, caseSensitive);
             if (index < 0) return -1;
@@ -764,11 +764,19 @@ public sealed class ViewerApi
         try
         {
             using var proc = System.Diagnostics.Process.Start(psi)!;
-            string stdout = proc.StandardOutput.ReadToEnd();
-            string stderr = proc.StandardError.ReadToEnd();
-            // Both streams are read to their end before the timeout wait starts, so the timeout
-            // only bounds the wait after output has closed.
-            proc.WaitForExit(timeout * 1000);
+            var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+            var stderrTask = proc.StandardError.ReadToEndAsync();
+            // Both streams are read while the process runs, so the timeout bounds the whole run,
+            // and the process is killed when it passes.
+            if (!proc.WaitForExit(timeout * 1000))
+            {
+                try { proc.Kill(); } catch { }
+            }
+            // Kill ends only the shell, and a command it started may still hold the pipes open,
+            // so the output is waited for one second more at most.
+            Task.WaitAll(new Task[] { stdoutTask, stderrTask }, 1000);
+            string stdout = stdoutTask.IsCompleted ? stdoutTask.Result : "";
+            string stderr = stderrTask.IsCompleted ? stderrTask.Result : "";
             // stderr is returned only when stdout is empty, and never both together.
             return string.IsNullOrEmpty(stdout) ? stderr : stdout;
         }
