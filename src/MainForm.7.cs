@@ -297,6 +297,7 @@ public partial class MainForm : Form
             // the start line is counted from the start offset, which is where the scan begins.
             var result = SearchWithProgress(capturedDoc, keyword, capturedDoc.CountLinesTo(startOffset), startOffset, useRegex, worker);
             e.Result = result;
+            if (worker.CancellationPending) e.Cancel = true;
         };
 
         _searchWorker.ProgressChanged += (sender, e) =>

@@ -258,6 +258,7 @@ public partial class MainForm
             }
 
             e.Result = result;
+            if (worker.CancellationPending) e.Cancel = true;
         };
 
         _searchWorker.ProgressChanged += (_, e) =>
