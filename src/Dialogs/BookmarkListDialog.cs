@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using LargeFileViewer.Controls;
 using LargeFileViewer.Utils;
@@ -260,9 +261,10 @@ public sealed class BookmarkListDialog : Form
 
     /// <summary>
     /// Backslash is escaped first so the backslashes added for quotes and control characters are
-    /// not doubled; other control characters pass through unchanged.
+    /// not doubled; other control characters are written as \u escapes.
     /// </summary>
     internal static string JsonEsc(string s) =>
-        s.Replace("\\", "\\\\").Replace("\"", "\\\"")
-         .Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
+        Regex.Replace(s.Replace("\\", "\\\\").Replace("\"", "\\\"")
+         .Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t"),
+         @"[\x00-\x1F]", m => $"\\u{(int)m.Value[0]:X4}");
 }
