@@ -271,6 +271,7 @@ public partial class LargeFileTextView : UserControl
             _bookmarkTooltip.Dispose();
             _caretTimer.Stop();
             _caretTimer.Dispose();
+            StopWatcher();
             if (_autoCopyTimer != null)
             {
                 _autoCopyTimer.Stop();
