@@ -236,18 +236,21 @@ public sealed class RegexExtractDialog : Form
             // worker thread while the viewer or another writer keeps the file open. The rows
             // replace _rows only when the scan succeeds; on cancel or error, _rows keeps its
             // cleared, empty state.
-            _rows = await Task.Run(() => ScanPreview(_doc, rx, _chkLineNum.Checked, _selStart, _selEnd, PreviewLimit, ct), ct);
+            // A scan replaced by a newer extract or export leaves the dialog to that one.
+            var found = await Task.Run(() => ScanPreview(_doc, rx, _chkLineNum.Checked, _selStart, _selEnd, PreviewLimit, ct), ct);
+            if (ct == _cts?.Token)
+                _rows = found;
         }
         catch (OperationCanceledException) { return; }
         catch (Exception ex)
         {
-            if (!IsDisposed)
+            if (!IsDisposed && ct == _cts?.Token)
                 _statusLabel.Text = ex.Message;
             return;
         }
         finally
         {
-            if (!IsDisposed)
+            if (!IsDisposed && ct == _cts?.Token)
             {
                 _btnExtract.Enabled = true;
                 _btnStop.Enabled = false;
@@ -491,7 +494,7 @@ public sealed class RegexExtractDialog : Form
         }
         finally
         {
-            if (!IsDisposed)
+            if (!IsDisposed && ct == _cts?.Token)
             {
                 _btnExtract.Enabled = true;
                 // The buttons are restored from the preview rows, not from the export result.
