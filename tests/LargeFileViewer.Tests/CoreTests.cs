@@ -58,6 +58,8 @@ public class CoreTests : IDisposable
         for (int i = 0; i < n; i++) sb.Append("line ").Append(i.ToString("D6")).Append(' ', 40).Append('\n');
         var doc = Doc("big.log", sb.ToString());
         Assert.True(doc.FileSize > 2_000_000);
+        // Lines read on from a mid-file offset carry their own numbers, before any line is indexed.
+        Assert.Equal((45123L, 52L * 45123), doc.EnumerateLinesFromOffsetWithOffset(52L * 45123 + 7).Select(l => (l.lineNumber, l.offset)).First());
 
         Assert.StartsWith("line 000000", doc.GetLineText(0));
         Assert.StartsWith("line 059998", doc.GetLineText(n - 2));
@@ -90,7 +92,13 @@ public class CoreTests : IDisposable
     public void Folding_XmlParserFindsNestedRanges()
     {
         var doc = Doc("a.xml", "<root>\n  <a>\n    <b>x</b>\n    <c attr=\"<\">\n      y\n    </c>\n  </a>\n</root>\n");
-        Assert.Equal(new (long, long)[] { (0, 7), (1, 6), (3, 5) }, Ranges(Fold(doc, new XmlFoldingParser())));
+        var fm = Fold(doc, new XmlFoldingParser());
+        Assert.Equal(new (long, long)[] { (0, 7), (1, 6), (3, 5) }, Ranges(fm));
+
+        // With <c> and then <a> around it collapsed, the rows read <root>, <a>, </a>, </root>.
+        fm.Toggle(3);
+        fm.Toggle(1);
+        Assert.Equal(7L, fm.VisibleLineToFileLine(3));
     }
 
     [Fact]

@@ -94,6 +94,9 @@ public class FoundationTests
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var utf8 = EncodingHelper.DetectEncoding([0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes("日本語のテキスト")]);
         Assert.Equal(65001, utf8.encoding.CodePage);
+        // A head sample that ends inside a character is still UTF-8.
+        var text = Encoding.UTF8.GetBytes("日本語のテキスト");
+        Assert.Equal(65001, EncodingHelper.DetectEncoding(text.Take(text.Length - 1).ToArray()).encoding.CodePage);
         var sjis = EncodingHelper.DetectEncoding(Encoding.GetEncoding("shift_jis").GetBytes("日本語のテキストです。ログ"));
         Assert.Equal(932, sjis.encoding.CodePage);
         Assert.False(sjis.isFallback);

@@ -57,6 +57,17 @@ public class HexTests
         }
         Assert.Equal(new byte[] { 1, 2, 3, 9, 9 }, File.ReadAllBytes(path));
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(path + ".bak"));
+
+        // After a save the session reads the saved file, and saves again.
+        using (var s = new HexEditSession(path))
+        {
+            s.InsertByte(0, 7);
+            await s.SaveAsync(createBackup: false);
+            Assert.Equal(new byte[] { 7, 1, 2, 3, 9, 9 }, Read(s));
+            s.DeleteByte(1);
+            await s.SaveAsync(createBackup: false);
+        }
+        Assert.Equal(new byte[] { 7, 2, 3, 9, 9 }, File.ReadAllBytes(path));
     }
 
     [Fact]

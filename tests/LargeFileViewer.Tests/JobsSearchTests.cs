@@ -140,6 +140,50 @@ public class JobsSearchTests : IDisposable
         Assert.Equal((8L, 8L), (View.CaretLine!.Value, View.FirstVisibleLine));
     }
 
+    // J20/J21 backward: a line across the edge of the backward scan's 8 MB read is matched whole,
+    // by the quick search and by the Find dialog.
+    [Fact]
+    public void FindBackward_MatchesALineAcrossTheScansReadEdge()
+    {
+        Show();
+        var cross = new string('x', 200) + "needle" + new string('x', 200);
+        var lines = new List<string> { "needle first" };
+        lines.AddRange(Enumerable.Repeat("hay", 1000));
+        lines.Add(cross);
+        // The last line starts 8 MB + 100 bytes after the crossing line, so the first read begins
+        // 100 bytes into it, before its needle.
+        for (int left = 8 * 1024 * 1024 + 100 - (cross.Length + 1); left > 0; left -= lines[^1].Length + 1)
+            lines.Add(new string('y', Math.Min(99, left - 1)));
+        lines.Add("last");
+        Call("OpenFile", Lines("c.log", lines.ToArray()), null, true);
+        Assert.True(Pump(() => View.Document?.LineCountExact == true));
+        F<ToolStripComboBox>("_searchTextBox").Text = "needle";
+        foreach (var search in new Action[] {
+            () => F<ToolStripMenuItem>("_findPrevMI").PerformClick(),
+            () => Call("FindWithOptions", "needle", new Models.SearchOptions { WrapAround = true }, false) })
+        {
+            View.GoToLine(lines.Count - 1);
+            search();
+            Assert.True(Pump(() => View.CaretLine != lines.Count - 1), "caret " + View.CaretLine);
+            Assert.Equal(1001L, View.CaretLine);
+        }
+    }
+
+    // J21: whole word passes over a hit inside a longer word to the word later on its line.
+    [Fact]
+    public void FindDialog_WholeWord_TakesTheLaterWordOnTheLine()
+    {
+        Show();
+        Call("OpenFile", Lines("w.log", "start", "foobar foo", "foo"), null, true);
+        foreach (var regex in new[] { false, true })
+        {
+            View.GoToLine(0);
+            Call("FindWithOptions", "foo", new Models.SearchOptions { WholeWord = true, IsRegex = regex }, true);
+            Assert.True(Pump(() => View.CaretLine != 0L), "caret " + View.CaretLine);
+            Assert.Equal(1L, View.CaretLine);
+        }
+    }
+
     [Fact]
     public void HexOpenedBeforeTheWindowShows_OffersGoToOffset()
     {

@@ -83,6 +83,32 @@ public class ScriptTests : IDisposable
         Assert.Equal(149L, _view.CaretLine);
     }
 
+    // J66: findPrev with whole word or width folding sees a word that ends its line.
+    [Fact]
+    public void FindPrev_SeesAWordAtTheLineEnd()
+    {
+        Assert.Null(Run(() => _engine.RunCodeAsync(
+            "console.log(galvomex.findPrev('here', {wholeWord: true}).lineNumber);" +
+            "console.log(galvomex.findPrev('here', {normalizeWidth: true}).lineNumber);", "prev")));
+        Assert.Equal(new[] { "Log:150", "Log:150" }, _log);
+    }
+
+    // J66: exec ends a command that runs past its timeout, and the script goes on.
+    [Fact]
+    public void Exec_EndsACommandAtItsTimeout()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs") + ":" + path);
+        _engine.TimeoutSeconds = 60;
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        try { Assert.Null(Run(() => _engine.RunCodeAsync("galvomex.exec('sleep 30', {timeout: 1}); console.log('on');", "exec"))); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.InRange(sw.ElapsedMilliseconds, 0, 10000);
+        Assert.Equal(new[] { "Log:on" }, _log);
+    }
+
     // J66: select and selectLine leave the selection in place for getSelectedText.
     [Fact]
     public void SelectLine_And_Select_KeepTheSelection()
