@@ -22,7 +22,7 @@ public partial class MainForm
         { ShortcutKeys = KeyBindingManager.GetKey("FileOpen"), Tag = "FileOpen" };
         var openNewWinMI = new ToolStripMenuItem(Lang.T("Menu.File.OpenNewWindow"), null, (_, _) => OpenNewWindow(null))
         { ShortcutKeys = KeyBindingManager.GetKey("FileOpenNewWindow"), Tag = "FileOpenNewWindow" };
-        // リモートファイルオープン（reqUNC-001: Issue #129）
+        // リモートファイルオープン
         var openRemoteMI = new ToolStripMenuItem(
             Lang.T("Menu.File.OpenRemote"), null, (_, _) => OpenRemoteFileAsync())
         { ShortcutKeys = KeyBindingManager.GetKey("OpenRemote"), Tag = "OpenRemote" };
@@ -269,7 +269,7 @@ public partial class MainForm
         _scriptMenuMI.DropDownItems.Add(new ToolStripMenuItem(Lang.T("Script.NoScripts")) { Enabled = false });
         _scriptMenuMI.DropDownOpening += (_, _) => RebuildScriptMenu();
 
-        // ── コマンドパレット / マクロ関連メニュー（reqUAX-001 / reqMacro-001, Issue #99）
+        // ── コマンドパレット / マクロ関連メニュー
         var cmdPaletteMI = new ToolStripMenuItem(Lang.T("Menu.Tools.CommandPalette"), null, (_, _) => OpenCommandPalette())
         { ShortcutKeys = KeyBindingManager.GetKey("CommandPalette"), Tag = "CommandPalette" };
 

@@ -47,7 +47,7 @@ namespace LargeFileViewer
 
             // The document is captured so the worker and its callbacks all refer to the file that
             // was open when the search began, even if _document changes.
-            var capturedDoc = _document; // C-H3: キャプチャ
+            var capturedDoc = _document; // キャプチャ
             if (capturedDoc == null)
             {
                 MessageBox.Show(this, Lang.T("Msg.FileNotOpen"), Lang.T("Common.Info"), MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -80,7 +80,7 @@ namespace LargeFileViewer
                 return;
             }
 
-            // G2: マクロ記録
+            // マクロ記録
             _macroRecorder.RecordFindPrev(keyword, useRegex, false, false, true, false, true);
             // The generation is captured so callbacks from a search on an earlier document are
             // dropped once InvalidateDocumentOperations has advanced it.
@@ -128,7 +128,7 @@ namespace LargeFileViewer
                         LogField.TextDigest("pattern", keyword),
                         LogField.Safe("elapsedMs", Math.Round(Stopwatch.GetElapsedTime(searchStartTicks).TotalMilliseconds, 3)));
                     MessageBox.Show(this, Lang.T("Msg.SearchError", e.Error.Message), Lang.T("Common.Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    UpdateAllStatus();   // DEFECT-C-2: BusyLabelを強制リセット
+                    UpdateAllStatus();   // BusyLabelを強制リセット
                     return;
                 }
 
@@ -142,7 +142,7 @@ namespace LargeFileViewer
                         LogField.TextDigest("pattern", keyword),
                         LogField.Safe("elapsedMs", Math.Round(Stopwatch.GetElapsedTime(searchStartTicks).TotalMilliseconds, 3)));
                     MessageBox.Show(this, Lang.T("Msg.NotFound"), Lang.T("Common.Search"), MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    UpdateAllStatus();   // DEFECT-C-2: BusyLabelを強制リセット
+                    UpdateAllStatus();   // BusyLabelを強制リセット
                     return;
                 }
 
@@ -203,7 +203,7 @@ namespace LargeFileViewer
 
             var query = SearchQuery.Parse(keyword, matchCase: false, isRegex: useRegex);
 
-            // 高速パス: 単純contains は UTF-8/ASCII ByteScan を使用（C-M6/C-H5）
+            // 高速パス: 単純contains は UTF-8/ASCII ByteScan を使用
             bool simpleByteScan = query.IsSimple && !useRegex &&
                 keyword.All(c => c <= 127); // 非ASCII含む場合は文字列パスへ
             // Only ASCII keywords take the byte path. Encoding.ASCII would turn any other
@@ -659,7 +659,7 @@ namespace LargeFileViewer
                 _settings.Save();
             }
             _textView.InvalidateView();
-            // G2: マクロ記録
+            // マクロ記録
             if (dlg.IsFileScope)
                 _macroRecorder.RecordAddFileHighlight(rule.Keyword, saved.ForeColor, saved.BackColor, rule.IsRegex, rule.MatchCase);
             else

@@ -111,12 +111,12 @@ public partial class LargeFileTextView : UserControl
     private ToolStripMenuItem _unpinMI   = null!;
     private ToolStripMenuItem _transformCopyMI = null!;
 
-    // ─── Filter density minimap (Stage #47) ──────────────────────────
+    // ─── Filter density minimap ──────────────────────────────────
     private int[]? _filterDensityCache;
     private int    _filterDensityBuckets;
     private int    _filterDensityMax;
 
-    // ─── LogLevelRule colour stripe (Stage #37) ──────────────────────
+    // ─── LogLevelRule colour stripe ──────────────────────────────
     private CancellationTokenSource?   _logRuleScanCts;
 
     /// <summary>
@@ -317,7 +317,7 @@ public partial class LargeFileTextView : UserControl
     public int SearchHitCount  => _searchHitOffsets.Count;
     public int CurrentHitIndex => _currentHitIndex;
 
-    /// <summary>Called by MainForm after a search or filter completes (Stage #47).</summary>
+    /// <summary>Called by MainForm after a search or filter completes.</summary>
     public void SetSearchHits(IEnumerable<long> offsets, int currentIndex = 0)
     {
         // Hits are sorted ascending, so the density buckets and hit navigation can rely on file
@@ -328,7 +328,7 @@ public partial class LargeFileTextView : UserControl
         Invalidate();
     }
 
-    /// <summary>Called by MainForm after a filter completes (reserved for Stage #47+).</summary>
+    /// <summary>Called by MainForm after a filter completes.</summary>
     public void SetFilterHits(IEnumerable<long> offsets)
     {
         _filterHitOffsets      = offsets.ToList();
