@@ -305,14 +305,14 @@ namespace LargeFileViewer
             _textView.Focus();
         }
 
-        private void OnFilterProgress(object sender, (int done, int hits, bool searching) args)
+        private void OnFilterProgress(object sender, (int percent, int hits, bool done) args)
         {
-            if (!args.searching)
+            if (args.done)
                 _hitCountLabel.Text = args.hits > 0
                     ? Lang.T("MultiGrep.HitCount", $"{args.hits:N0}")
                     : Lang.T("MultiGrep.NoHits");
             else
-                _hitCountLabel.Text = Lang.T("MultiGrep.Searching", args.done, $"{args.hits:N0}");
+                _hitCountLabel.Text = Lang.T("MultiGrep.Searching", args.percent, $"{args.hits:N0}");
         }
 
         private void OnFilterBookmarkAll(object sender, IReadOnlyList<FilterView.FilterLine> lines)

@@ -295,8 +295,7 @@ public partial class MainForm : Form
             var worker = (BackgroundWorker)sender!;
             // The view's line number may still be an estimate (a jump while the count runs), so
             // the start line is counted from the start offset, which is where the scan begins.
-            var result = SearchWithProgress(capturedDoc, keyword, capturedDoc.CountLinesTo(startOffset), startOffset, useRegex, worker);
-            e.Result = result;
+            e.Result = SearchWithProgress(capturedDoc, keyword, capturedDoc.CountLinesTo(startOffset), startOffset, useRegex, worker);
             if (worker.CancellationPending) e.Cancel = true;
         };
 

@@ -236,10 +236,10 @@ public sealed class LargeFileDocument : IDisposable
     }
 
     /// <summary>
-    /// Counts LF bytes only in [prevSize, endSize) through a separate stream. A bare CR is not
+    /// Counts LF bytes only in [startOffset, endOffset) through a separate stream. A bare CR is not
     /// counted here, and an I/O error returns the count so far.
     /// </summary>
-    private long CountNewlinesInRange(long prevSize, long endSize)
+    private long CountNewlinesInRange(long startOffset, long endOffset)
     {
         long count = 0;
         var buf = new byte[65536];
@@ -247,8 +247,8 @@ public sealed class LargeFileDocument : IDisposable
         {
             using var fs = new FileStream(_filePath, FileMode.Open,
                 FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.SequentialScan);
-            fs.Seek(prevSize, SeekOrigin.Begin);
-            var toRead = endSize - prevSize;
+            fs.Seek(startOffset, SeekOrigin.Begin);
+            var toRead = endOffset - startOffset;
             while (toRead > 0)
             {
                 var read = fs.Read(buf, 0, (int)Math.Min(65536, toRead));
