@@ -1,5 +1,5 @@
 // Stand-in for System.Formats.Tar, which has no .NET Framework 4.8 package. Only the members that
-// MainForm.11.cs calls; the reading itself is handed on to SharpZipLib's tar reader.
+// MainForm.PrintAndArchives.cs calls; the reading itself is handed on to SharpZipLib's tar reader.
 using ICSharpCode.SharpZipLib.Tar;
 
 namespace System.Formats.Tar;
