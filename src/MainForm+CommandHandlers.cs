@@ -228,8 +228,8 @@ public partial class MainForm : Form
         var btnReset = new Button { Text = Lang.T("ResetSession.BtnReset"), DialogResult = DialogResult.OK };
         var btnCancel = new Button { Text = Lang.T("Common.Cancel"), DialogResult = DialogResult.Cancel };
         // テキスト長に合わせて自動調整し、下限値で最小幅を確保（DPI 追従）
-        DialogLayoutHelper.ConfigureButton(dlg, btnReset, 96);
-        DialogLayoutHelper.ConfigureButton(dlg, btnCancel, 75);
+        DialogLayoutHelper.ConfigureButton(dlg, btnReset, DialogLayoutHelper.WideButtonWidth);
+        DialogLayoutHelper.ConfigureButton(dlg, btnCancel, DialogLayoutHelper.StandardButtonWidth);
 
         // ResetSession も破壊的操作なので 警告色（赤）で Reset 側を強調する。
         btnReset.BackColor = Color.FromArgb(220, 53, 69);

@@ -188,8 +188,8 @@ public partial class MainForm : Form
 
         var btnOk = new Button { Text = Lang.T("Export.Button"), DialogResult = DialogResult.OK };
         var btnCancel = new Button { Text = Lang.T("Common.Cancel"), DialogResult = DialogResult.Cancel };
-        DialogLayoutHelper.ConfigureButton(dialog, btnOk, 96);
-        DialogLayoutHelper.ConfigureButton(dialog, btnCancel, 75);
+        DialogLayoutHelper.ConfigureButton(dialog, btnOk, DialogLayoutHelper.WideButtonWidth);
+        DialogLayoutHelper.ConfigureButton(dialog, btnCancel, DialogLayoutHelper.StandardButtonWidth);
         var buttonsPanel = new FlowLayoutPanel
         {
             Dock = DockStyle.Fill,
@@ -371,8 +371,8 @@ public partial class MainForm : Form
 
         var btnOk = new Button { Text = Lang.T("Import.Button"), DialogResult = DialogResult.OK };
         var btnCancel = new Button { Text = Lang.T("Common.Cancel"), DialogResult = DialogResult.Cancel };
-        DialogLayoutHelper.ConfigureButton(dialog, btnOk, 96);
-        DialogLayoutHelper.ConfigureButton(dialog, btnCancel, 75);
+        DialogLayoutHelper.ConfigureButton(dialog, btnOk, DialogLayoutHelper.WideButtonWidth);
+        DialogLayoutHelper.ConfigureButton(dialog, btnCancel, DialogLayoutHelper.StandardButtonWidth);
         var buttonsPanel = new FlowLayoutPanel
         {
             Dock = DockStyle.Fill,

@@ -654,8 +654,8 @@ namespace LargeFileViewer
 
             var ok = new Button { Text = Lang.T("Common.OK"), DialogResult = DialogResult.OK };
             var cancel = new Button { Text = Lang.T("Common.Cancel"), DialogResult = DialogResult.Cancel };
-            DialogLayoutHelper.ConfigureButton(form, ok, 75);
-            DialogLayoutHelper.ConfigureButton(form, cancel, 75);
+            DialogLayoutHelper.ConfigureButton(form, ok, DialogLayoutHelper.StandardButtonWidth);
+            DialogLayoutHelper.ConfigureButton(form, cancel, DialogLayoutHelper.StandardButtonWidth);
 
             // Double-click accepts as OK and uses the current selection.
             lb.DoubleClick += (_, _) => form.DialogResult = DialogResult.OK;

@@ -570,7 +570,7 @@ public partial class MainForm
             Text         = LargeFileViewer.Utils.Lang.T("MainForm.WindowSwitch"),
             DialogResult = DialogResult.OK
         };
-        LargeFileViewer.Utils.DialogLayoutHelper.ConfigureButton(dlg, btn, 96);
+        LargeFileViewer.Utils.DialogLayoutHelper.ConfigureButton(dlg, btn, LargeFileViewer.Utils.DialogLayoutHelper.WideButtonWidth);
         btn.Click += (_, _) =>
         {
             int i = list.SelectedIndex;

@@ -190,7 +190,7 @@ public sealed class FooterItemsEditorControl : UserControl
     private Button MakeSideButton(string text)
     {
         var button = new Button { Text = text };
-        DialogLayoutHelper.ConfigureStackButton(this, button, 112);
+        DialogLayoutHelper.ConfigureStackButton(this, button, DialogLayoutHelper.SideButtonWidth);
         return button;
     }
 

@@ -74,7 +74,7 @@ public sealed class HexStructureNavigatorView : UserControl
         _templateCombo.SelectedIndexChanged += (_, _) => { if (!_updatingUi) RefreshStructure(); };
 
         _reloadButton = new Button { Text = Lang.T("HexStructure.ReloadButton") };
-        DialogLayoutHelper.ConfigureButton(this, _reloadButton, 72);
+        DialogLayoutHelper.ConfigureButton(this, _reloadButton, DialogLayoutHelper.SmallButtonWidth);
         _reloadButton.Click += (_, _) => RefreshStructure();
 
         var comboRow = DialogLayoutHelper.CreateInputPanel(this, _templateCombo, _reloadButton);

@@ -229,7 +229,7 @@ public sealed class LogLevelRulesEditorControl : UserControl
         {
             Text = text
         };
-        DialogLayoutHelper.ConfigureButton(this, button, 75);
+        DialogLayoutHelper.ConfigureButton(this, button, DialogLayoutHelper.StandardButtonWidth);
         return button;
     }
 
@@ -254,7 +254,7 @@ public sealed class LogLevelRulesEditorControl : UserControl
             Text = text,
             Tag = text
         };
-        DialogLayoutHelper.ConfigureButton(this, button, 112);
+        DialogLayoutHelper.ConfigureButton(this, button, DialogLayoutHelper.SideButtonWidth);
         button.AutoEllipsis = true;
         return button;
     }

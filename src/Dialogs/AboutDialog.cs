@@ -37,7 +37,7 @@ public sealed class AboutDialog : WinForms.Form
     private void BuildUI()
     {
         var btnClose = new WinForms.Button{Text = Lang.T("About.Close"), DialogResult=WinForms.DialogResult.OK};
-        DialogLayoutHelper.ConfigureButton(this, btnClose, 75);
+        DialogLayoutHelper.ConfigureButton(this, btnClose, DialogLayoutHelper.StandardButtonWidth);
 
         var btnPanel = new WinForms.FlowLayoutPanel
         {

@@ -50,8 +50,8 @@ public sealed class AddHighlightDialog : WinForms.Form
         var btnCancel = new WinForms.Button{Text=Lang.T("Common.Cancel"),DialogResult=WinForms.DialogResult.Cancel};
         // Cancel is configured and added before OK; in a right-to-left flow the first control
         // added sits rightmost, so OK appears to the left of Cancel.
-        DialogLayoutHelper.ConfigureButton(this, btnCancel, 75);
-        DialogLayoutHelper.ConfigureButton(this, btnOk, 75);
+        DialogLayoutHelper.ConfigureButton(this, btnCancel, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, btnOk, DialogLayoutHelper.StandardButtonWidth);
 
         var btnPanel = new WinForms.FlowLayoutPanel
         {

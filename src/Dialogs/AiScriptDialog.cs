@@ -146,12 +146,12 @@ public sealed class AiScriptDialog : Form
         // --- ボタン ---
         _btnRun.Text = Lang.T("AiScript.Run");
         _btnRun.Enabled = false;
-        DialogLayoutHelper.ConfigureButton(this, _btnRun, 75);
+        DialogLayoutHelper.ConfigureButton(this, _btnRun, DialogLayoutHelper.StandardButtonWidth);
         _btnRun.Click += OnRunClick;
 
         _btnCopy.Text = Lang.T("AiScript.Copy");
         _btnCopy.Enabled = false;
-        DialogLayoutHelper.ConfigureButton(this, _btnCopy, 75);
+        DialogLayoutHelper.ConfigureButton(this, _btnCopy, DialogLayoutHelper.StandardButtonWidth);
         _btnCopy.Click += (_, _) =>
         {
             if (!string.IsNullOrEmpty(_lastGeneratedCode))
@@ -161,7 +161,7 @@ public sealed class AiScriptDialog : Form
         };
 
         _btnClose.Text = Lang.T("Common.Close");
-        DialogLayoutHelper.ConfigureButton(this, _btnClose, 75);
+        DialogLayoutHelper.ConfigureButton(this, _btnClose, DialogLayoutHelper.StandardButtonWidth);
         _btnClose.Click += (_, _) => Hide();
 
         var buttonPanel = new FlowLayoutPanel

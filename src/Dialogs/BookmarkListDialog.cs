@@ -78,11 +78,11 @@ public sealed class BookmarkListDialog : Form
         _btnDelete = new Button { Text = Lang.T("Dialog.BookmarkList.Delete") };
         _btnExport = new Button { Text = Lang.T("Dialog.BookmarkList.Export") };
         var btnClose = new Button { Text = Lang.T("Dialog.BookmarkList.Close") };
-        DialogLayoutHelper.ConfigureButton(this, _btnJump, 75);
-        DialogLayoutHelper.ConfigureButton(this, _btnEdit, 96);
-        DialogLayoutHelper.ConfigureButton(this, _btnDelete, 75);
-        DialogLayoutHelper.ConfigureButton(this, _btnExport, 75);
-        DialogLayoutHelper.ConfigureButton(this, btnClose, 75);
+        DialogLayoutHelper.ConfigureButton(this, _btnJump, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, _btnEdit, DialogLayoutHelper.WideButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, _btnDelete, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, _btnExport, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, btnClose, DialogLayoutHelper.StandardButtonWidth);
         btnClose.Click += (_, _) => Close();
         _btnJump.Click += (_, _) => DoJump();
         _btnEdit.Click += (_, _) => DoEdit();

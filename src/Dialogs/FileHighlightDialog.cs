@@ -177,10 +177,10 @@ public sealed class FileHighlightDialog : Form
             Padding       = new Padding(0, Dpi(8), Dpi(8), Dpi(8)),
         };
 
-        Utils.DialogLayoutHelper.ConfigureButton(this, okBtn, 75);
+        Utils.DialogLayoutHelper.ConfigureButton(this, okBtn, Utils.DialogLayoutHelper.StandardButtonWidth);
         // Mono's grid raises CellValueChanged while a typed row is still the new row, so OK syncs again.
         okBtn.Click += (_, _) => SyncRules(grid);
-        Utils.DialogLayoutHelper.ConfigureButton(this, cancelBtn, 75);
+        Utils.DialogLayoutHelper.ConfigureButton(this, cancelBtn, Utils.DialogLayoutHelper.StandardButtonWidth);
 
         // In a RightToLeft flow the control added first sits at the far right, so Cancel ends up
         // right of OK.
@@ -188,7 +188,7 @@ public sealed class FileHighlightDialog : Form
         buttonRow.Controls.Add(okBtn);
 
         var deleteBtn = new Button { Text = Utils.Lang.T("Common.DeleteRow") };
-        Utils.DialogLayoutHelper.ConfigureButton(this, deleteBtn, 112);
+        Utils.DialogLayoutHelper.ConfigureButton(this, deleteBtn, Utils.DialogLayoutHelper.SideButtonWidth);
         deleteBtn.Click += (_, _) =>
         {
             var row = grid.CurrentRow;

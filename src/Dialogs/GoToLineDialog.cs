@@ -74,8 +74,8 @@ public sealed class GoToLineDialog : Form
 
         var cancel = new Button { Text = Lang.T("Common.Cancel"), DialogResult = DialogResult.Cancel };
         var ok = new Button { Text = Lang.T("Dialog.GoToLine.Button"), DialogResult = DialogResult.OK };
-        DialogLayoutHelper.ConfigureButton(this, cancel, 75);
-        DialogLayoutHelper.ConfigureButton(this, ok, 75);
+        DialogLayoutHelper.ConfigureButton(this, cancel, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, ok, DialogLayoutHelper.StandardButtonWidth);
         // LineNumber is set only when OK is clicked; on cancel it stays at its default of 0.
         ok.Click += (_, _) => LineNumber = (long)tb.Value;
 
@@ -189,8 +189,8 @@ public sealed class GotoTimestampDialog : Form
         var cancel = new Button { Text = Lang.T("Common.Cancel"), DialogResult = DialogResult.Cancel };
         // The OK button reuses the go-to-line button caption.
         var ok = new Button { Text = Lang.T("Dialog.GoToLine.Button"), DialogResult = DialogResult.OK };
-        DialogLayoutHelper.ConfigureButton(this, cancel, 75);
-        DialogLayoutHelper.ConfigureButton(this, ok, 75);
+        DialogLayoutHelper.ConfigureButton(this, cancel, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, ok, DialogLayoutHelper.StandardButtonWidth);
         // Input is trimmed so stray spaces around a pasted timestamp do not reach the caller; on
         // cancel the property stays empty.
         ok.Click += (_, _) => TimestampInput = tb.Text.Trim();

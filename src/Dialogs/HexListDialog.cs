@@ -38,7 +38,7 @@ public class HexListDialog : Form
 
         _buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(6) };
         var close = new Button { Text = Lang.T("Common.Close"), DialogResult = DialogResult.Cancel };
-        DialogLayoutHelper.ConfigureButton(this, close, 75);
+        DialogLayoutHelper.ConfigureButton(this, close, DialogLayoutHelper.StandardButtonWidth);
         _buttons.Controls.Add(close);
         CancelButton = close;
         // Copies the selected rows, or all rows when none is selected, tab-separated.
@@ -60,7 +60,7 @@ public class HexListDialog : Form
     protected Button AddButton(string text, Action onClick)
     {
         var button = new Button { Text = text };
-        DialogLayoutHelper.ConfigureButton(this, button, 75);
+        DialogLayoutHelper.ConfigureButton(this, button, DialogLayoutHelper.StandardButtonWidth);
         button.Click += (_, _) => onClick();
         _buttons.Controls.Add(button);
         return button;

@@ -83,7 +83,7 @@ public sealed class PatternAggregateDialog : Form
 
         DialogLayoutHelper.ConfigureButton(this, _btnScan);
         DialogLayoutHelper.ConfigureButton(this, _btnStop);
-        DialogLayoutHelper.ConfigureButton(this, _btnExport, 96);
+        DialogLayoutHelper.ConfigureButton(this, _btnExport, DialogLayoutHelper.WideButtonWidth);
 
         _btnScan.Click += OnScan;
         _btnStop.Click += (_, _) => _cts?.Cancel();

@@ -57,7 +57,7 @@ public sealed class PrintSettingsDialog : Form
         DialogLayoutHelper.ConfigureInput(this, _txtFont, true);
         mainLayout.Controls.Add(_txtFont, 1, row);
         _btnFont = new Button { Text = Lang.T("Print.FontSelect"), AutoSize = true, Dock = DockStyle.Fill };
-        DialogLayoutHelper.ConfigureButton(this, _btnFont, 96);
+        DialogLayoutHelper.ConfigureButton(this, _btnFont, DialogLayoutHelper.WideButtonWidth);
         _btnFont.Click += SelectFont;
         mainLayout.Controls.Add(_btnFont, 2, row++);
 
@@ -190,9 +190,9 @@ public sealed class PrintSettingsDialog : Form
         // from the same dialog.
         _btnPrint = new Button { Text = Lang.T("Print.BtnPrint"), DialogResult = DialogResult.Yes };
         _btnOK = new Button { Text = Lang.T("Print.BtnPreview"), DialogResult = DialogResult.OK };
-        DialogLayoutHelper.ConfigureButton(this, _btnCancel, 75);
-        DialogLayoutHelper.ConfigureButton(this, _btnPrint, 96);
-        DialogLayoutHelper.ConfigureButton(this, _btnOK, 96);
+        DialogLayoutHelper.ConfigureButton(this, _btnCancel, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, _btnPrint, DialogLayoutHelper.WideButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, _btnOK, DialogLayoutHelper.WideButtonWidth);
         // Settings are written only by Print and Preview. The Click handlers run before the
         // DialogResult closes the form, so the caller sees the updated settings. Cancel writes
         // nothing apart from the font.

@@ -82,10 +82,10 @@ public sealed class RegexExtractDialog : Form
         _btnClip = new Button { Text = Lang.T("RegexExtract.BtnClip"), Enabled = false };
         _btnClip.Click += OnCopyClipboard;
 
-        DialogLayoutHelper.ConfigureButton(this, _btnExtract, 75);
-        DialogLayoutHelper.ConfigureButton(this, _btnStop, 75);
-        DialogLayoutHelper.ConfigureButton(this, _btnClip, 96);
-        DialogLayoutHelper.ConfigureButton(this, _btnExport, 96);
+        DialogLayoutHelper.ConfigureButton(this, _btnExtract, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, _btnStop, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, _btnClip, DialogLayoutHelper.WideButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, _btnExport, DialogLayoutHelper.WideButtonWidth);
 
         _patternBox.KeyDown += (_, e) =>
         {

@@ -28,10 +28,10 @@ public sealed class ScriptOutputDialog : Form
         _list.Columns.Add(Lang.T("ScriptOutput.Message"), (int)(400 * s));
 
         var clear = new Button { Text = Lang.T("ScriptOutput.Clear") };
-        DialogLayoutHelper.ConfigureButton(this, clear, 75);
+        DialogLayoutHelper.ConfigureButton(this, clear, DialogLayoutHelper.StandardButtonWidth);
         clear.Click += (_, _) => Clear();
         var close = new Button { Text = Lang.T("Common.Close") };
-        DialogLayoutHelper.ConfigureButton(this, close, 75);
+        DialogLayoutHelper.ConfigureButton(this, close, DialogLayoutHelper.StandardButtonWidth);
         close.Click += (_, _) => Hide();
         var buttons = new FlowLayoutPanel
         {

@@ -251,9 +251,9 @@ public sealed class SettingsDialog : Form
         btnResetAll.Click += OnResetAllClick;
 
         // The minimum widths given here are 75 for OK and Cancel and 96 for Reset.
-        DialogLayoutHelper.ConfigureButton(this, btnOk, 75);
-        DialogLayoutHelper.ConfigureButton(this, btnCancel, 75);
-        DialogLayoutHelper.ConfigureButton(this, btnResetAll, 96);
+        DialogLayoutHelper.ConfigureButton(this, btnOk, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, btnCancel, DialogLayoutHelper.StandardButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, btnResetAll, DialogLayoutHelper.WideButtonWidth);
 
         var leftBtnFlow = new FlowLayoutPanel
         {
@@ -581,8 +581,8 @@ public sealed class SettingsDialog : Form
             if (_onImport?.Invoke() == true)
                 DialogResult = DialogResult.Cancel;
         };
-        DialogLayoutHelper.ConfigureButton(this, btnExport, 96);
-        DialogLayoutHelper.ConfigureButton(this, btnImport, 96);
+        DialogLayoutHelper.ConfigureButton(this, btnExport, DialogLayoutHelper.WideButtonWidth);
+        DialogLayoutHelper.ConfigureButton(this, btnImport, DialogLayoutHelper.WideButtonWidth);
         var exportRow = new FlowLayoutPanel
         {
             AutoSize = true,
@@ -623,7 +623,7 @@ public sealed class SettingsDialog : Form
                 AutoSize = true,
                 Margin = new Padding(0, 0, 4, 0)
             };
-            DialogLayoutHelper.ConfigureButton(this, btnOpenData, 96);
+            DialogLayoutHelper.ConfigureButton(this, btnOpenData, DialogLayoutHelper.WideButtonWidth);
             btnOpenData.Click += (_, _) =>
             {
                 // The folder is created first so that opening it through the shell does not fail
@@ -641,7 +641,7 @@ public sealed class SettingsDialog : Form
                 AutoSize = true,
                 Margin = new Padding(0, 0, 4, 0)
             };
-            DialogLayoutHelper.ConfigureButton(this, btnOpenLang, 96);
+            DialogLayoutHelper.ConfigureButton(this, btnOpenLang, DialogLayoutHelper.WideButtonWidth);
             btnOpenLang.Click += (_, _) =>
             {
                 Directory.CreateDirectory(AppPaths.UserLangDir);
@@ -657,7 +657,7 @@ public sealed class SettingsDialog : Form
                 AutoSize = true,
                 Margin = Padding.Empty
             };
-            DialogLayoutHelper.ConfigureButton(this, btnOpenScripts, 96);
+            DialogLayoutHelper.ConfigureButton(this, btnOpenScripts, DialogLayoutHelper.WideButtonWidth);
             btnOpenScripts.Click += (_, _) =>
             {
                 Directory.CreateDirectory(AppPaths.UserScriptsDir);
@@ -683,7 +683,7 @@ public sealed class SettingsDialog : Form
                 AutoSize = true,
                 Margin = new Padding(0, 4, 0, 0)
             };
-            DialogLayoutHelper.ConfigureButton(this, btnCleanup, 96);
+            DialogLayoutHelper.ConfigureButton(this, btnCleanup, DialogLayoutHelper.WideButtonWidth);
             btnCleanup.Click += (_, _) => CleanupOrphanedSessions(btnCleanup);
             TlpAddSpan(tbl, r++, btnCleanup);
         }
@@ -1085,7 +1085,7 @@ public sealed class SettingsDialog : Form
         }
 
         var btnAdd = new Button { Text = Lang.T("Common.Add") };
-        DialogLayoutHelper.ConfigureStackButton(this, btnAdd, 112);
+        DialogLayoutHelper.ConfigureStackButton(this, btnAdd, DialogLayoutHelper.SideButtonWidth);
         btnAdd.Click += (_, _) =>
         {
             // A new guide always starts at column 80 in grey. The grid is rebuilt from the list
@@ -1095,7 +1095,7 @@ public sealed class SettingsDialog : Form
         };
 
         var btnDel = new Button { Text = Lang.T("Common.DeleteRow") };
-        DialogLayoutHelper.ConfigureStackButton(this, btnDel, 112);
+        DialogLayoutHelper.ConfigureStackButton(this, btnDel, DialogLayoutHelper.SideButtonWidth);
         btnDel.Click += (_, _) =>
         {
             if (grid.CurrentRow == null) return;
@@ -1310,7 +1310,7 @@ public sealed class SettingsDialog : Form
         FormClosing += (_, _) => { if (DialogResult == DialogResult.OK && _settings.HighlightRules == shownRules) SyncHighlightRules(grid); };
 
         var btnDelete = new Button { Text = Lang.T("Common.DeleteRow") };
-        DialogLayoutHelper.ConfigureButton(this, btnDelete, 96);
+        DialogLayoutHelper.ConfigureButton(this, btnDelete, DialogLayoutHelper.WideButtonWidth);
         btnDelete.Margin = new Padding(2);
         btnDelete.Click += (_, _) =>
         {

@@ -251,7 +251,7 @@ internal sealed class ShortcutListDialog : Form
             DialogResult = DialogResult.Cancel,
         };
         // The number 75 is passed to the layout helper as the button size setting.
-        DialogLayoutHelper.ConfigureButton(this, btnClose, 75);
+        DialogLayoutHelper.ConfigureButton(this, btnClose, DialogLayoutHelper.StandardButtonWidth);
 
         var btnPanel = new FlowLayoutPanel
         {

@@ -91,17 +91,17 @@ public sealed class ThemeEditorDialog : Form
 
         // Bottom buttons
         var saveBtn = new Button { Text = Lang.T("ThemeEditor.BtnSave"), AutoSize = true };
-        DialogLayoutHelper.ConfigureButton(this, saveBtn, 96);
+        DialogLayoutHelper.ConfigureButton(this, saveBtn, DialogLayoutHelper.WideButtonWidth);
         saveBtn.Click += OnSave;
         var resetBtn = new Button { Text = Lang.T("ThemeEditor.BtnReset"), Enabled = _originalPreset != null };
-        DialogLayoutHelper.ConfigureButton(this, resetBtn, 96);
+        DialogLayoutHelper.ConfigureButton(this, resetBtn, DialogLayoutHelper.WideButtonWidth);
         resetBtn.Click += OnReset;
         // Click handlers run before the dialog closes with OK, so OnOk saves first.
         var okBtn = new Button { Text = "OK", DialogResult = DialogResult.OK };
-        DialogLayoutHelper.ConfigureButton(this, okBtn, 75);
+        DialogLayoutHelper.ConfigureButton(this, okBtn, DialogLayoutHelper.StandardButtonWidth);
         okBtn.Click += OnOk;
         var cancelBtn = new Button { Text = Lang.T("Common.Cancel"), DialogResult = DialogResult.Cancel };
-        DialogLayoutHelper.ConfigureButton(this, cancelBtn, 75);
+        DialogLayoutHelper.ConfigureButton(this, cancelBtn, DialogLayoutHelper.StandardButtonWidth);
 
         var btnPanel = new Panel
         {

@@ -73,14 +73,14 @@ internal sealed class UpdateNotifyDialog : Form
         int btnTop = clientHeight - (int)(42f * scale);
         int btnGap = (int)(8f * scale);
         var btnOpen = new Button { Text = Lang.T("Update.UpdateNow") };
-        DialogLayoutHelper.ConfigureButton(this, btnOpen, 112);
+        DialogLayoutHelper.ConfigureButton(this, btnOpen, DialogLayoutHelper.SideButtonWidth);
         // Closes even when the page could not be opened.
         btnOpen.Click += (_, _) => { OpenUrl(info.OpenUrl); Close(); };
         var btnLater = new Button { Text = Lang.T("Update.Later") };
-        DialogLayoutHelper.ConfigureButton(this, btnLater, 112);
+        DialogLayoutHelper.ConfigureButton(this, btnLater, DialogLayoutHelper.SideButtonWidth);
         btnLater.Click += (_, _) => Close();
         var btnSkip = new Button { Text = Lang.T("Update.SkipVersion") };
-        DialogLayoutHelper.ConfigureButton(this, btnSkip, 112);
+        DialogLayoutHelper.ConfigureButton(this, btnSkip, DialogLayoutHelper.SideButtonWidth);
         btnSkip.Click += (_, _) => { onSkip?.Invoke(); Close(); };
 
         // 右下に [後で]、その左に [更新]、左端に [スキップ] を配置
