@@ -145,6 +145,9 @@ public class JobsSearchTests : IDisposable
     [Fact]
     public void FindBackward_MatchesALineAcrossTheScansReadEdge()
     {
+        // The searches' completions run on this thread, as in the program (off it, a scroll can
+        // wait on X for ever).
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Show();
         var cross = new string('x', 200) + "needle" + new string('x', 200);
         var lines = new List<string> { "needle first" };
@@ -173,6 +176,7 @@ public class JobsSearchTests : IDisposable
     [Fact]
     public void FindDialog_WholeWord_TakesTheLaterWordOnTheLine()
     {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Show();
         Call("OpenFile", Lines("w.log", "start", "foobar foo", "foo"), null, true);
         foreach (var regex in new[] { false, true })
