@@ -288,7 +288,7 @@ public sealed class FooterItemsEditorControl : UserControl
         // A scrollbar's largest reachable Value is Maximum - LargeChange + 1, so this makes the
         // largest scroll equal the overflow. For a 300 px viewport and a 500 px label, overflow is
         // 200, Maximum is 499, and the top Value is 200.
-        _previewHScroll.Maximum = Math.Max(0, overflow + _previewHScroll.LargeChange - 1);
+        _previewHScroll.Maximum = Math.Max(0, overflow + viewportWidth - 1);
         // Clamp the current position when the text shrinks, and reset it to 0 when no scrolling is
         // needed.
         var scrollValue = needsHorizontalScroll ? Math.Min(_previewHScroll.Value, overflow) : 0;
