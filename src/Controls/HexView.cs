@@ -1535,7 +1535,7 @@ public sealed class HexView : UserControl
     {
         if (CurrentLength <= 0) return;
 
-        IReadOnlyList<(long Start, long End, bool IsInsert)> ranges =
+        IReadOnlyList<(long Offset, long Length, bool IsDeleted)> ranges =
             IsEditMode ? GetChangedRanges() : Array.Empty<(long, long, bool)>();
 
         bool hasChanges = ranges.Count > 0;
@@ -1565,7 +1565,7 @@ public sealed class HexView : UserControl
         if (hasChanges)
         {
             foreach (var r in ranges)
-                FillMiniRange(r.Start, r.End, r.IsInsert
+                FillMiniRange(r.Offset, r.Length, r.IsDeleted
                     ? Color.FromArgb(220, 210, 60, 60)
                     : Color.FromArgb(220, 245, 150, 30), 2);
         }
