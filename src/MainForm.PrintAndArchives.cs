@@ -165,7 +165,7 @@ namespace LargeFileViewer
             {
                 float thisLineH = lineHeight; // single line height; Wrap mode may span several
 
-                if (wrapMode && printThisPage)
+                if (wrapMode)
                 {
                     string fullText = vline.Text ?? "";
                     // Width 6 plus two spaces gives an 8-char prefix, which matches the 8-space
@@ -220,6 +220,7 @@ namespace LargeFileViewer
                     float wy = y;
                     foreach (var wl in wraps)
                     {
+                        if (!printThisPage) break;
                         g.DrawString(wl, contentStyle, Brushes.Black, marginBounds.Left, wy, fmtContent);
                         wy += lineHeight;
                     }

@@ -48,6 +48,27 @@ public class JobsPrintTests : IDisposable
         pd.PrintController = ctrl;
         pd.Print();
         Assert.Equal(2, ctrl.GetPreviewPageInfo().Length);
+
+        // Wrapped long lines: page 3 of a range starts where page 3 of the whole print does.
+        var wide = Path.Combine(_dir, "w.txt");
+        File.WriteAllLines(wide, Enumerable.Range(1, 300).Select(i => "line " + i + new string('x', i % 3 == 0 ? 600 : 5)));
+        using var w = new MainForm([wide]);
+        w.Show();
+        Application.DoEvents();
+        s = (PrintSettings)typeof(MainForm).GetField("_printSettings", Any)!.GetValue(w)!;
+        s.LongLineMode = LongLineHandling.Wrap;
+        var starts = new List<object>();
+        foreach (var range in new[] { "1-3", "3-3" })
+        {
+            s.PageRange = range;
+            s.ParsePageRange();
+            typeof(MainForm).GetField("_printPageOffsetCache", Any)!.SetValue(w, null);
+            using var wrapped = (PrintDocument)typeof(MainForm).GetMethod("CreatePrintDocument", Any)!.Invoke(w, null)!;
+            wrapped.PrintController = new PreviewPrintController();
+            wrapped.Print();
+            starts.Add(((System.Collections.IDictionary)typeof(MainForm).GetField("_printPageOffsetCache", Any)!.GetValue(w)!)[3]!);
+        }
+        Assert.Equal(starts[0], starts[1]);
     }
 
     // J79: every long-line option is on screen under Mono's table layout, and Preview stores the choices.
