@@ -100,9 +100,6 @@ public static class IconManager
                 GraphicsUnit.Pixel);
         }
 
-        // src を dispose して単参照にしておく (二重 dispose 防止)
-        if (_cache.TryGetValue(name, out Image? orig)) { orig?.Dispose(); _cache.Remove(name); }
-
         _resizedCache[key] = dst;
         return dst;
     }

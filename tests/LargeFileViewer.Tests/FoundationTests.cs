@@ -101,4 +101,16 @@ public class FoundationTests
         Assert.Equal(932, sjis.encoding.CodePage);
         Assert.False(sjis.isFallback);
     }
+
+    [Fact]
+    public void IconResizedLeavesTheIconHandedOutBefore()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(typeof(IconManager).Assembly.Location)!, "Resources", "Icons")).FullName;
+        using (var png = new Bitmap(4, 4)) png.Save(Path.Combine(dir, "test_icon.png"), System.Drawing.Imaging.ImageFormat.Png);
+        var icon = IconManager.Get("test_icon")!;
+        Assert.NotNull(IconManager.GetResized("test_icon", 8, 8));
+        using var canvas = new Bitmap(8, 8);
+        using var g = Graphics.FromImage(canvas);
+        g.DrawImage(icon, 0, 0);
+    }
 }
