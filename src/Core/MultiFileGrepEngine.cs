@@ -61,6 +61,8 @@ public static class MultiFileGrepEngine
 
         try
         {
+            // An invalid pattern fails the whole search here instead of every file on its own.
+            if (isRegex) _ = new Regex(pattern);
             foreach (var path in files)
             {
                 ct.ThrowIfCancellationRequested();
@@ -208,9 +210,8 @@ public static class MultiFileGrepEngine
             if (isRegex)
             {
                 var opts = RegexOptions.Compiled | (caseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase);
-                // An invalid pattern throws here, and a match running past 5 seconds throws later.
-                // Both land in the general catch, so the file is logged and skipped, and hits
-                // already flushed stay delivered.
+                // A match running past 5 seconds throws. It lands in the general catch, so the
+                // file is logged and skipped, and hits already flushed stay delivered.
                 regex = new Regex(pattern, opts, TimeSpan.FromSeconds(5));
             }
             var comparison = caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;

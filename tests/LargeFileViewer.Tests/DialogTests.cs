@@ -70,6 +70,12 @@ public class DialogTests : IDisposable
         PumpUntil(() => search.Enabled && list.Items.Count == 3);
         Assert.Equal(["a.log", "b.log", "b.log"], list.Items.Cast<ListViewItem>().Select(i => i.Text).OrderBy(s => s));
         Assert.Equal(["hit"], history);
+        // An invalid regex is told as an error, not as a search without hits.
+        Find<CheckBox>(dlg, Lang.T("MultiGrep.Regex")).Checked = true;
+        Find<ComboBox>(dlg).Text = "hit(";
+        search.PerformClick();
+        PumpUntil(() => search.Enabled);
+        Assert.Contains(All(dlg).OfType<Label>(), l => l.Text.Contains("hit("));
     }
 
     [Fact]
