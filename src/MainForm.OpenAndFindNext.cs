@@ -40,6 +40,8 @@ public partial class MainForm : Form
             if (_colViewMI != null) _colViewMI.Checked = false;
 
             _document?.Dispose();
+            // Cleared first, so a constructor that throws leaves no disposed document behind.
+            _document = null;
 
             _document = new LargeFileDocument(filePath, encoding);
             _hexLoadedFilePath = null;

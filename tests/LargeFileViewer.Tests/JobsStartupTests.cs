@@ -143,6 +143,12 @@ public class JobsStartupTests : IDisposable
         Assert.True(Pump(() => _closed.Count == 1));
         Assert.Null(Doc(f));
         Assert.DoesNotContain("c.txt", f.Text + F<ToolStripStatusLabel>(f, "_fileStatusLabel").Text);
+        // A file that fails to open leaves no document, not the closed one before it.
+        Call(f, "OpenFile", Lines("c2.txt", 3), null, true);
+        Assert.True(Pump(() => Doc(f) != null));
+        Call(f, "OpenFile", _dir, System.Text.Encoding.UTF8);
+        Assert.True(Pump(() => _closed.Count == 2));
+        Assert.Null(Doc(f));
     }
 
     [Fact]
