@@ -597,23 +597,29 @@ namespace LargeFileViewer
             // 複数の書式で部分一致検索
             string target1 = dt.ToString("yyyy-MM-dd HH:mm");
             string target2 = dt.ToString("yyyy/MM/dd HH:mm");
-            // target3 holds the time alone. A line from any date with the same hours, minutes and
-            // seconds also matches it.
+            // target3 holds the time alone, for logs without dates. Its first line is taken only
+            // when no line carries the date as well.
             string target3 = dt.ToString("HH:mm:ss");
 
-            // The scan runs from the start of the file and stops at the first line containing any
-            // target. This is the earliest match, not the nearest time.
+            // The scan runs from the start of the file and stops at the first line containing the
+            // date and time. This is the earliest match, not the nearest time.
+            long hit = -1;
             foreach (var (_, off, txt) in _document.EnumerateLinesFromOffsetWithOffset(0L))
             {
                 if (txt.Contains(target1, StringComparison.Ordinal) ||
-                    txt.Contains(target2, StringComparison.Ordinal) ||
-                    txt.Contains(target3, StringComparison.Ordinal))
+                    txt.Contains(target2, StringComparison.Ordinal))
                 {
-                    _textView.PushNavHistory();
-                    _textView.ScrollToFileOffset(off, true);
-                    _textView.InvalidateView();
-                    return;
+                    hit = off;
+                    break;
                 }
+                if (hit < 0 && txt.Contains(target3, StringComparison.Ordinal)) hit = off;
+            }
+            if (hit >= 0)
+            {
+                _textView.PushNavHistory();
+                _textView.ScrollToFileOffset(hit, true);
+                _textView.InvalidateView();
+                return;
             }
             MessageBox.Show(this, Lang.T("Msg.NoTimestamp"), Lang.T("Common.Info"), MessageBoxButtons.OK, MessageBoxIcon.Information);
         }

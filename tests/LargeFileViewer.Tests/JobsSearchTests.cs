@@ -102,6 +102,10 @@ public class JobsSearchTests : IDisposable
         Assert.True(fwd.Enabled);
         fwd.PerformClick();
         Assert.Equal(90L, View.FirstVisibleLine);
+        // The same time on an earlier day is passed over for the day asked for.
+        Call("OpenFile", Lines("d.log", "2024-02-29 09:00:00 a", "2024-03-01 08:00:00 b", "2024-03-01 09:00:00 c"), null, true);
+        Call("GotoTimestamp", "2024-03-01 09:00:00");
+        Assert.Equal(2L, View.CaretLine);
     }
 
     [Fact]
