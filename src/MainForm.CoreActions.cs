@@ -206,10 +206,9 @@ namespace LargeFileViewer
             // 高速パス: 単純contains は UTF-8/ASCII ByteScan を使用
             bool simpleByteScan = query.IsSimple && !useRegex &&
                 keyword.All(c => c <= 127); // 非ASCII含む場合は文字列パスへ
-            // Only ASCII keywords take the byte path. Encoding.ASCII would turn any other
-            // character into '?', and the pattern would no longer match the text. The pattern is
+            // Only ASCII keywords take the byte path, in the document's encoding. The pattern is
             // stored upper-cased for SearchByteScan.
-            var patBytes = simpleByteScan ? Encoding.ASCII.GetBytes(keyword.ToUpperInvariant()) : null;
+            var patBytes = simpleByteScan ? document.Encoding.GetBytes(keyword.ToUpperInvariant()) : null;
 
             var enc            = document.Encoding;
             var comparison     = StringComparison.OrdinalIgnoreCase;

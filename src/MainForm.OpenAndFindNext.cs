@@ -452,10 +452,10 @@ public partial class MainForm : Form
         }
 
         var isAsciiPlain = query.IsSimple && !useRegex && keyword.All(c => c <= 127);
-        // The fast byte scan compares against an upper-cased ASCII pattern, so only plain queries
-        // made purely of ASCII characters take this path; other text falls back to decoding each
-        // line.
-        var patternBytes = isAsciiPlain ? Encoding.ASCII.GetBytes(keyword.ToUpperInvariant()) : null;
+        // The fast byte scan compares against the upper-cased pattern in the document's encoding, so
+        // only plain queries made purely of ASCII characters take this path; other text falls back
+        // to decoding each line.
+        var patternBytes = isAsciiPlain ? document.Encoding.GetBytes(keyword.ToUpperInvariant()) : null;
         var searchEncoding = document.Encoding;
         var comparisonType = StringComparison.OrdinalIgnoreCase;
 

@@ -1028,7 +1028,7 @@ public sealed class FilterView : UserControl
             // For case-insensitive search the needle is stored upper-case. ByteContains folds
             // haystack bytes a–z to upper before comparing them.
             var text = ignoreCase ? pattern.ToUpperInvariant() : pattern;
-            return Encoding.ASCII.GetBytes(text);
+            return enc.GetBytes(text);
         }
         catch { return null; }
     }

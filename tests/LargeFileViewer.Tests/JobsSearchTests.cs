@@ -142,6 +142,22 @@ public class JobsSearchTests : IDisposable
         F<ToolStripMenuItem>("_findMI").PerformClick();
         Assert.True(Pump(() => View.CaretLine != 44L), "caret " + View.CaretLine);
         Assert.Equal((8L, 8L), (View.CaretLine!.Value, View.FirstVisibleLine));
+
+        // Plain ASCII words forward and backward in a UTF-16 document, opened as OpenFile does once
+        // its binary-looking prompt is answered "open as text".
+        var wide = Path.Combine(_dir, "u.log");
+        File.WriteAllText(wide, "first\nsecond\na timeout\n", System.Text.Encoding.Unicode);
+        var old = F<LargeFileDocument>("_document");
+        var doc = new LargeFileDocument(wide, System.Text.Encoding.Unicode);
+        typeof(MainForm).GetField("_document", Any)!.SetValue(_f, doc);
+        View.Document = doc;
+        old.Dispose();
+        View.GoToLine(0);
+        F<ToolStripMenuItem>("_findMI").PerformClick();
+        Assert.True(Pump(() => View.CaretLine == 2L), "caret " + View.CaretLine);
+        F<ToolStripComboBox>("_searchTextBox").Text = "first";
+        F<ToolStripMenuItem>("_findPrevMI").PerformClick();
+        Assert.True(Pump(() => View.CaretLine == 0L), "caret " + View.CaretLine);
     }
 
     // J20/J21 backward: a line across the edge of the backward scan's 8 MB read is matched whole,

@@ -290,6 +290,15 @@ public class TextViewTests
         while (fv.HitCount < 2 && DateTime.UtcNow < until) Pump();
         Pump(200);
         Assert.Equal(new[] { "ERR1 disk", "ERR3 net" }, fv.Lines.Select(l => l.Text));
+
+        // A plain word in a UTF-16 document.
+        string wide = WriteFile("");
+        File.WriteAllText(wide, "ok\nERR3 net\n", Encoding.Unicode);
+        fv.SetDocument(new LargeFileDocument(wide, Encoding.Unicode));
+        fv.SetPatternAndRun("net", false, false, "");
+        until = DateTime.UtcNow.AddSeconds(5);
+        while (fv.HitCount < 1 && DateTime.UtcNow < until) Pump();
+        Assert.Equal(1, fv.HitCount);
     }
 
     [Fact]
