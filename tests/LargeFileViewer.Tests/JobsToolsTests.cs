@@ -256,8 +256,8 @@ public class JobsToolsTests : IDisposable
         {
             var a = Form("a.log");
             var b = Form("b.log");
-            a.Activate();
-            Assert.True(Pump(() => System.Windows.Forms.Form.ActiveForm == a));
+            // Asked again until the window manager, started just above, takes it.
+            Assert.True(Pump(() => { if (System.Windows.Forms.Form.ActiveForm != a) a.Activate(); return System.Windows.Forms.Form.ActiveForm == a; }));
             using var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (_, _) =>
             {
@@ -268,8 +268,7 @@ public class JobsToolsTests : IDisposable
             };
             timer.Start();
             Call(a, "ShowWindowList");
-            Pump(() => false, 500);
-            Assert.Same(b, System.Windows.Forms.Form.ActiveForm);
+            Assert.True(Pump(() => System.Windows.Forms.Form.ActiveForm == b));
         }
         finally { wm.Kill(); }
     }
